@@ -1,0 +1,4 @@
+namespace QuickWake.Rhino.Geometry
+{
+ public sealed record ResistanceComparison(double Fn, double ThinShipN, double DsyhsN);
+}
