@@ -34,7 +34,7 @@ public sealed record DsyhsForm(
             var zMax = off.Max(q => q.z);
             xs.Add(s.X);
             areas.Add(zMin < 0 ? Heel.ImmersedArea(off) : 0);
-            beams.Add(zMin < 0 && zMax > 0 ? Heel.ChordPieces(off, 0).Y : 0);
+            beams.Add(zMin < 0 && zMax > 0 ? Heel.ChordPieces(off, 0).Width : 0);
             tc = Math.Max(tc, -zMin);
         }
 

@@ -7,7 +7,8 @@ using System.Linq;
 /// </summary>
 public sealed class HeelCase : System.IDisposable
 {
-    readonly Hull _hull, _water;
+    readonly Hull _hull;
+    readonly Water _water;
     readonly System.Collections.Generic.IReadOnlyList<string> _dsyhsOutside;
 
     /// <summary>The pose the case was prepared from.</summary>
@@ -57,7 +58,7 @@ public sealed class HeelCase : System.IDisposable
         try
         {
             h.SetWaterline(0.0);
-            if (form != HullForm.None) h.SetForm(form);
+            if (form != HullForm.Automatic) h.SetForm(form);
             h.Finalise(g.LcgX, g.VcgZ);
             return h;
         }

@@ -30,7 +30,7 @@ public static class HeelTable
             SpeedPoint RunFixed(Hull x, double v) => fixedAtRest ? x.SolveFixed(v, 0, 0) : x.Solve(v, 0);
             SpeedPoint[] up = new SpeedPoint[speeds.Count], p0 = new SpeedPoint[speeds.Count];
             string?[] fail = new string?[speeds.Count];
-            HeeledHull upGeo = HeeledHull.Build(integration, stations, volume, g, 0);
+            HeeledHull upGeo = Heel.Equivalent(integration, stations, volume, g, 0);
             Hull h0 = HeelCase.Native(upGeo, water, form);
             try
             {
@@ -49,7 +49,7 @@ public static class HeelTable
                 Hull hh;
                 try
                 {
-                    geo = HeeledHull.Build(integration, stations, volume, g, heel);
+                    geo = Heel.Equivalent(integration, stations, volume, g, heel);
                     hh = HeelCase.Native(geo, water, form);
                 }
                 catch (System.Exception e)

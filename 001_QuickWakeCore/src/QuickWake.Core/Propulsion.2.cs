@@ -93,7 +93,7 @@ public static class Propulsion
         int lo = Math.Max(MinBlades, s.BladesMin), hi = Math.Min(MaxBlades, s.BladesMax);
         var rows = new PropellerPoint[Math.Max(0, hi - lo + 1)];
         Parallel.For(lo, hi + 1, z =>
-            rows[z - lo] = problem == PropellerProblem.DesignRpm
+            rows[z - lo] = problem == PropellerProblem.FixedRpm
                 ? DesignRpm(hull, p, s, z, rpm, dMaxM) : DesignDiameter(hull, p, s, z, dMaxM));
         return rows;
     }

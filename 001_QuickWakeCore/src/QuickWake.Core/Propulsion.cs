@@ -51,11 +51,11 @@ public sealed record PropulsionSettings
     {
         if (!planing)
         {
-            return new DiskPlacement(XC: 0.2 * dRefM, ZC: -0.55 * dRefM,
-                YC: propellersPerHull >= 2 ? 0.3 * beamWlM : 0.0, Inclination: 0.0);
+            return new DiskPlacement(XAftM: 0.2 * dRefM, ZBelowBaseM: -0.55 * dRefM,
+                YM: propellersPerHull >= 2 ? 0.3 * beamWlM : 0.0, ShaftAngleDeg: 0.0);
         }
-        return new DiskPlacement(XC: 0.5 * dRefM, ZC: 0.6 * dRefM,
-            YC: propellersPerHull >= 2 ? 0.3 * beamWlM : 0.0, Inclination: 12.0);
+        return new DiskPlacement(XAftM: 0.5 * dRefM, ZBelowBaseM: 0.6 * dRefM,
+            YM: propellersPerHull >= 2 ? 0.3 * beamWlM : 0.0, ShaftAngleDeg: 12.0);
     }
 }
 

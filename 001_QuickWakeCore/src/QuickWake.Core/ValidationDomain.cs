@@ -35,7 +35,7 @@ public static class ValidationDomain
             f.Add(new DomainFlag("Fnv>8", "Above Fn_vol = 8, the fastest validated planing condition."));
         if (h.PlaningForm && p.PlaningWeight > 0.5 && p.TrimDeg < 2.0)
             f.Add(new DomainFlag("low trim", "Planing below 2 degrees of trim, where the planing relations over-predicted trim by about one degree."));
-        if (p.HeaveBalance != HeaveBalance.Balanced && p.HeaveBalance != HeaveBalance.Fixed)
+        if (p.HeaveBalance != HeaveBalance.Met && p.HeaveBalance != HeaveBalance.Fixed)
             f.Add(new DomainFlag("heave", "The final heave balance did not meet the solver's force tolerance."));
         if (p.TrimAtWindowEdge)
             f.Add(new DomainFlag("trim limit", "Trim sits on the solver's search-window limit (-1 or 8 degrees)."));

@@ -84,7 +84,7 @@ public sealed class Vpp
     /// <summary>The drag at a speed and heel: the hull's resistance from the table, the appendages' viscous drag,
     /// and the induced drag of their side force, the last capped at 1e12.</summary>
     private double Drag(double v, double heelDeg, double heelingForce)
-        => _hull.At(v, heelDeg).Watts + Fins.ViscousDrag(v, _water) + Math.Min(1e12, Fins.InducedDrag(heelingForce, v, heelDeg, _water));
+        => _hull.At(v, heelDeg).Resistance + Fins.ViscousDrag(v, _water) + Math.Min(1e12, Fins.InducedDrag(heelingForce, v, heelDeg, _water));
 
     private double Residual(SailSet set, double tws, double twa, double v, double flat, double reef)
     {
@@ -127,14 +127,14 @@ public sealed class Vpp
         var state = HeelAt(set, tws, twa, v, flat, reef);
         if (state.OverPressed || !state.Aero.Flies)
             return null;
-        var flags = atTop ? VppFlags.AtMaxHullSpeed : VppFlags.None;
+        var flags = atTop ? VppFlags.AtTableSpeed : VppFlags.None;
         if (state.CrewIn && _crewMoment > 0.0)
             flags |= VppFlags.CrewInboard;
         var heelingForce = state.Aero.Heeling;
         var lee = Fins.LeewayDeg(heelingForce, v, state.Heel, _water);
         if (double.IsNaN(lee))
             flags |= VppFlags.NoLeeway;
-        var hull = _hull.At(v, state.Heel).Watts;
+        var hull = _hull.At(v, state.Heel).Resistance;
         return new VppPoint(tws, twa * 180.0 / Math.PI,
             set, v, state.Heel, lee, flat, reef, state.Aero.AwaDeg, state.Aero.AwsMs,
             state.Aero.Drive, hull, Fins.ViscousDrag(v, _water),

@@ -18,7 +18,7 @@ public sealed record SpeedPoint(
 
     /// <summary>True when the heave balance neither converged nor was fixed, or the trim optimum
     /// lies on the search-window edge.</summary>
-    public bool IsDoubtful => (HeaveBalance is not HeaveBalance.Converged and not HeaveBalance.Fixed)
+    public bool IsDoubtful => (HeaveBalance is not HeaveBalance.Met and not HeaveBalance.Fixed)
                               || TrimAtWindowEdge;
 
     /// <summary>Which vertical equilibrium the solved speed is on.</summary>
