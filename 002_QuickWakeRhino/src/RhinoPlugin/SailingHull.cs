@@ -55,7 +55,7 @@ public sealed record SailingHull(
             // Endmost stations cluster geometrically onto the stem and the transom.
             var form = HullSections.BuildAt(setup, HullSections.EndClustered(setup, 121, 0.001), 64);
             // The volume below the declared waterline.
-            double volume = Stability.UprightBelow(integration, hy.WaterlineZ).VolM3;
+            double volume = Stability.UprightBelow(integration, hy.WaterlineZ).Item1;
             var centers = (hy.LcgX, 0.0, hy.VcgZ);
             double sqrtGl = Math.Sqrt(water.Gravity * hy.LengthWl);
 
@@ -81,13 +81,13 @@ public sealed record SailingHull(
             try
             {
                 resistanceHull.SetWaterline(hy.WaterlineZ);
-                resistanceHull.SetForm(HullForm.BareHull);
+                resistanceHull.SetForm(HullForm.Displacement);
                 resistanceHull.Finalise(hy.LcgX, hy.VcgZ);
                 var points = Froude.Select(fn => fn * sqrtGl).ToList();
-                if (source == HullResistanceSource.QuickWake)
+                if (source == HullResistanceSource.ThinShip)
                 {
                     var table = await HeelTable.RunAsync(
-                        resistanceHull, integration, form, volume, centers, water, HullForm.BareHull,
+                        resistanceHull, integration, form, volume, centers, water, HullForm.Displacement,
                         Heels, points, threads, cancel, false, progress, outside).ConfigureAwait(false);
                     cancel.ThrowIfCancellationRequested();
                     resistance = new ResistanceSurface(table);

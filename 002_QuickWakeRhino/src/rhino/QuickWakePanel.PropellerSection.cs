@@ -421,7 +421,7 @@ public sealed class PropellerSection
             _checkAt.Text = "";
             return;
         }
-        var flags = Propulsion.Describe(p.Flags, p.FactorFlags & ~FactorFlags.ExtrapolatedFrd);
+        var flags = Propulsion.Describe(p.Flags, p.FactorFlags & ~FactorFlags.OutsideData);
         _checkAt.Text = (p.Ok
             ? $"At {_selectedText}: {QuickWakePanel.F(p.Rpm, "F0")} rpm, J {QuickWakePanel.F(p.J, "F3")}, η_0 {QuickWakePanel.F(p.Eta0, "F3")}, P_B {Kw(p.BrakePowerW)} kW "
               + $"(w {QuickWakePanel.F(p.W, "F3")}, t {QuickWakePanel.F(p.T, "F3")}" + (p.Disk is { } d ? " = disk " + QuickWakePanel.F(d.TX, "F3") + " + shaft " + QuickWakePanel.F(d.TIncl, "F3") : "")
@@ -584,7 +584,7 @@ public sealed class PropellerSection
                 l.Font = rec ? SystemFonts.Bold() : SystemFonts.Default();
                 return l;
             }
-            var flags = Propulsion.Describe(q.Flags, q.FactorFlags & ~FactorFlags.ExtrapolatedFrd);
+            var flags = Propulsion.Describe(q.Flags, q.FactorFlags & ~FactorFlags.OutsideData);
             var why = flags.Count > 0 ? string.Join("; ", flags) + "." : "";
             TableRow row;
             if (!q.Ok)
@@ -642,9 +642,9 @@ public sealed class PropellerSection
     }
 
     private static string ShortReason(PropellerFlags f) =>
-        (f & PropellerFlags.DiskOutsideHull) != 0 ? "does not fit at the disk position" :
-        (f & PropellerFlags.HeavilyLoaded) != 0 ? "too heavily loaded (Keller)" :
-        (f & PropellerFlags.LightlyLoaded) != 0 ? "pitch outside 0.5-1.4" : "outside the series";
+        (f & PropellerFlags.DiskMisfit) != 0 ? "does not fit at the disk position" :
+        (f & PropellerFlags.KellerAboveSeries) != 0 ? "too heavily loaded (Keller)" :
+        (f & PropellerFlags.NoPitch) != 0 ? "pitch outside 0.5-1.4" : "outside the series";
 
     private static string DiskTip(PropellerPoint p)
     {
@@ -687,11 +687,11 @@ public sealed class PropellerSection
         _recHost.Content = new TableLayout(rows) { Spacing = new Size(10, 1) };
 
         var notes = Propulsion.Describe(r.Flags, r.FactorFlags).Select(n => "⚠ " + char.ToUpper(n[0], CultureInfo.InvariantCulture) + n[1..] + ".").ToList();
-        if (_setup is { CatamaranSpacing: > 0 } && r.FactorMethod != FactorMethod.Virtual)
+        if (_setup is { CatamaranSpacing: > 0 } && r.FactorMethod != FactorMethod.VirtualDisk)
             notes.Add("⚠ Catamaran: w, t and η_R are those of one demihull as a hull of its own (no interference between the hulls).");
         if (p.IsDoubtful)
             notes.Add("⚠ This speed's attitude may not be an equilibrium (flagged in the table).");
-        if (p.Heel != null && r.FactorMethod != FactorMethod.Virtual)
+        if (p.Heel != null && r.FactorMethod != FactorMethod.VirtualDisk)
             notes.Add("⚠ Heeled: w, t and η_R are estimated for the hull upright.");
         if (r.Disk != null && _setup is { Hydrostatics.PlaningForm: true })
             notes.Add("⚠ Planing hull: the disk's main effect is the lift it takes off the bottom, which a re-balanced attitude would turn into resistance; t here holds the attitude, so it is mostly the shaft-angle part.");
@@ -786,9 +786,9 @@ public sealed class PropellerSection
             return txt + "no speed inside the series range.";
         txt += $"{ok.Count} of {pts.Count} speeds, {QuickWakePanel.F(ok.Min(q => q.Rpm), "F0")}-{QuickWakePanel.F(ok.Max(q => q.Rpm), "F0")} rpm, "
              + $"P_B up to {Kw(ok.Max(q => q.BrakePowerW))} kW. Plot rpm, P_B or η_0 above.";
-        int keller = ok.Count(q => (q.Flags & PropellerFlags.BelowKellerBladeArea) != 0);
-        int cavitating = ok.Count(q => (q.Flags & PropellerFlags.CavitatingBlades) != 0);
-        int factorFlags = ok.Count(q => (q.FactorFlags & ~FactorFlags.ExtrapolatedFrd) != 0);
+        int keller = ok.Count(q => (q.Flags & PropellerFlags.KellerExceeded) != 0);
+        int cavitating = ok.Count(q => (q.Flags & PropellerFlags.LowSigma) != 0);
+        int factorFlags = ok.Count(q => (q.FactorFlags & ~FactorFlags.OutsideData) != 0);
         int outside = pts.Count - ok.Count;
         if (keller > 0) txt += $" ⚠ {keller} below Keller's blade area (cavitation likely).";
         if (cavitating > 0) txt += $" ⚠ {cavitating} at a cavitation number below {QuickWakePanel.F(0.25, "F2")} (thrust likely cut).";
@@ -827,7 +827,7 @@ public sealed class PropellerSection
     public bool CheckFlagged(double speed)
     {
         return _checkBySpeed.TryGetValue(speed, out var p)
-            && (!p.Ok || (p.Flags & ~(PropellerFlags.OutsideTestedRange | PropellerFlags.AtDiameterLimit)) != 0 || (p.FactorFlags & ~FactorFlags.ExtrapolatedFrd) != 0);
+            && (!p.Ok || (p.Flags & ~(PropellerFlags.LowReynolds | PropellerFlags.AtDiameterLimit)) != 0 || (p.FactorFlags & ~FactorFlags.OutsideData) != 0);
     }
 
     public bool HasCheck => _checkBySpeed.Count > 0;

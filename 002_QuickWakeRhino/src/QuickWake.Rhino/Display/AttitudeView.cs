@@ -80,7 +80,7 @@ public sealed class AttitudeView
         SpeedPoint? point;
         if (_heeled || (point = _point)?.Support is not { WeightN: > 0 })
             return none;
-        var load = _setup.Hull.PlaningLoadAt(point, count: 80);
+        var load = _setup.Hull.PlaningLoadAt(point, bins: 80);
         if (load is null) return none;
         var half = PosedHalf();
         var bb = half.GetBoundingBox(true);

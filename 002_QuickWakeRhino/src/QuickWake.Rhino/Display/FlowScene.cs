@@ -266,7 +266,7 @@ public sealed class FlowScene
         var contact = hydrostatics.WaterlineZ;
         var flat = p with { HeaveM = info.EquivalentHeaveM, TrimDeg = info.EquivalentTrimDeg, Heel = null };
         var grid = HeeledSurfaceGrid.Compute(mesh, contact, solverL,
-            (xs, ys) => heel.Heeled.WaveElevation(flat, xs.Select(x => x - hydrostatics.LcgX + heel.Geometry.LcgX).ToArray(), ys).E);
+            (xs, ys) => heel.Heeled.WaveElevation(flat, xs.Select(x => x - hydrostatics.LcgX + heel.Geometry.LcgX).ToArray(), ys).Z);
         grid.Build(1, SurfaceColours.Ocean, out int clipped);
         var displayed = new FlowScene
         {
@@ -396,10 +396,10 @@ public sealed class FlowScene
                     j => half * 0.5 * (1 - Math.Cos(Math.PI * j / (rowsIn - 1.0)))).ToArray();
                 grid._ytIn[^1] = half;  // exact centre of the gap
                 grid._e = setup.Hull.WaveElevation(p, grid._xs,
-                    grid._yt.Concat(grid._ytIn.Select(y => -y)).ToArray()).E;
+                    grid._yt.Concat(grid._ytIn.Select(y => -y)).ToArray()).Z;
             }
             else
-                grid._e = setup.Hull.WaveElevation(p, grid._xs, grid._yt).E;
+                grid._e = setup.Hull.WaveElevation(p, grid._xs, grid._yt).Z;
             grid._failed = new bool[grid._e.Length];
             for (int i = 0; i < grid._e.Length; i++)
                 if (!double.IsFinite(grid._e[i]))

@@ -41,7 +41,7 @@ internal sealed class PolarView : Drawable
 		$"{SetName(p.Set)}; heel {QuickWakePanel.F(p.HeelDeg, "F1")} deg, leeway {(double.IsNaN(p.LeewayDeg) ? "n/a" : QuickWakePanel.F(p.LeewayDeg, "F1") + " deg")}\n" +
 		$"flat {QuickWakePanel.F(p.Flat, "F2")}, reef {QuickWakePanel.F(p.Reef, "F2")}; AWA {QuickWakePanel.F(p.AwaDeg, "F1")} deg, AWS {QuickWakePanel.F(p.Aws / Kn, "F1")} kn";
 
-	internal static string SetName(SailSet s) => s switch { SailSet.MainJib => "main and jib", SailSet.MainSpin => "main and spinnaker", _ => "main and gennaker" };
+	internal static string SetName(SailSet s) => s switch { SailSet.Jib => "main and jib", SailSet.Spinnaker => "main and spinnaker", _ => "main and gennaker" };
 
 	private (PointF Origin, float Scale, double MaxKn) Frame()
 	{
@@ -112,7 +112,7 @@ internal sealed class PolarView : Drawable
 			foreach (var h in pts)
 			{
 				_hits.Add(h);
-				if (h.Point.Set != SailSet.MainJib) gr.FillEllipse(col, h.At.X - 2, h.At.Y - 2, 4, 4);
+				if (h.Point.Set != SailSet.Jib) gr.FillEllipse(col, h.At.X - 2, h.At.Y - 2, 4, 4);
 			}
 			foreach (var m in new[] { row.BeatVmg, row.RunVmg })
 			{

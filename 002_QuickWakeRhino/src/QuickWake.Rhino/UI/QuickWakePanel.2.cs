@@ -188,7 +188,7 @@ public partial class QuickWakePanel : Panel
         _unit.Items.Add("knots");
         _unit.Items.Add("m/s");
         _unit.SelectedIndex = 0;
-        _shownUnit = SpeedUnit.MetresPerSecond;
+        _shownUnit = SpeedUnit.Knots;
 
         _powerUnit.Items.Add("kW");
         _powerUnit.Items.Add("hp");

@@ -5,7 +5,6 @@ using Rhino.Geometry;
 using QuickWake.Core;
 using QuickWake.Rhino.Display;
 using QuickWake.Rhino.Geometry;
-using QuickWake.Rhino.Serialization;
 
 namespace QuickWake.Rhino.UI;
 
@@ -339,5 +338,24 @@ public partial class QuickWakePanel : Panel
             }
             if (row.Notes > 0) e.ForegroundColor = WarningInk;
         };
+    }
+
+    /// <summary>A text column of the results grid; a detail column shows only with "All columns".</summary>
+    GridColumn AddColumn(string header, Func<Row, string> text, int width, bool detail, bool numeric)
+    {
+        var column = new GridColumn
+        {
+            HeaderText = header,
+            DataCell = new TextBoxCell
+            {
+                Binding = Binding.Delegate(text),
+                TextAlignment = numeric ? TextAlignment.Right : TextAlignment.Left,
+            },
+            Width = width,
+            Visible = !detail || _allColumns.Checked == true,
+        };
+        _grid.Columns.Add(column);
+        if (detail) _detailColumns.Add(column);
+        return column;
     }
 }

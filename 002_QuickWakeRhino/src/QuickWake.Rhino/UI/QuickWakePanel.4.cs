@@ -30,23 +30,11 @@ namespace QuickWake.Rhino.UI
             var save = new Button { Text = "Save" };
             var remove = new Button { Text = "Remove key" };
             var close = new Button { Text = "Close" };
+            var handler = new LicenceDialogState { State = state, Remove = remove, Key = key, Plugin = plugin, Owner = dlg };
 
-            void Show()
-            {
-                state.Text = LicenceState.Describe(plugin.LicenceKey, plugin.Edition);
-                state.TextColor = plugin.Edition == LicenceEdition.Full ? Colors.ForestGreen : Colors.DarkOrange;
-                remove.Enabled = !string.IsNullOrWhiteSpace(plugin.LicenceKey);
-                key.Text = plugin.LicenceKey ?? "";
-            }
-
-            save.Click += (_, __) =>
-            {
-                plugin.StoreLicenceKey(key.Text);
-                Show();
-                if (plugin.Edition == LicenceEdition.Full) dlg.Close(true);
-            };
-            remove.Click += (_, __) => { plugin.StoreLicenceKey(null); Show(); };
-            close.Click += (_, __) => dlg.Close(plugin.Edition == LicenceEdition.Full);
+            save.Click += handler.OnApply;
+            remove.Click += handler.OnRemove;
+            close.Click += handler.OnClose;
             dlg.DefaultButton = save;
             dlg.AbortButton = close;
 
@@ -63,7 +51,7 @@ namespace QuickWake.Rhino.UI
             });
             layout.AddSeparateRow(new Control[] { remove, null, save, close });
             dlg.Content = layout;
-            Show();
+            handler.Refresh();
             var full = dlg.ShowModal(this);
             UpdateLicence();
             return full;
@@ -246,6 +234,45 @@ namespace QuickWake.Rhino.UI
             dlg.Filters.Add(new FileFilter("CSV", ".csv"));
             if (dlg.ShowDialog(this) != DialogResult.Ok) return;
             ExportTo(dlg.FileName);
+        }
+
+        /// <summary>The sweep as CSV (SI units, power in watts): '#' lines for the case, then one row per speed,
+        /// then the propeller section's lines when it holds a design or a check.</summary>
+        public void ExportTo(string path)
+        {
+            if (_setup == null || _lastInput == null) return;
+            var input = _lastInput;
+            var metadata = new List<KeyValuePair<string, string>>
+            {
+                new("hull", _resultHullName),
+                new("model units", Doc?.ModelUnitSystem.ToString() ?? ""),
+                new("loading", input.FloatToMass
+                    ? "mass " + input.MassKg.ToString("R", Inv) + " kg"
+                    : "waterline z " + input.WaterlineModelZ.ToString("R", Inv) + " model units"),
+                new("centre of gravity", input.CentreOfGravity is { } cg
+                    ? cg.X.ToString("R", Inv) + ", " + cg.Y.ToString("R", Inv) + ", " + cg.Z.ToString("R", Inv) + " model units"
+                    : "assumed: LCG at the LCB, VCG at the waterline"),
+                new("water", "density " + input.Water.Density.ToString("R", Inv) + " kg/m3, viscosity "
+                    + input.Water.Viscosity.ToString("R", Inv) + " m2/s"),
+                new("heel", input.HeelDeg.ToString("R", Inv) + " deg"),
+                new("attitude", _lastFixed ? "fixed at rest" : "free"),
+            };
+            metadata.AddRange(_setup.Describe().Select(line => new KeyValuePair<string, string>("hull report", line)));
+            metadata.AddRange(_sweepNotes.Select(note => new KeyValuePair<string, string>("note", note)));
+            try
+            {
+                using (var w = new System.IO.StreamWriter(path))
+                {
+                    ResultsCsv.Write(w, metadata, _results);
+                    foreach (var line in _prop.ExportLines())
+                        w.WriteLine("# " + line.Key + ": " + line.Value);
+                }
+                _sweepStatus.Text = "Exported " + _results.Count + " speeds to " + path + ".";
+            }
+            catch (Exception e) when (e is System.IO.IOException or UnauthorizedAccessException)
+            {
+                _sweepStatus.Text = "Export failed: " + e.Message;
+            }
         }
     }
 }

@@ -23,6 +23,7 @@ namespace QuickWake.Rhino.UI
                 _checkedKey = key;
                 if (t.Exception?.GetBaseException() is { } ex)
                 {
+                    _checkedKey = "";                                  // a failure must not cache as an answer
                     ShowSetupReport(Array.Empty<string>(),
                         "Not prepared: " + (ex is DllNotFoundException
                             ? "michell_capi.dll was not found next to QuickWake.rhp."
@@ -81,6 +82,10 @@ namespace QuickWake.Rhino.UI
             new PlotView.Pt(PlotSpeed(f.Speed), double.NaN, true);
 
         static bool AtHeel(GzPoint q, double heelDeg) => Math.Abs(q.HeelDeg - heelDeg) < 1e-9;
+
+        /// <summary>A measured value in the units shown (divided by <paramref name="scale"/>); blank when not measured.</summary>
+        static string FormatCell(double? value, double scale) =>
+            value is { } v ? (v / scale).ToString("G6", Inv) : "";
 
         // ============================================================
         // Measured data dialog
@@ -195,7 +200,7 @@ namespace QuickWake.Rhino.UI
                 var entitlement = Licensing.Query();
                 State.Text = entitlement.Describe();
                 State.TextColor = entitlement.IsValid ? SystemColors.ControlText : WarningInk;
-                Remove.Enabled = entitlement.State != LicenseState.NoKey;
+                Remove.Enabled = entitlement.State != LicenseState.None;
             }
 
             public void OnApply(object s, EventArgs e)

@@ -148,10 +148,10 @@ public partial class QuickWakePanel : Panel
     private readonly DropDown _colours;
     private static readonly (SurfaceColours, string)[] ColourSchemes =
     {
-        (SurfaceColours.Default, "Pressure — warmer is higher, cooler is lower"),
-        (SurfaceColours.Uniform, "Uniform"),
-        (SurfaceColours.Plasma, "Plasma"),
-        (SurfaceColours.Viridis, "Viridis"),
+        (SurfaceColours.CrestTrough, "Crest / trough — warmer is higher, cooler is lower"),
+        (SurfaceColours.Monochrome, "Monochrome"),
+        (SurfaceColours.Jet, "Jet"),
+        (SurfaceColours.Ocean, "Ocean"),
     };
     private SurfaceColours Colours => ColourSchemes[Math.Max(0, _colours.SelectedIndex)].Item1;
     private double Exaggeration => _exaggeration.Value / 10d;
@@ -193,9 +193,10 @@ public partial class QuickWakePanel : Panel
     private string _editedDuringSweep;
     private (Guid hull, string name)? _propPending;
     private int _propDiskRequest;
-    public PowerUnit PowerUnit { get; set; } = PowerUnit.Kilowatts;
 
     public static Guid PanelId => typeof(QuickWakePanel).GUID;
+    internal static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
+    private static readonly CriteriaSet[] CriteriaChoices = Enum.GetValues<CriteriaSet>();
     private SpeedUnit SelectedUnit => _unit.SelectedIndex == 0 ? SpeedUnit.Knots : SpeedUnit.MetresPerSecond;
     private static string UnitShort(SpeedUnit u) => u == SpeedUnit.Knots ? "kn" : "m/s";
     private PowerUnit Power => _powerUnit.SelectedIndex == 1 ? PowerUnit.Horsepower : PowerUnit.Kilowatts;

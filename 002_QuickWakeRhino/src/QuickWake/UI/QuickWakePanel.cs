@@ -88,29 +88,15 @@ public partial class QuickWakePanel : Panel
         if (key == _checkedKey) return;                 // the settled inputs already have an analysis
         int gen = ++_checkGen;
         GeometryBase geom = obj.Geometry.Duplicate();
-        SweepInput input = ReadInput();
+        HullInput input = ReadInput();
 
         _checking = true;                               // heading shows "checking..." until it lands
         _reportSection.Refresh();
         Task.Run(() =>
         {
-            HullSetup setup = HullSetup.Build(geom, input, Length);
+            using HullSetup setup = HullSetup.Prepare(doc, geom, input);
             return HullReport(setup);
-        }).ContinueWith(t => Eto.Forms.Application.Instance.AsyncInvoke(() =>
-        {
-            _checking = false;
-            if (gen != _checkGen) return;               // superseded by a newer request
-            _checkedKey = key;
-            if (t.Exception is not null)
-            {
-                _checkedKey = null;                     // a failure must not cache as an answer
-                Nudge("Hull check failed: " + t.Exception.GetBaseException().Message, WarningInk);
-                _reportSection.Refresh();
-                return;
-            }
-            (List<string> notes, string report, string summary, string tip) = t.Result;
-            ShowSetupReport(notes, report, summary, tip);
-        }));
+        }).ContinueWith(t => OnSetupReport(gen, key, t));
     }
 
     /// <summary>Live-updating plot from a background solve: the point goes in, sorted by speed, and every part redraws.</summary>
@@ -138,7 +124,7 @@ public partial class QuickWakePanel : Panel
             Rw = F(l.Wave, "G4"),                                      // wave making
             Rrest = F(l.Total - l.Friction - l.Wave, "G4"),            // the rest
         });
-        _prop.SweepPointsChanged(_results, fresh: false);
+        _prop.SweepPointsChanged(_results, complete: false);
     }
 
     void AddFailure(SweepFailure f)
@@ -151,6 +137,26 @@ public partial class QuickWakePanel : Panel
             Rt = "failed",
             Failure = f.Message,
         });
+    }
+
+    /// <summary>One row of the results grid: a solved speed, or a failed one with its message.</summary>
+    sealed class Row
+    {
+        public SpeedPoint? Point { get; init; }
+        public IReadOnlyList<DomainFlag> Flags { get; init; } = Array.Empty<DomainFlag>();
+        public double Speed { get; init; }
+        public string V { get; init; } = "";
+        public string Rt { get; init; } = "";
+        public string Trim { get; init; } = "";
+        public string Heave { get; init; } = "";
+        public string Pe { get; set; } = "";
+        public string Fn { get; init; } = "";
+        public string Fnv { get; init; } = "";
+        public string Rf { get; init; } = "";
+        public string Rw { get; init; } = "";
+        public string Rrest { get; init; } = "";
+        public int Notes { get; init; }
+        public string? Failure { get; init; }
     }
 
     /// <summary>Keep the grid sorted by speed, then refresh the status and redraw the plot around the new point.</summary>
@@ -172,25 +178,14 @@ public partial class QuickWakePanel : Panel
         _plot.Title = _plotQuantity.Items[q].Text;
         _plot.XLabel = "V (" + UnitShort(_lastUnit) + ")";
         List<PlotView.Pt> measured = MeasuredMismatch ? new() : _measured
-            .Where(m => q != 4 || (weight > 0 && weight < 1e12))        // column ratios need a real weight
-            .Select(m => new PlotView.Pt(m.Speed, q switch
-            {
-                0 => m.Rt, 1 => m.Rt / weight, 2 => m.Trim, 3 => m.HeaveM * 1000, _ => m.Rt / (m.Rt + weight * Math.Sin(_setup!.Configuration.TrimRad)),
-            })).ToList();
+            .Where(m => HasMeasuredValue(q, weight, m))                   // column ratios need a real weight
+            .Select(m => MeasuredPt(q, weight, m)).ToList();
         _plot.MeasuredLabel = string.IsNullOrEmpty(_measuredName) ? "measured" : $"measured ({_measuredName})";
         // difference needs both axes in the same quantity: say what it is, rather than printing a ratio as though it were behaviour
         _plot.RelativeDifference = q is 0 or 1 or 4;
         _plot.DifferenceUnit = q switch { 2 => "deg", 3 => "mm", _ => "" };
-        _plot.SetPoints(_results.Select(p => new PlotView.Pt(p.Speed, q switch
-        {
-            0 => p.Resistance.Total,
-            1 => p.Resistance.ResistanceRatio,
-            2 => p.TrimDeg,
-            3 => p.HeaveM * 1000,
-            4 => p.Resistance.Drag / (p.Resistance.Drag + weight * Math.Sin(_setup!.Configuration.TrimRad)),   // force coefficient F/(F + Nabla g sin(sigma))
-            _ => throw new IndexOutOfRangeException(),
-        }, Flagged: p.IsDoubtful))
-            .Concat(_failures.Select(f => new PlotView.Pt(f.Speed, double.NaN))), measured);
+        _plot.SetPoints(_results.Select(p => CurvePt(q, weight, p))
+            .Concat(_failures.Select(FailurePt)), measured);
         _measuredSummary.Text = MeasuredComparison(q, measured);
     }
 
@@ -231,60 +226,25 @@ public partial class QuickWakePanel : Panel
         vUnit.SelectedIndex = (_results.Count > 0 || _failures.Count > 0 ? _lastUnit : SelectedUnit) == SpeedUnit.Knots ? 0 : 1;
         var rUnit = new DropDown(); rUnit.Items.Add("N"); rUnit.Items.Add("kN"); rUnit.SelectedIndex = 0;
         var area = new TextArea { Size = new Size(380, 220), Font = Eto.Drawing.Fonts.Monospace(9) }; area.AcceptsTab = true;
-        void Fill(IEnumerable<MeasuredPoint> pts) => area.Text = MeasuredData.Serialise(pts, vUnit.SelectedIndex == 1 ? SpeedUnit.MetresPerSecond : SpeedUnit.Knots, rUnit.SelectedIndex == 0 ? 1.0 : 1000.0);
-        Fill(_measured);
         var status = new Label { Wrap = WrapMode.Word };
         status.TextColor = Eto.Drawing.Colors.Red;
+        var state = new MeasuredDialogState
+        {
+            VUnit = vUnit, RUnit = rUnit, Area = area, Owner = dlg, Name = name, Status = status, Panel = this,
+            VWas = vUnit.SelectedIndex, RWas = rUnit.SelectedIndex,
+        };
+        state.Fill(_measured);
         var load = new Button { Text = "Load file..." };
-        load.Click += (_, _) =>
-        {
-            var open = new OpenFileDialog { Title = "Measured data" };
-            if (open.ShowDialog(dlg) != DialogResult.Ok) return;
-            string text;
-            try { text = System.IO.File.ReadAllText(open.FileName); }
-            catch (Exception e) { status.Text = "Cannot read the file: " + e.Message; return; }
-            // semicolon-separated lines become tab-separated
-            var sb = new System.Text.StringBuilder();
-            foreach (string line in text.Split('\n'))
-            {
-                string L = line.TrimEnd('\r');
-                sb.AppendLine(L.Contains('\t') || L.Contains(';') ? L.Replace(';', '\t') : L);
-            }
-            area.Text = sb.ToString();
-            if (string.IsNullOrWhiteSpace(name.Text)) name.Text = System.IO.Path.GetFileNameWithoutExtension(open.FileName);
-        };
+        load.Click += state.OnBrowse;
         // unit changes re-render the columns in the new unit, so the text always reads in the units shown
-        int vWas = vUnit.SelectedIndex, rWas = rUnit.SelectedIndex;
-        void Rerender()
-        {
-            var parseNotes = new List<string>();
-            var parsed = MeasuredData.Parse(area.Text, vWas == 1 ? SpeedUnit.MetresPerSecond : SpeedUnit.Knots,
-                rWas == 0 ? 1.0 : 1000.0, parseNotes);
-            if (parseNotes.Count == 0) Fill(parsed);
-            vWas = vUnit.SelectedIndex;
-            rWas = rUnit.SelectedIndex;
-            status.Text = string.Join(Environment.NewLine, parseNotes);
-        }
-        vUnit.SelectedIndexChanged += (_, _) => Rerender();
-        rUnit.SelectedIndexChanged += (_, _) => Rerender();
+        vUnit.SelectedIndexChanged += state.OnSpeedUnitChanged;
+        rUnit.SelectedIndexChanged += state.OnResistanceUnitChanged;
         var save = new Button { Text = "Save" };
-        save.Click += (_, _) =>
-        {
-            var notes = new List<string>();
-            var pts = MeasuredData.Parse(area.Text, vUnit.SelectedIndex == 1 ? SpeedUnit.MetresPerSecond : SpeedUnit.Knots,
-                rUnit.SelectedIndex == 0 ? 1.0 : 1000.0, notes);
-            if (notes.Count > 0) status.Text = string.Join(Environment.NewLine, notes);
-            else if (pts.Count == 0) status.Text = "No data lines to save.";
-            else
-            {
-                StoreMeasured(name.Text, pts);
-                dlg.Close(true);
-            }
-        };
+        save.Click += state.OnOk;
         var remove = new Button { Text = "Remove all" };
-        remove.Click += (_, _) => { StoreMeasured("", new List<MeasuredPoint>()); dlg.Close(true); };
+        remove.Click += state.OnClear;
         var cancel = new Button { Text = "Cancel" };
-        cancel.Click += (_, _) => dlg.Close(false);
+        cancel.Click += state.OnCancel;
         dlg.AbortButton = cancel;
 
         var layout = new DynamicLayout { Spacing = new Size(6, 6) };
@@ -338,7 +298,7 @@ public partial class QuickWakePanel : Panel
     public int MeasuredCount => _measured.Count;
     public string MeasuredSummaryText => _measuredSummary.Text;
     public int PlotQuantity { get => _plotQuantity.SelectedIndex; set => _plotQuantity.SelectedIndex = value; }
-    public PowerUnit PowerUnit { get => Power; set => _powerUnit.SelectedIndex = value == PowerUnit.Kilowatts ? 1 : 0; }
+    public PowerUnit PowerUnit { get => Power; set => _powerUnit.SelectedIndex = value == PowerUnit.Horsepower ? 1 : 0; }
     public IReadOnlyList<string> PowerColumn => new[] { _peColumn?.HeaderText ?? "" }.Concat(_rows.Select(r => r.Pe)).ToList();
     /// <summary>Open a section by title prefix so scripted checks read what a person would see.</summary>
     public bool OpenSection(string title, bool open = true) { var s = _sections.FirstOrDefault(x => x.Title.StartsWith(title, StringComparison.Ordinal)); if (s is not null) s.Open = open; return s is not null; }

@@ -266,6 +266,49 @@ namespace QuickWake.Rhino.UI
                 section.Refresh();
         }
 
+        /// <summary>
+        /// A collapsible part of a page: a clickable header line ("▸ Title · summary") that opens
+        /// and closes the body below it.
+        /// </summary>
+        internal sealed class Section
+        {
+            private readonly LinkButton _header;
+            private readonly Func<string> _summary;
+            private bool _open;
+
+            public Section(string title, Control body, bool open, Func<string> summary)
+            {
+                Title = title;
+                Body = body;
+                _summary = summary;
+                _header = new LinkButton();
+                _header.Click += (s, e) => Open = !Open;
+                Open = open;
+            }
+
+            public string Title { get; }
+            public Control Header => _header;
+            public Control Body { get; }
+
+            public bool Open
+            {
+                get => _open;
+                set
+                {
+                    _open = value;
+                    Body.Visible = value;
+                    Refresh();
+                }
+            }
+
+            /// <summary>Reads the summary again into the header.</summary>
+            public void Refresh()
+            {
+                string summary = _summary();
+                _header.Text = (_open ? "▾ " : "▸ ") + Title + (summary.Length > 0 ? " · " + summary : "");
+            }
+        }
+
         private void AddSection(DynamicLayout layout, Section s)
         {
             _sections.Add(s);

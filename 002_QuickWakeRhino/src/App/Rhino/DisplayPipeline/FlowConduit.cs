@@ -301,7 +301,7 @@ internal sealed class FlowConduit : DisplayConduit
             if (PressureShown && !SuctionShown)
             {
                 string f = scene.CpRange.ToString("F2", Inv);
-                string extremes = $"{scene.CpExtremes.Low.ToString("+0.00;-0.00", Inv)} to {scene.CpExtremes.High.ToString("+0.00;-0.00", Inv)}";
+                string extremes = $"{scene.CpExtremes.Min.ToString("+0.00;-0.00", Inv)} to {scene.CpExtremes.Max.ToString("+0.00;-0.00", Inv)}";
                 scales.Add(("pressure coefficient Cp, linear model (provisional); hull " + extremes,
                     FlowScene.CpColour, "≤ -" + f, "0", "≥ +" + f));
             }

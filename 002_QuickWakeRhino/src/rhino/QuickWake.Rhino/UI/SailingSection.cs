@@ -469,7 +469,7 @@ public sealed class SailingSection
 
     private Control BuildTable(VppPolar polar)
     {
-        static string S(VppPoint p) => QuickWakePanel.F(p.Speed / Kn, "F2") + (p.Set == SailSet.Sail ? "" : p.Set == SailSet.Spinnaker ? " s" : " g");
+        static string S(VppPoint p) => QuickWakePanel.F(p.Speed / Kn, "F2") + (p.Set == SailSet.Jib ? "" : p.Set == SailSet.Spinnaker ? " s" : " g");
         var t = new TableLayout { Spacing = new Size(10, 2) };
         // Every column is one wind speed.
         var head = new TableRow(new TableCell(new Label { Text = "TWS (kn)", TextColor = SystemColors.DisabledText }));
@@ -487,8 +487,8 @@ public sealed class SailingSection
                 var cell = new Label { Text = p is null ? "-" : text(p) };
                 cell.ToolTip = p is null ? "No equilibrium found here with these sails (overpressed even fully depowered, or too little drive)."
                     : PolarView.Describe(p);
-                if (p is not null && (p.Flags & VppPointFlags.TopSpeed) != 0) { cell.TextColor = QuickWakePanel.WarningInk; cell.ToolTip += "\nAt the resistance table's top speed: the boat may be faster."; }
-                if (p is not null && (p.Flags & VppPointFlags.HumpAlternative) != 0) cell.ToolTip += "\nA slower equilibrium exists too, below a hump in the hull's resistance; this is the faster one.";
+                if (p is not null && (p.Flags & VppFlags.AtTableSpeed) != 0) { cell.TextColor = QuickWakePanel.WarningInk; cell.ToolTip += "\nAt the resistance table's top speed: the boat may be faster."; }
+                if (p is not null && (p.Flags & VppFlags.SlowerEquilibrium) != 0) cell.ToolTip += "\nA slower equilibrium exists too, below a hump in the hull's resistance; this is the faster one.";
                 r.Cells.Add(cell);
             }
             r.Cells.Add(null);
@@ -529,11 +529,11 @@ public sealed class SailingSection
             notes.Add("Outside the range of the keel's effective-draft and leeway regressions (DSYHS Series 1-4: " + string.Join(", ", extrapolated) + "): they are extrapolated.");
         var cells = polar.Rows.SelectMany(r => r.Cells.Select(c => c.Best)
             .Append(r.BeatVmg).Append(r.RunVmg)).Where(p => p is not null).Cast<VppPoint>().ToList();
-        if (cells.Any(p => (p.Flags & VppPointFlags.TopSpeed) != 0))
+        if (cells.Any(p => (p.Flags & VppFlags.AtTableSpeed) != 0))
             notes.Add("Some points reach the resistance table's top speed (Fn " + QuickWakePanel.F(hull.TopFroude, "F2") + "): the boat may be faster there.");
-        if (cells.Any(p => (p.Flags & VppPointFlags.HumpAlternative) != 0))
+        if (cells.Any(p => (p.Flags & VppFlags.SlowerEquilibrium) != 0))
             notes.Add("At some angles the hull's resistance has a hump that allows a slower equilibrium too; the polar shows the faster one, past the hump.");
-        if (cells.Any(p => (p.Flags & VppPointFlags.MaximumFlat) != 0 && (p.Flags & VppPointFlags.MaximumReef) != 0))
+        if (cells.Any(p => (p.Flags & VppFlags.FlatAtMin) != 0 && (p.Flags & VppFlags.ReefAtMin) != 0))
             notes.Add("Some points need the deepest reef and the flattest sails: the boat is overpowered there.");
         var noEq = polar.Rows.Sum(r => r.Cells.Count(c => c.Best is null));
         if (noEq > 0) notes.Add($"{noEq} angles with no equilibrium found (shown as gaps).");

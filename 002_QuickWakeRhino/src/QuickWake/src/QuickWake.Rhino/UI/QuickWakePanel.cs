@@ -225,9 +225,9 @@ public partial class QuickWakePanel : Eto.Forms.Panel
         LoadCriteria(o.Attributes.GetUserString(CriteriaKey));
         UpdateFloodLabel();
         var carried = MeasuredData.Deserialise(o.Attributes.GetUserString(MeasuredKey));
-        if (carried.Points.Count > 0 || !newHull)
+        if (carried.points.Count > 0 || !newHull)
             (_measuredName, _measured) = carried;
-        if (newHull && carried.Points.Count == 0)
+        if (newHull && carried.points.Count == 0)
             StoreMeasured(_measuredName, _measured);
         else
             UpdatePlot();
@@ -377,7 +377,7 @@ public partial class QuickWakePanel : Eto.Forms.Panel
         _ = SpeedSweep.RunAsync(
                 heel is { } hh
                     ? (Func<double, SpeedPoint>)(v => hh.Solve(v, fixedAtRest, 0))
-                    : v => fixedAtRest ? hull.SolveFixed(v) : hull.Solve(v),
+                    : v => fixedAtRest ? hull.SolveFixed(v, 0, 0) : hull.Solve(v),
                 speeds, (int)_threads.Value,
                 p => Eto.Forms.Application.Instance.AsyncInvoke(() => AddPoint(p)),
                 f => Eto.Forms.Application.Instance.AsyncInvoke(() => AddFailure(f)),

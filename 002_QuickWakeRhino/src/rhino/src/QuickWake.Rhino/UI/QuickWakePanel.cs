@@ -26,9 +26,9 @@ public partial class QuickWakePanel : Panel
         string Areas(GzCurve x)
         {
             string first = $"Area under the curve: 0-30 deg {F(x.Area30, "F4")}, 0-40 deg" +
-                $"{(x.FloodingDeg < 40 ? " (to flooding)" : "")} {F(x.Area40, "F4")}, ";
+                $"{FloodingNote(x)} {F(x.Area40, "F4")}, ";
             string second = !double.IsNaN(x.Area30To40)
-                ? $"30-40 deg{(x.FloodingDeg < 40 ? " (to flooding)" : "")} {F(x.Area30To40, "F4")} m rad."
+                ? $"30-40 deg{FloodingNote(x)} {F(x.Area30To40, "F4")} m rad."
                 : "30-40 deg not applicable (floods before 30 deg).";
             return first + second;
         }
@@ -187,7 +187,7 @@ public partial class QuickWakePanel : Panel
         if (criteria != CriteriaSet.None)
         {
             string note = StabilityCriteria.Note(criteria) +
-                (criteria == CriteriaSet.Imo ? " Small craft follow ISO 12217 instead; its quantities are in the CSV export." : "");
+                (criteria == CriteriaSet.ImoGeneral ? " Small craft follow ISO 12217 instead; its quantities are in the CSV export." : "");
             var criteriaRows = new List<TableRow>();
             foreach (CriterionResult result in results)
             {
@@ -228,6 +228,15 @@ public partial class QuickWakePanel : Panel
     }
 
     private static bool IsCatamaranSetup(HullSetup setup) => setup.CatamaranSpacing > 0d;
+
+    private static string FloodingNote(GzCurve x) => x.FloodingDeg < 40 ? " (to flooding)" : "";
+
+    private static string MetText(bool? met) => met switch
+    {
+        true => "met",
+        false => "not met",
+        null => "not checked",
+    };
 
     private CriteriaSet ResolvedCriteria(HullSetup setup) =>
         _criteriaChoice ?? StabilityCriteria.DefaultFor(setup.Hydrostatics.PlaningForm, IsCatamaranSetup(setup));
@@ -322,7 +331,7 @@ public partial class QuickWakePanel : Panel
         }
 
         _licenceLink.ToolTip = entitlement.Describe();
-        _licenceBanner.Text = entitlement.State == LicenseState.Missing
+        _licenceBanner.Text = entitlement.State == LicenseState.None
             ? "⚠ No licence key: enter one to run sweeps."
             : "⚠ " + entitlement.Describe();
         _licenceBanner.Visible = !entitlement.IsValid;
