@@ -31,19 +31,15 @@
 
 #define MC_ABI_VERSION 9
 #define PI 3.14159265358979323846
-#define NBIN 64           /* stations of the wetted-beam table */
-#define LUMP_X 48         /* source lumps along the hull */
-#define LUMP_Z 6          /* source lumps in depth */
-#define P_ATM 101325.0
-#define P_VAP 1700.0
+#define NBIN 64                     /* stations of the wetted-beam table */
+#define LUMP_X 48                   /* source lumps along the hull ... */
+#define LUMP_Z 6                    /* ... and in depth */
 
-enum { MC_OK = 0, MC_E_ARG = -1, MC_E_ABI = -2, MC_E_STATE = -3, MC_E_GEOM = -4,
-       MC_E_NOSOLN = -5, MC_E_LICENSE = -6, MC_E_NOMEM = -7 };
-
+enum { MC_OK = 0, MC_E_ARG = -1, MC_E_ABI = -2, MC_E_STATE = -3, MC_E_GEOM = -4, MC_E_NOSOLN = -5,
+       MC_E_NOMEM = -7 };           /* -6 (licence) is never returned: nothing here checks a licence */
 enum { F_INFEASIBLE = 1, F_KELLER = 2, F_KELLER_SERIES = 4, F_PITCH_BOUND = 8, F_SEARCH_BOUND = 16,
        F_LOW_RN = 32, F_NO_PITCH = 128, F_D_LIMIT = 256, F_EAR_BOUND = 512, F_DISK_MISFIT = 1024 };
-enum { FF_OUTSIDE = 1, FF_CLAMPED = 2, FF_INTERSECTS = 4, FF_EMERGED = 8, FF_CLEARANCE = 16,
-       FF_TRANSITION = 32 };
+enum { FF_OUTSIDE = 1, FF_CLAMPED = 2, FF_INTERSECTS = 4, FF_EMERGED = 8, FF_CLEARANCE = 16, FF_TRANSITION = 32 };
 
 typedef struct { uint32_t StructSize; int32_t State, Kind, ExpiryYear, ExpiryMonth, DaysRemaining;
                  uint32_t Serial; int32_t Seats; char Email[128]; } McEntitlement;
@@ -97,42 +93,33 @@ static double clampd(double v, double lo, double hi) { return v < lo ? lo : v > 
 static double sq(double v) { return v * v; }
 static double rad(double deg) { return deg * PI / 180.0; }
 
-/* ITTC-57 friction line; very small Reynolds numbers use the value at 1000 */
-static double ittc57(double rn)
-{
-    if (!(rn > 0)) return 0;
-    return 0.075 / sq(log10(rn > 1e3 ? rn : 1e3) - 2.0);
-}
+/* ITTC-57 friction line; Reynolds numbers below 1000 use the value at 1000 */
+static double ittc57(double rn) { return rn > 0 ? 0.075 / sq(log10(fmax(rn, 1e3)) - 2.0) : 0; }
 
-/* ---------------------------------------------------------------- the hull */
+/* ---------------------------------------------------------------- geometry */
 
-typedef struct {
-    int ok;                                   /* the waterline immerses part of the mesh */
-    double vol, lcb, vcb, lwl, bwl, draft, wetted, awp, cb, deadrise, btransom, xmid;
-    int transom, planing;
+typedef struct {                    /* particulars at rest, per (demi)hull */
+    int ok, transom, planing;
+    double vol, lcb, vcb, lwl, bwl, draft, wetted, awp, cb, deadrise, btransom, xmid, k;
 } Rest;
 
 typedef struct {
-    int nv, nt;
+    int nv, nt, form, has_wl, finalised;
     double *xyz;
     int *tri;
-    double rho, nu, g, depth;
-    double xmin, xmax, ymax, zmin, zmax;
-    int form, has_wl, finalised;
-    double zw, sep, lcg, vcg;
+    double rho, nu, g, xmin, xmax, ymax, zmin, zmax, zw, sep, lcg, vcg;
     Rest r;
 } Hull;
 
-/* Sums over the part of a mesh below z = zw, for the full (mirrored) hull. */
-typedef struct {
-    double vol, mx, mz, area, awp, sgn;       /* volume and its moments, wetted and waterplane area */
-    double wx0, wx1, wy;                      /* waterline cut: x range and largest y */
-    double x0, x1, z0, y1;                    /* submerged part: x range, lowest z, largest y */
+typedef struct {                    /* sums over the part of a mesh below zw, for the full hull */
     int nwl, nsub;
-    double bx0, bdx, b[NBIN];                 /* wetted beam per station */
+    double vol, mx, mz, area, awp, sgn;   /* volume, its moments, wetted and waterplane areas */
+    double wx0, wx1, wy;                  /* waterline cut: x range and largest y */
+    double x0, x1, z0, y1;                /* submerged part: x range, lowest z, largest y */
+    double bx0, bdx, b[NBIN];             /* wetted beam per station */
 } Wet;
 
-/* Clip triangle (a, b, c) to z <= zw (Sutherland-Hodgman) and fan the part below into t. */
+/* The part of triangle (a, b, c) with z <= zw (Sutherland-Hodgman), fanned into t. */
 static int clip(const double *a, const double *b, const double *c, double zw, double t[2][3][3])
 {
     const double *p[3] = { a, b, c };
@@ -144,9 +131,7 @@ static int clip(const double *a, const double *b, const double *c, double zw, do
         if (iu) memcpy(poly[n++], u, sizeof poly[0]);
         if (iu != iv) {
             double s = (zw - u[2]) / (v[2] - u[2]);
-            poly[n][0] = u[0] + s * (v[0] - u[0]);
-            poly[n][1] = u[1] + s * (v[1] - u[1]);
-            poly[n][2] = zw;
+            poly[n][0] = u[0] + s * (v[0] - u[0]); poly[n][1] = u[1] + s * (v[1] - u[1]); poly[n][2] = zw;
             n++;
         }
     }
@@ -158,17 +143,25 @@ static int clip(const double *a, const double *b, const double *c, double zw, do
     return n < 3 ? 0 : n - 2;
 }
 
-static void cross_tri(const double p[3][3], double *n)
+static int clip_face(const double *v, const int *f, double zw, double t[2][3][3])
 {
-    double u[3] = { p[1][0] - p[0][0], p[1][1] - p[0][1], p[1][2] - p[0][2] };
-    double v[3] = { p[2][0] - p[0][0], p[2][1] - p[0][1], p[2][2] - p[0][2] };
-    n[0] = u[1] * v[2] - u[2] * v[1];
-    n[1] = u[2] * v[0] - u[0] * v[2];
-    n[2] = u[0] * v[1] - u[1] * v[0];
+    return clip(v + 3 * f[0], v + 3 * f[1], v + 3 * f[2], zw, t);
 }
 
-/* Volume by the divergence theorem on (0, 0, z - zw): the waterplane and the centreplane carry
- * no flux, so an open half mesh integrates correctly. Beam stations span [bx0, bx1]. */
+/* Twice the area vector of a triangle, its area and its centroid. */
+static double tri_geom(const double p[3][3], double *n, double *c)
+{
+    double u[3], v[3];
+    for (int i = 0; i < 3; i++) {
+        u[i] = p[1][i] - p[0][i]; v[i] = p[2][i] - p[0][i];
+        c[i] = (p[0][i] + p[1][i] + p[2][i]) / 3;
+    }
+    n[0] = u[1] * v[2] - u[2] * v[1]; n[1] = u[2] * v[0] - u[0] * v[2]; n[2] = u[0] * v[1] - u[1] * v[0];
+    return 0.5 * sqrt(n[0] * n[0] + n[1] * n[1] + n[2] * n[2]);
+}
+
+/* Volume and moments by the divergence theorem on (0, 0, z - zw) and its moments: the waterplane
+ * and the centreplane carry no flux, so an open half mesh integrates correctly. */
 static void wet_sums(const double *v, const int *tri, int nt, double zw, double bx0, double bx1, Wet *w)
 {
     memset(w, 0, sizeof *w);
@@ -177,48 +170,35 @@ static void wet_sums(const double *v, const int *tri, int nt, double zw, double 
     w->bx0 = bx0;
     w->bdx = bx1 > bx0 ? (bx1 - bx0) / NBIN : 1.0;
     for (int k = 0; k < nt; k++) {
-        double t[2][3][3], cr[3];
-        int m = clip(v + 3 * tri[3 * k], v + 3 * tri[3 * k + 1], v + 3 * tri[3 * k + 2], zw, t);
+        double t[2][3][3], n[3], c[3];
+        int m = clip_face(v, tri + 3 * k, zw, t);
         for (int j = 0; j < m; j++) {
             const double (*p)[3] = t[j];
-            cross_tri(p, cr);
-            double a2 = sqrt(cr[0] * cr[0] + cr[1] * cr[1] + cr[2] * cr[2]);
-            if (!(a2 > 1e-300)) continue;
-            double nza = 0.5 * cr[2], sx = 0, sg = 0, sxg = 0, sz2 = 0, szz = 0, sy = 0;
+            double a = tri_geom(p, n, c), nza = 0.5 * n[2], sx = 0, sg = 0, sxg = 0, sz2 = 0, ty = 0;
             double tx0 = HUGE_VAL, tx1 = -HUGE_VAL;
+            if (!(a > 0)) continue;
             for (int i = 0; i < 3; i++) {
                 double x = p[i][0], y = p[i][1], z = p[i][2];
-                sx += x; sg += z - zw; sxg += x * (z - zw); sz2 += z * z;
-                szz += z * p[(i + 1) % 3][2];
-                if (x < w->x0) w->x0 = x;
-                if (x > w->x1) w->x1 = x;
-                if (z < w->z0) w->z0 = z;
-                if (y > w->y1) w->y1 = y;
-                if (y > sy) sy = y;
-                if (x < tx0) tx0 = x;
-                if (x > tx1) tx1 = x;
+                sx += x; sg += z - zw; sxg += x * (z - zw); sz2 += z * z + z * p[(i + 1) % 3][2];
+                w->x0 = fmin(w->x0, x); w->x1 = fmax(w->x1, x); w->z0 = fmin(w->z0, z); w->y1 = fmax(w->y1, y);
+                tx0 = fmin(tx0, x); tx1 = fmax(tx1, x); ty = fmax(ty, y);
                 if (z == zw) {
                     w->nwl++;
-                    if (x < w->wx0) w->wx0 = x;
-                    if (x > w->wx1) w->wx1 = x;
-                    if (y > w->wy) w->wy = y;
+                    w->wx0 = fmin(w->wx0, x); w->wx1 = fmax(w->wx1, x); w->wy = fmax(w->wy, y);
                 }
             }
-            w->vol += nza * sg / 3.0;
-            w->mx += nza * (sx * sg + sxg) / 12.0;
-            w->mz += nza * ((sz2 + szz) / 6.0 - zw * zw) / 2.0;
-            w->area += 0.5 * a2;
+            w->vol += nza * sg / 3.0;                          /* A n_z mean(z - zw) */
+            w->mx += nza * (sx * sg + sxg) / 12.0;             /* n_z integral of x (z - zw) */
+            w->mz += nza * (sz2 / 6.0 - zw * zw) / 2.0;        /* n_z integral of (z^2 - zw^2)/2 */
+            w->area += a;
             w->awp += nza;
-            int ia = (int)floor((tx0 - bx0) / w->bdx), ib = (int)floor((tx1 - bx0) / w->bdx);
-            for (int i = ia < 0 ? 0 : ia; i <= ib && i < NBIN; i++)
-                if (2 * sy > w->b[i]) w->b[i] = 2 * sy;
+            for (int i = (int)fmax(0, floor((tx0 - bx0) / w->bdx)); i <= floor((tx1 - bx0) / w->bdx) && i < NBIN; i++)
+                w->b[i] = fmax(w->b[i], 2 * ty);
             w->nsub++;
         }
     }
-    w->sgn = w->vol < 0 ? -1.0 : 1.0;
-    w->vol *= 2 * w->sgn;
-    w->mx *= 2 * w->sgn;
-    w->mz *= 2 * w->sgn;
+    w->sgn = w->vol < 0 ? -1.0 : 1.0;       /* the mesh's orientation: outward normals = sgn n */
+    w->vol *= 2 * w->sgn; w->mx *= 2 * w->sgn; w->mz *= 2 * w->sgn;
     w->area *= 2;
     w->awp = 2 * fabs(w->awp);
 }
@@ -229,92 +209,80 @@ static double beam_at(const Wet *w, double x)
     return w->b[i < 0 ? 0 : i >= NBIN ? NBIN - 1 : i];
 }
 
-/* The segment where a triangle meets the plane x = xc, as (y, z) pairs; 0 if none. */
-static int section_segment(const double p[3][3], double xc, double *seg)
+/* Deadrise at the LCB section (the bottom's rise from the keel to half the section's half beam),
+ * and the beam of the aftmost 1 % of the waterline length. */
+static void rest_shape(const Hull *h, Rest *r, double xaft)
 {
-    int n = 0;
-    for (int i = 0; i < 3 && n < 2; i++) {
-        const double *u = p[i], *v = p[(i + 1) % 3];
-        if ((u[0] - xc) * (v[0] - xc) > 0 || u[0] == v[0]) continue;
-        double s = (xc - u[0]) / (v[0] - u[0]);
-        seg[2 * n] = u[1] + s * (v[1] - u[1]);
-        seg[2 * n + 1] = u[2] + s * (v[2] - u[2]);
-        n++;
-    }
-    return n == 2;
+    double zk = HUGE_VAL, ymax = 0, zq = HUGE_VAL;
+    for (int pass = 0; pass < 2; pass++)
+        for (int k = 0; k < h->nt; k++) {
+            double t[2][3][3];
+            int m = clip_face(h->xyz, h->tri + 3 * k, h->zw, t);
+            for (int j = 0; j < m; j++) {
+                double s[4];
+                int ns = 0;
+                for (int i = 0; i < 3; i++) {
+                    const double *u = t[j][i], *v = t[j][(i + 1) % 3];
+                    if (pass == 0 && u[0] < xaft + 0.01 * r->lwl) r->btransom = fmax(r->btransom, 2 * u[1]);
+                    if (ns == 2 || (u[0] - r->lcb) * (v[0] - r->lcb) > 0 || u[0] == v[0]) continue;
+                    double f = (r->lcb - u[0]) / (v[0] - u[0]);
+                    s[2 * ns] = u[1] + f * (v[1] - u[1]); s[2 * ns + 1] = u[2] + f * (v[2] - u[2]);
+                    ns++;
+                }
+                if (ns < 2) continue;
+                if (pass == 0) {
+                    zk = fmin(zk, fmin(s[1], s[3])); ymax = fmax(ymax, fmax(s[0], s[2]));
+                } else if ((s[0] - 0.5 * ymax) * (s[2] - 0.5 * ymax) <= 0 && s[0] != s[2]) {
+                    zq = fmin(zq, s[1] + (0.5 * ymax - s[0]) / (s[2] - s[0]) * (s[3] - s[1]));
+                }
+            }
+        }
+    r->deadrise = ymax > 0 && isfinite(zq) ? atan((zq - zk) / (0.5 * ymax)) * 180 / PI : 0;
 }
 
-/* Rest particulars at the stored waterline: §7 of the stand-in's specification. */
-static void rest_compute(const Hull *h, Rest *r)
+static void rest_compute(Hull *h)
 {
+    Rest *r = &h->r;
     Wet w;
     memset(r, 0, sizeof *r);
+    if (!h->has_wl) return;
     wet_sums(h->xyz, h->tri, h->nt, h->zw, h->xmin, h->xmax, &w);
-    double size = (h->xmax - h->xmin) * (h->zmax - h->zmin) * (h->ymax > 0 ? h->ymax : 1);
-    if (w.nsub == 0 || !(w.vol > 1e-12 * size)) return;
+    if (w.nsub == 0 || !(w.vol > 1e-12 * (h->xmax - h->xmin) * (h->zmax - h->zmin) * fmax(h->ymax, 1e-3))) return;
+    int cut = w.nwl > 1 && w.wx1 > w.wx0;
     r->ok = 1;
-    r->vol = w.vol;
-    r->lcb = w.mx / w.vol;
-    r->vcb = w.mz / w.vol;
-    r->lwl = w.nwl > 1 && w.wx1 > w.wx0 ? w.wx1 - w.wx0 : w.x1 - w.x0;
-    r->xmid = w.nwl > 1 && w.wx1 > w.wx0 ? 0.5 * (w.wx0 + w.wx1) : 0.5 * (w.x0 + w.x1);
+    r->vol = w.vol; r->lcb = w.mx / w.vol; r->vcb = w.mz / w.vol;
+    r->lwl = cut ? w.wx1 - w.wx0 : w.x1 - w.x0;
+    r->xmid = cut ? 0.5 * (w.wx0 + w.wx1) : 0.5 * (w.x0 + w.x1);
     r->bwl = w.wy > 0 ? 2 * w.wy : 2 * w.y1;
     r->draft = h->zw - w.z0;
     r->wetted = w.area;
     r->awp = w.awp;
     r->cb = r->lwl > 0 && r->bwl > 0 && r->draft > 0 ? r->vol / (r->lwl * r->bwl * r->draft) : 0;
-
-    /* deadrise from the section at the LCB; transom beam from the aftmost 1 % of Lwl */
-    double zk = HUGE_VAL, ymax = 0, zq = HUGE_VAL, xlim = w.x0 + 0.01 * r->lwl, seg[4];
-    for (int pass = 0; pass < 2; pass++) {
-        double yq = 0.5 * ymax;
-        for (int k = 0; k < h->nt; k++) {
-            double t[2][3][3];
-            const int *f = h->tri + 3 * k;
-            int m = clip(h->xyz + 3 * f[0], h->xyz + 3 * f[1], h->xyz + 3 * f[2], h->zw, t);
-            for (int j = 0; j < m; j++) {
-                if (pass == 0)
-                    for (int i = 0; i < 3; i++)
-                        if (t[j][i][0] < xlim && 2 * t[j][i][1] > r->btransom) r->btransom = 2 * t[j][i][1];
-                if (!section_segment(t[j], r->lcb, seg)) continue;
-                if (pass == 0) {
-                    zk = fmin(zk, fmin(seg[1], seg[3]));
-                    ymax = fmax(ymax, fmax(seg[0], seg[2]));
-                } else if ((seg[0] - yq) * (seg[2] - yq) <= 0 && seg[0] != seg[2]) {
-                    zq = fmin(zq, seg[1] + (yq - seg[0]) / (seg[2] - seg[0]) * (seg[3] - seg[1]));
-                }
-            }
-        }
-    }
-    r->deadrise = ymax > 0 && isfinite(zq) && isfinite(zk) ? atan((zq - zk) / (0.5 * ymax)) * 180 / PI : 0;
+    r->k = r->cb > 0 ? clampd(-0.095 + 25.6 * r->cb / (sq(r->lwl / r->bwl) * sqrt(r->bwl / r->draft)), 0, 0.5) : 0;
+    rest_shape(h, r, w.x0);
     r->transom = r->btransom > 0.2 * r->bwl;
-    r->planing = h->form == 1 ? 1 : h->form == 2 ? 0
-               : (r->transom && r->btransom >= 0.6 * r->bwl && r->deadrise >= 5.0);
+    r->planing = h->form == 1 ? 1 : h->form == 2 ? 0 : r->transom && r->btransom >= 0.6 * r->bwl && r->deadrise >= 5.0;
 }
 
-static void refresh(Hull *h)
-{
-    if (h->has_wl) rest_compute(h, &h->r);
-}
-
-/* Posed vertices: rotate about the CG by the trim (bow up), then lift by the heave. */
-static void pose_vertices(const Hull *h, double heave, double trim, double *out)
+/* The posed frame: rotate about the CG by the trim (bow up), then lift by the heave. */
+static void pose(const Hull *h, double heave, double trim, const double *p, int n, double *out)
 {
     double c = cos(rad(trim)), s = sin(rad(trim));
-    for (int i = 0; i < h->nv; i++) {
-        double dx = h->xyz[3 * i] - h->lcg, dz = h->xyz[3 * i + 2] - h->vcg;
+    for (int i = 0; i < n; i++) {
+        double dx = p[3 * i] - h->lcg, dz = p[3 * i + 2] - h->vcg, y = p[3 * i + 1];
         out[3 * i] = h->lcg + dx * c - dz * s;
-        out[3 * i + 1] = h->xyz[3 * i + 1];
+        out[3 * i + 1] = y;
         out[3 * i + 2] = h->vcg + dx * s + dz * c + heave;
     }
 }
 
-static void pose_point(const Hull *h, double heave, double trim, const double *p, double *out)
+/* The hull's vertices posed, in a new array (NULL when out of memory, with the error set). */
+static double *posed(const Hull *h, double heave, double trim)
 {
-    double c = cos(rad(trim)), s = sin(rad(trim)), dx = p[0] - h->lcg, dz = p[2] - h->vcg;
-    out[0] = h->lcg + dx * c - dz * s;
-    out[1] = p[1];
-    out[2] = h->vcg + dx * s + dz * c + heave;
+    double *v = malloc(sizeof(double) * 3 * (size_t)h->nv);
+    if (!v) fail(MC_E_NOMEM, "Out of memory for the posed hull.");
+    else pose(h, heave, trim, h->xyz, h->nv, v);
+    return v;
 }
 
 static int check_hull(const Hull *h, int need_final)
@@ -325,29 +293,40 @@ static int check_hull(const Hull *h, int need_final)
     return MC_OK;
 }
 
-/* ---------------------------------------------------------------- licence and versions */
+static int check_pose(const Hull *h, double V, double heave, double trim)
+{
+    int rc = check_hull(h, 1);
+    if (rc) return rc;
+    if (!(V >= 0) || !isfinite(V)) return fail(MC_E_ARG, "The speed must be 0 or more m/s.");
+    if (!isfinite(heave) || !isfinite(trim)) return fail(MC_E_ARG, "The heave and trim must be finite.");
+    return MC_OK;
+}
+
+#define CHECK_SIZE(p, what) \
+    if ((p)->StructSize < sizeof *(p)) return fail(MC_E_ABI, "The " what " record is smaller than this library's.")
+#define CLEAR(p) do { uint32_t size_ = (p)->StructSize; memset((p), 0, sizeof *(p)); (p)->StructSize = size_; } while (0)
+
+/* ---------------------------------------------------------------- versions and licence */
 
 MC_API int mc_abi_version(void) { return MC_ABI_VERSION; }
 MC_API const char *mc_version(void) { return "michell_capi stand-in 0.1 (ABI 9)"; }
 MC_API const char *mc_last_error(void) { return last_error; }
 
+/* Only whether a key was given is kept. */
 MC_API int mc_set_client_token(const char *token)
 {
     int given = 0;
-    for (const char *p = token; p && *p; p++)
-        if (!isspace((unsigned char)*p)) { given = 1; break; }
+    for (const char *p = token; p && *p && !given; p++) given = !isspace((unsigned char)*p);
     atomic_store(&token_given, given);
     return MC_OK;
 }
 
+/* A signed key cannot be verified here: no key is None (1), any other key is Malformed (2). */
 MC_API int mc_entitlement_query(McEntitlement *ent)
 {
     if (!ent) return fail(MC_E_ARG, "The entitlement record is null.");
-    if (ent->StructSize < sizeof *ent) return fail(MC_E_ABI, "The entitlement record is smaller than this library's.");
-    uint32_t size = ent->StructSize;
-    memset(ent, 0, sizeof *ent);
-    ent->StructSize = size;
-    /* a signed key cannot be verified here: no key is None, any other key is Malformed */
+    CHECK_SIZE(ent, "entitlement");
+    CLEAR(ent);
     ent->State = atomic_load(&token_given) ? 2 : 1;
     return MC_OK;
 }
@@ -360,29 +339,25 @@ MC_API int mc_hull_create(const double *xyz, int nv, const int *tri, int nt, con
     *hull = NULL;
     if (!xyz || !tri || !env) return fail(MC_E_ARG, "The vertices, triangles or water record are null.");
     if (nv < 3 || nt < 1) return fail(MC_E_ARG, "A hull needs at least 3 vertices and 1 triangle (got %d and %d).", nv, nt);
-    if (env->StructSize < sizeof *env) return fail(MC_E_ABI, "The water record is smaller than this library's.");
+    CHECK_SIZE(env, "water");
     if (!all_finite(xyz, 3L * nv)) return fail(MC_E_ARG, "A vertex coordinate is not a finite number.");
     for (long i = 0; i < 3L * nt; i++)
         if (tri[i] < 0 || tri[i] >= nv) return fail(MC_E_ARG, "Triangle %ld refers to vertex %d, outside 0-%d.", i / 3, tri[i], nv - 1);
-    if (!(env->Density > 0) || !(env->Viscosity > 0) || !(env->Gravity > 0) || !(env->Depth >= 0)
-        || !all_finite(&env->Density, 4))
+    if (!(env->Density > 0) || !(env->Viscosity > 0) || !(env->Gravity > 0) || !(env->Depth >= 0) || !all_finite(&env->Density, 4))
         return fail(MC_E_ARG, "The water needs a positive density, viscosity and gravity and a depth of 0 or more.");
     Hull *h = calloc(1, sizeof *h);
-    if (!h) return fail(MC_E_NOMEM, "Out of memory for the hull.");
-    h->xyz = malloc(sizeof(double) * 3 * (size_t)nv);
-    h->tri = malloc(sizeof(int) * 3 * (size_t)nt);
-    if (!h->xyz || !h->tri) {
-        free(h->xyz); free(h->tri); free(h);
-        return fail(MC_E_NOMEM, "Out of memory for the hull's mesh.");
+    if (h) { h->xyz = malloc(sizeof(double) * 3 * (size_t)nv); h->tri = malloc(sizeof(int) * 3 * (size_t)nt); }
+    if (!h || !h->xyz || !h->tri) {
+        if (h) { free(h->xyz); free(h->tri); free(h); }
+        return fail(MC_E_NOMEM, "Out of memory for the hull.");
     }
     memcpy(h->xyz, xyz, sizeof(double) * 3 * (size_t)nv);
     memcpy(h->tri, tri, sizeof(int) * 3 * (size_t)nt);
     h->nv = nv; h->nt = nt;
-    h->rho = env->Density; h->nu = env->Viscosity; h->g = env->Gravity; h->depth = env->Depth;
+    h->rho = env->Density; h->nu = env->Viscosity; h->g = env->Gravity;
     h->xmin = h->zmin = HUGE_VAL; h->xmax = h->zmax = -HUGE_VAL;
     for (int i = 0; i < nv; i++) {
-        h->xmin = fmin(h->xmin, xyz[3 * i]); h->xmax = fmax(h->xmax, xyz[3 * i]);
-        h->ymax = fmax(h->ymax, xyz[3 * i + 1]);
+        h->xmin = fmin(h->xmin, xyz[3 * i]); h->xmax = fmax(h->xmax, xyz[3 * i]); h->ymax = fmax(h->ymax, xyz[3 * i + 1]);
         h->zmin = fmin(h->zmin, xyz[3 * i + 2]); h->zmax = fmax(h->zmax, xyz[3 * i + 2]);
     }
     if (!(h->xmax > h->xmin) || !(h->zmax > h->zmin)) {
@@ -396,14 +371,12 @@ MC_API int mc_hull_create(const double *xyz, int nv, const int *tri, int nt, con
 MC_API void mc_hull_destroy(void *hull)
 {
     Hull *h = hull;
-    if (!h) return;
-    free(h->xyz);
-    free(h->tri);
-    free(h);
+    if (h) { free(h->xyz); free(h->tri); free(h); }
 }
 
 MC_API int mc_hull_vertex_count(void *hull) { return hull ? ((Hull *)hull)->nv : -1; }
 
+/* Bisects the waterline height for a full-hull displacement of mass/density. */
 MC_API int mc_hull_float_to_mass(void *hull, double mass, double *waterline)
 {
     Hull *h = hull;
@@ -414,18 +387,15 @@ MC_API int mc_hull_float_to_mass(void *hull, double mass, double *waterline)
     if (!(mass > 0) || !isfinite(mass)) return fail(MC_E_ARG, "The mass must be a positive number of kg.");
     wet_sums(h->xyz, h->tri, h->nt, h->zmax, h->xmin, h->xmax, &w);
     if (h->rho * w.vol < mass)
-        return fail(MC_E_NOSOLN, "The hull cannot float %.1f kg: submerged to its top it holds at most %.1f kg.",
-                    mass, h->rho * w.vol);
+        return fail(MC_E_NOSOLN, "The hull cannot float %.1f kg: submerged to its top it holds at most %.1f kg.", mass, h->rho * w.vol);
     double lo = h->zmin, hi = h->zmax;
     for (int i = 0; i < 80 && hi - lo > 1e-10 * (h->zmax - h->zmin); i++) {
-        double mid = 0.5 * (lo + hi);
-        wet_sums(h->xyz, h->tri, h->nt, mid, h->xmin, h->xmax, &w);
-        if (h->rho * w.vol < mass) lo = mid; else hi = mid;
+        wet_sums(h->xyz, h->tri, h->nt, 0.5 * (lo + hi), h->xmin, h->xmax, &w);
+        if (h->rho * w.vol < mass) lo = 0.5 * (lo + hi); else hi = 0.5 * (lo + hi);
     }
-    h->zw = 0.5 * (lo + hi);
+    h->zw = *waterline = 0.5 * (lo + hi);
     h->has_wl = 1;
-    refresh(h);
-    *waterline = h->zw;
+    rest_compute(h);
     return MC_OK;
 }
 
@@ -437,7 +407,7 @@ MC_API int mc_hull_set_waterline(void *hull, double z)
     if (!isfinite(z)) return fail(MC_E_ARG, "The waterline height is not a finite number.");
     h->zw = z;
     h->has_wl = 1;
-    refresh(h);
+    rest_compute(h);
     return MC_OK;
 }
 
@@ -448,7 +418,7 @@ MC_API int mc_hull_set_form(void *hull, int form)
     if (rc) return rc;
     if (form < 0 || form > 2) return fail(MC_E_ARG, "Unknown hull form %d (0 automatic, 1 planing, 2 displacement).", form);
     h->form = form;
-    refresh(h);
+    rest_compute(h);
     return MC_OK;
 }
 
@@ -469,7 +439,7 @@ MC_API int mc_hull_finalise(void *hull, double lcg, double vcg)
     if (rc) return rc;
     if (!h->has_wl) return fail(MC_E_STATE, "The hull has no waterline yet: float it to a mass or set the waterline.");
     if (!isfinite(lcg) || !isfinite(vcg)) return fail(MC_E_ARG, "The centre of gravity is not finite.");
-    refresh(h);
+    rest_compute(h);
     if (!h->r.ok) return fail(MC_E_GEOM, "Nothing of the hull is below the waterline z = %.4f m.", h->zw);
     h->lcg = lcg;
     h->vcg = vcg;
@@ -482,31 +452,22 @@ MC_API int mc_hull_hydrostatics(void *hull, McHydro *o)
     const Hull *h = hull;
     int rc = check_hull(h, 0);
     if (rc) return rc;
-    if (!o) return fail(MC_E_ARG, "The hydrostatics record is null.");
-    if (o->StructSize < sizeof *o) return fail(MC_E_ABI, "The hydrostatics record is smaller than this library's.");
-    if (!h->has_wl) return fail(MC_E_STATE, "The hull has no waterline yet: float it to a mass or set the waterline.");
-    if (!h->r.ok) return fail(MC_E_GEOM, "Nothing of the hull is below the waterline z = %.4f m.", h->zw);
     const Rest *r = &h->r;
-    uint32_t size = o->StructSize;
-    memset(o, 0, sizeof *o);
-    o->StructSize = size;
+    if (!o) return fail(MC_E_ARG, "The hydrostatics record is null.");
+    CHECK_SIZE(o, "hydrostatics");
+    if (!h->has_wl) return fail(MC_E_STATE, "The hull has no waterline yet: float it to a mass or set the waterline.");
+    if (!r->ok) return fail(MC_E_GEOM, "Nothing of the hull is below the waterline z = %.4f m.", h->zw);
+    CLEAR(o);
     o->PlaningForm = r->planing;
     o->WaterlineZ = h->zw;
-    o->Displacement = r->vol;
-    o->Mass = h->rho * r->vol;
-    o->LengthWl = r->lwl;
-    o->BeamWl = r->bwl;
-    o->Draft = r->draft;
-    o->WettedArea = r->wetted;
-    o->WaterplaneArea = r->awp;
-    o->Cb = r->cb;
-    o->LcbX = r->lcb;
-    o->VcbZ = r->vcb;
-    o->LcgX = h->finalised ? h->lcg : r->lcb;
+    o->Displacement = r->vol; o->Mass = h->rho * r->vol;
+    o->LengthWl = r->lwl; o->BeamWl = r->bwl; o->Draft = r->draft;
+    o->WettedArea = r->wetted; o->WaterplaneArea = r->awp; o->Cb = r->cb;
+    o->LcbX = r->lcb; o->VcbZ = r->vcb;
+    o->LcgX = h->finalised ? h->lcg : r->lcb;       /* before finalise: the CG the callers default to */
     o->VcgZ = h->finalised ? h->vcg : h->zw;
     o->DeadriseDeg = r->deadrise;
-    o->HasTransom = r->transom;
-    o->BeamTransom = r->btransom;
+    o->HasTransom = r->transom; o->BeamTransom = r->btransom;
     return MC_OK;
 }
 
@@ -514,24 +475,24 @@ MC_API int mc_hull_hydrostatics(void *hull, McHydro *o)
 
 typedef struct {
     const Hull *h;
-    double V, wp, W;
-    double *v;                                /* mesh rotated by the current trim, no heave */
+    double V, wp, W;                /* speed, planing weight, weight per hull */
+    double *v;                      /* the mesh rotated by the current trim, without heave */
     double pz0, pz1, px0, px1;
 } Run;
 
 typedef struct { double B, xB, D, xD, S, Lw, heave, resid; int iters, status; } State;
 
+/* 0 for a displacement form; for a planing form a smoothstep from Fn_vol 1 to 3. */
 static double planing_weight(const Hull *h, double V)
 {
-    if (!h->r.planing) return 0;
     double s = clampd((V / sqrt(h->g * cbrt(h->r.vol)) - 1.0) / 2.0, 0, 1);
-    return s * s * (3 - 2 * s);
+    return h->r.planing ? s * s * (3 - 2 * s) : 0;
 }
 
-/* Savitsky's lift coefficient on the waterline beam, for the wetted length Lw. */
+/* Savitsky's planing lift on the waterline beam at the wetted length Lw, times the weight wp. */
 static double planing_lift(const Hull *h, double V, double wp, double trim, double Lw)
 {
-    double b = h->r.bwl, tau = trim > 0 ? trim : 0;
+    double b = h->r.bwl, tau = fmax(trim, 0);
     if (!(wp > 0) || !(tau > 0) || !(V > 0) || !(Lw > 0) || !(b > 0)) return 0;
     double lam = Lw / b, cv = V / sqrt(h->g * b);
     double cl0 = pow(tau, 1.1) * (0.012 * sqrt(lam) + 0.0055 * pow(lam, 2.5) / (cv * cv));
@@ -539,8 +500,8 @@ static double planing_lift(const Hull *h, double V, double wp, double trim, doub
     return clb > 0 ? wp * 0.5 * h->rho * V * V * b * b * clb : 0;
 }
 
-/* The flat-plate chordwise load over the wetted run (peak forward, zero at the transom), nb bins
- * from aft; returns the load's centroid x. */
+/* The flat-plate chordwise load over the wetted run, nb bins from aft: peak forward, zero at the
+ * transom; its centroid lies 0.75 of the run ahead of the transom. Returns the centroid's x. */
 static double load_shape(const Wet *w, int nb, double *q)
 {
     double L = w->x1 - w->x0, sum = 0, mom = 0;
@@ -556,7 +517,7 @@ static double load_shape(const Wet *w, int nb, double *q)
 
 static void rotate(Run *u, double trim)
 {
-    pose_vertices(u->h, 0, trim, u->v);
+    pose(u->h, 0, trim, u->h->xyz, u->h->nv, u->v);
     u->pz0 = u->px0 = HUGE_VAL;
     u->pz1 = u->px1 = -HUGE_VAL;
     for (int i = 0; i < u->h->nv; i++) {
@@ -581,22 +542,23 @@ static void at_heave(const Run *u, double trim, double heave, State *s)
     s->resid = u->W - s->B - s->D;
 }
 
-/* Heave at a trim by bisection on B + D = W between fully submerged and fully emerged. */
+/* Heave at a trim: bisection on B + D = W between fully submerged and fully emerged. */
 static void solve_heave(const Run *u, double trim, State *s)
 {
-    double lo = u->h->zw - u->pz1, hi = u->h->zw - u->pz0, tol = 1e-4 * u->W;
+    double lo = u->h->zw - u->pz1, hi = u->h->zw - u->pz0;
     at_heave(u, trim, lo, s);
     s->iters = 0;
-    if (s->resid > 0) { s->status = 2; return; }
-    s->status = 1;
-    for (int i = 1; i <= 60; i++) {
+    s->status = s->resid > 0 ? 2 : 1;           /* sinks even when fully submerged: bound limited */
+    for (int i = 1; i <= 60 && s->status == 1; i++) {
         at_heave(u, trim, 0.5 * (lo + hi), s);
         s->iters = i;
-        if (fabs(s->resid) <= tol) { s->status = 0; return; }
-        if (s->resid < 0) lo = s->heave; else hi = s->heave;
+        if (fabs(s->resid) <= 1e-4 * u->W) s->status = 0;
+        else if (s->resid < 0) lo = s->heave;
+        else hi = s->heave;
     }
 }
 
+/* Bow-up pitching moment about the CG at a trim, with the heave balanced. */
 static double moment(Run *u, double trim, State *s)
 {
     rotate(u, trim);
@@ -607,62 +569,60 @@ static double moment(Run *u, double trim, State *s)
 MC_API int mc_solve_point(void *hull, double V, const McOpts *opts, McPoint *o)
 {
     const Hull *h = hull;
-    int rc = check_hull(h, 1);
+    int rc = check_pose(h, V, 0, 0), edge = 0;
     if (rc) return rc;
+    const Rest *r = &h->r;
     if (!opts || !o) return fail(MC_E_ARG, "The options or the point record are null.");
-    if (opts->StructSize < sizeof *opts || o->StructSize < sizeof *o)
-        return fail(MC_E_ABI, "The options or point record is smaller than this library's.");
-    if (!(V >= 0) || !isfinite(V)) return fail(MC_E_ARG, "The speed must be 0 or more m/s.");
+    CHECK_SIZE(opts, "options");
+    CHECK_SIZE(o, "speed point");
     if (opts->FixedAttitude && (!isfinite(opts->HeaveM) || !isfinite(opts->TrimDeg)))
         return fail(MC_E_ARG, "The fixed heave and trim must be finite.");
-    const Rest *r = &h->r;
     Run u = { h, V, planing_weight(h, V), h->rho * r->vol * h->g, NULL, 0, 0, 0, 0 };
-    u.v = malloc(sizeof(double) * 3 * (size_t)h->nv);
-    if (!u.v) return fail(MC_E_NOMEM, "Out of memory for the speed point.");
     State s;
-    int edge = 0;
-    double trim;
+    double trim = opts->TrimDeg;
+    if (!(u.v = malloc(sizeof(double) * 3 * (size_t)h->nv))) return fail(MC_E_NOMEM, "Out of memory for the speed point.");
     if (opts->FixedAttitude) {
-        trim = opts->TrimDeg;
         rotate(&u, trim);
         at_heave(&u, trim, opts->HeaveM, &s);
         s.iters = 0;
         s.status = 3;
     } else {
-        int steps = opts->Iterations > 0 ? opts->Iterations : 40;
-        double a = -1, b = 8, ma = moment(&u, a, &s), mb = moment(&u, b, &s);
-        if (ma * mb > 0) {
-            trim = fabs(ma) < fabs(mb) ? a : b;
-            edge = 1;
-        } else {
-            for (int i = 0; i < steps && b - a > 1e-7; i++) {
-                double mid = 0.5 * (a + b), mm = moment(&u, mid, &s);
-                if ((mm > 0) == (ma > 0)) { a = mid; ma = mm; } else b = mid;
+        /* trim in [-1, 8] deg: the highest stable root of the moment (bow-up below, bow-down above) */
+        double hi = 8, mhi = moment(&u, hi, &s), lo = hi, mlo = mhi, m8 = mhi;
+        while (lo > -1 && !(mlo > 0 && mhi <= 0)) {
+            hi = lo; mhi = mlo;
+            lo = hi - 0.5;
+            mlo = moment(&u, lo, &s);
+        }
+        if (mlo > 0 && mhi <= 0) {
+            for (int i = 0; i < (opts->Iterations > 0 ? opts->Iterations : 40) && hi - lo > 1e-7; i++) {
+                double mid = 0.5 * (lo + hi);
+                if (moment(&u, mid, &s) > 0) lo = mid; else hi = mid;
             }
-            trim = 0.5 * (a + b);
+            trim = 0.5 * (lo + hi);
+        } else {
+            trim = fabs(mlo) < fabs(m8) ? -1 : 8;
+            edge = 1;
         }
         moment(&u, trim, &s);
     }
     free(u.v);
 
+    /* resistance per hull, then times the hull count; displacement terms fade with the share of
+     * the weight that buoyancy carries */
     int H = h->sep > 0 ? 2 : 1;
-    double fnl = V / sqrt(h->g * r->lwl), fnv = V / sqrt(h->g * cbrt(r->vol));
+    double fnl = V / sqrt(h->g * r->lwl), un = fnl > 0 ? 1 / sq(fnl) : HUGE_VAL, share = clampd(s.B / u.W, 0, 1);
     double rf = 0.5 * h->rho * V * V * s.S * ittc57(V * s.Lw / h->nu);
-    double k = clampd(-0.095 + 25.6 * r->cb / (sq(r->lwl / r->bwl) * sqrt(r->bwl / r->draft)), 0, 0.5);
-    double un = fnl > 0 ? 1.0 / sq(fnl) : HUGE_VAL;
-    double hump = un < 1e3 ? 4 * un * un * exp(-0.5 * un) : 0;
-    double rw = (1 - u.wp) * h->rho * h->g * r->vol * (r->vol / pow(r->lwl, 3)) * hump;
-    if (H == 2) rw *= 1 + exp(-h->sep / (0.25 * r->lwl));
-
-    uint32_t size = o->StructSize;
-    memset(o, 0, sizeof *o);
-    o->StructSize = size;
+    double hump = un > 4 ? 4 * un * un * exp(-0.5 * un) : 64 * exp(-2.0);   /* held at its peak past Fn_L 0.5 */
+    double rw = share * h->rho * h->g * r->vol * (r->vol / pow(r->lwl, 3)) * (un < 1e3 ? hump : 0);
+    if (H == 2) rw *= 1 + exp(-h->sep / (0.25 * r->lwl));                  /* the demihulls' interference */
+    CLEAR(o);
     o->Speed = V;
     o->FnLength = fnl;
-    o->FnVolume = fnv;
+    o->FnVolume = V / sqrt(h->g * cbrt(r->vol));
     o->RFriction = H * rf;
     o->RWave = H * rw;
-    o->RViscousPressure = H * (1 - u.wp) * k * rf;
+    o->RViscousPressure = H * share * r->k * rf;
     o->RSectionalPressure = H * s.D * tan(rad(trim));
     o->RTotal = o->RFriction + o->RWave + o->RViscousPressure + o->RSectionalPressure;
     o->HeaveM = s.heave;
@@ -673,69 +633,51 @@ MC_API int mc_solve_point(void *hull, double V, const McOpts *opts, McPoint *o)
     o->HeaveResidN = H * s.resid;
     o->HeaveResidFrac = s.resid / u.W;
     o->TrimAtWindowEdge = edge;
-    o->LiftWeightN = H * u.W;
-    o->LiftBuoyancyN = H * s.B;
-    o->LiftDynamicN = H * s.D;
+    o->LiftWeightN = H * u.W; o->LiftBuoyancyN = H * s.B; o->LiftDynamicN = H * s.D;
     o->LiftDynamicDxM = s.D > 0 ? s.xD - h->lcg : 0;
     return MC_OK;
 }
 
-/* ---------------------------------------------------------------- flow: thin-ship sources */
+/* ---------------------------------------------------------------- flow, waves, planing load */
 
 typedef struct { double x, y, z, m; int real; } Src;
 typedef struct { Src *s; int n; double dx, eps; } Field;
 
-/* Centreplane sources m = 2 V n_x A of the posed submerged half mesh (lumped or one per
- * triangle), their double-body images above the waterline and, for a catamaran, the twin's. */
+/* Centreplane sources m = 2 V n_x A of the posed submerged half mesh (lumped, or one per
+ * triangle), their double-body images above the waterline, and the catamaran twin's at y = -s. */
 static int build_field(const Hull *h, const double *v, double V, int lump, Field *f)
 {
     Wet w;
-    double zw = h->zw, cell[LUMP_X * LUMP_Z][4];
-    int nb = 0, cap = lump ? LUMP_X * LUMP_Z : 2 * h->nt, copies = (h->sep > 0 ? 4 : 2);
+    double zw = h->zw, cell[LUMP_X * LUMP_Z][4] = { { 0 } };
+    int nb = 0, copies = h->sep > 0 ? 4 : 2;
     wet_sums(v, h->tri, h->nt, zw, h->xmin, h->xmax, &w);
     memset(f, 0, sizeof *f);
     f->eps = 0.02 * h->r.lwl;
     if (w.nsub == 0) return MC_OK;
-    f->s = malloc(sizeof(Src) * (size_t)cap * copies);
-    if (!f->s) return fail(MC_E_NOMEM, "Out of memory for the flow sources.");
+    if (!(f->s = malloc(sizeof(Src) * (size_t)(lump ? LUMP_X * LUMP_Z : 2 * h->nt) * copies)))
+        return fail(MC_E_NOMEM, "Out of memory for the flow sources.");
     double lx = fmax(w.x1 - w.x0, 1e-9), lz = fmax(zw - w.z0, 1e-9);
     f->dx = lx / LUMP_X;
-    memset(cell, 0, sizeof cell);
     for (int k = 0; k < h->nt; k++) {
-        double t[2][3][3], cr[3];
-        int m = clip(v + 3 * h->tri[3 * k], v + 3 * h->tri[3 * k + 1], v + 3 * h->tri[3 * k + 2], zw, t);
+        double t[2][3][3], n[3], c[3];
+        int m = clip_face(v, h->tri + 3 * k, zw, t);
         for (int j = 0; j < m; j++) {
-            cross_tri(t[j], cr);
-            double a = 0.5 * sqrt(cr[0] * cr[0] + cr[1] * cr[1] + cr[2] * cr[2]);
-            double cx = (t[j][0][0] + t[j][1][0] + t[j][2][0]) / 3, cz = (t[j][0][2] + t[j][1][2] + t[j][2][2]) / 3;
-            double ms = V * w.sgn * cr[0];
+            double a = tri_geom(t[j], n, c), ms = V * w.sgn * n[0];
             if (!(a > 0)) continue;
-            if (lump) {
-                int ix = (int)clampd((cx - w.x0) / lx * LUMP_X, 0, LUMP_X - 1);
-                int iz = (int)clampd((zw - cz) / lz * LUMP_Z, 0, LUMP_Z - 1);
-                double *c = cell[ix * LUMP_Z + iz];
-                c[0] += ms; c[1] += a; c[2] += a * cx; c[3] += a * cz;
-            } else {
-                f->s[nb++] = (Src){ cx, 0, cz, ms, 1 };
-            }
+            if (!lump) { f->s[nb++] = (Src){ c[0], 0, c[2], ms, 1 }; continue; }
+            double *q = cell[(int)clampd((c[0] - w.x0) / lx * LUMP_X, 0, LUMP_X - 1) * LUMP_Z
+                             + (int)clampd((zw - c[2]) / lz * LUMP_Z, 0, LUMP_Z - 1)];
+            q[0] += ms; q[1] += a; q[2] += a * c[0]; q[3] += a * c[2];
         }
     }
-    if (lump)
-        for (int c = 0; c < LUMP_X * LUMP_Z; c++)
-            if (cell[c][1] > 0) f->s[nb++] = (Src){ cell[c][2] / cell[c][1], 0, cell[c][3] / cell[c][1], cell[c][0], 1 };
-    for (int i = 0; i < nb; i++) {
-        f->s[nb + i] = f->s[i];
-        f->s[nb + i].z = 2 * zw - f->s[i].z;
-        f->s[nb + i].real = 0;
+    for (int c = 0; lump && c < LUMP_X * LUMP_Z; c++)
+        if (cell[c][1] > 0) f->s[nb++] = (Src){ cell[c][2] / cell[c][1], 0, cell[c][3] / cell[c][1], cell[c][0], 1 };
+    for (int i = 0; i < nb * (copies - 1); i++) {
+        f->s[nb + i] = f->s[i % nb];
+        if (i < nb || i >= 2 * nb) { f->s[nb + i].z = 2 * zw - f->s[i % nb].z; f->s[nb + i].real = 0; }
+        if (i >= nb) f->s[nb + i].y = -h->sep;
     }
-    f->n = 2 * nb;
-    if (h->sep > 0) {
-        for (int i = 0; i < 2 * nb; i++) {
-            f->s[2 * nb + i] = f->s[i];
-            f->s[2 * nb + i].y = -h->sep;
-        }
-        f->n = 4 * nb;
-    }
+    f->n = nb * copies;
     return MC_OK;
 }
 
@@ -745,111 +687,93 @@ static void velocity(const Field *f, double V, const double *r, double *u)
     for (int k = 0; k < f->n; k++) {
         const Src *s = f->s + k;
         double d[3] = { r[0] - s->x, r[1] - s->y, r[2] - s->z };
-        double q = d[0] * d[0] + d[1] * d[1] + d[2] * d[2] + f->eps * f->eps;
-        double c = s->m / (4 * PI * q * sqrt(q));
+        double q = d[0] * d[0] + d[1] * d[1] + d[2] * d[2] + f->eps * f->eps, c = s->m / (4 * PI * q * sqrt(q));
         u[0] += c * d[0]; u[1] += c * d[1]; u[2] += c * d[2];
     }
 }
 
-static int check_pose(double V, double heave, double trim)
+/* The velocity at n posed-frame points; xyz may be the posed vertices themselves. */
+static int flow_at(const Hull *h, double V, double heave, double trim, const double *pts, int n, int lump,
+                   double *vert, double *uvw)
 {
-    if (!(V >= 0) || !isfinite(V)) return fail(MC_E_ARG, "The speed must be 0 or more m/s.");
-    if (!isfinite(heave) || !isfinite(trim)) return fail(MC_E_ARG, "The heave and trim must be finite.");
-    return MC_OK;
+    Field f;
+    double *v = vert ? vert : posed(h, heave, trim);
+    if (!v) return MC_E_NOMEM;
+    if (vert) pose(h, heave, trim, h->xyz, h->nv, v);
+    int rc = build_field(h, v, V, lump, &f);
+    for (int i = 0; i < n && !rc; i++) velocity(&f, V, pts ? pts + 3 * i : v + 3 * i, uvw + 3 * i);
+    if (!vert) free(v);
+    free(f.s);
+    return rc;
 }
 
 MC_API int mc_hull_posed_vertices(void *hull, double heave, double trim, double *xyz, double *waterline)
 {
     const Hull *h = hull;
-    int rc = check_hull(h, 1);
-    if (rc || (rc = check_pose(0, heave, trim))) return rc;
-    if (!xyz || !waterline) return fail(MC_E_ARG, "An output array is null.");
-    pose_vertices(h, heave, trim, xyz);
-    *waterline = h->zw;
-    return MC_OK;
-}
-
-/* Velocities at n points of the posed frame; v holds the posed vertices. */
-static int flow_points(const Hull *h, double V, const double *v, const double *pts, int n, int lump, double *uvw)
-{
-    Field f;
-    int rc = build_field(h, v, V, lump, &f);
+    int rc = check_pose(h, 0, heave, trim);
     if (rc) return rc;
-    for (int i = 0; i < n; i++) velocity(&f, V, pts + 3 * i, uvw + 3 * i);
-    free(f.s);
+    if (!xyz || !waterline) return fail(MC_E_ARG, "An output array is null.");
+    pose(h, heave, trim, h->xyz, h->nv, xyz);
+    *waterline = h->zw;
     return MC_OK;
 }
 
-MC_API int mc_hull_flow_at_vertices(void *hull, double V, double heave, double trim,
-                                    double *xyz, double *uvw, double *waterline)
+MC_API int mc_hull_flow_at_vertices(void *hull, double V, double heave, double trim, double *xyz, double *uvw,
+                                    double *waterline)
 {
     const Hull *h = hull;
-    int rc = check_hull(h, 1);
-    if (rc || (rc = check_pose(V, heave, trim))) return rc;
+    int rc = check_pose(h, V, heave, trim);
+    if (rc) return rc;
     if (!xyz || !uvw || !waterline) return fail(MC_E_ARG, "An output array is null.");
-    pose_vertices(h, heave, trim, xyz);
     *waterline = h->zw;
-    return flow_points(h, V, xyz, xyz, h->nv, 1, uvw);
+    return flow_at(h, V, heave, trim, NULL, h->nv, 1, xyz, uvw);
 }
 
-MC_API int mc_flow_at_points(void *hull, double V, double heave, double trim,
-                             const double *pts, int n, double *uvw, double *waterline)
+MC_API int mc_flow_at_points(void *hull, double V, double heave, double trim, const double *xyz, int n,
+                             double *uvw, double *waterline)
 {
     const Hull *h = hull;
-    int rc = check_hull(h, 1);
-    if (rc || (rc = check_pose(V, heave, trim))) return rc;
-    if (n < 0 || (n > 0 && (!pts || !uvw))) return fail(MC_E_ARG, "The points or the velocity array are null.");
-    if (!all_finite(pts, 3L * n)) return fail(MC_E_ARG, "A point coordinate is not finite.");
+    int rc = check_pose(h, V, heave, trim);
+    if (rc) return rc;
+    if (n < 0 || (n > 0 && (!xyz || !uvw))) return fail(MC_E_ARG, "The points or the velocity array are null.");
+    if (!all_finite(xyz, 3L * n)) return fail(MC_E_ARG, "A point coordinate is not finite.");
     if (waterline) *waterline = h->zw;
-    double *v = malloc(sizeof(double) * 3 * (size_t)h->nv);
-    if (!v) return fail(MC_E_NOMEM, "Out of memory for the posed hull.");
-    pose_vertices(h, heave, trim, v);
-    rc = flow_points(h, V, v, pts, n, 1, uvw);
-    free(v);
-    return rc;
+    return flow_at(h, V, heave, trim, xyz, n, 1, NULL, uvw);
 }
 
-/* Elevation above the waterline: linear Bernoulli on the double-body flow plus, behind each
- * real source, a transverse Kelvin train tapered to the 19.47 degree wedge. Each lump's train is
- * averaged over its station length and its depth band, which keeps short waves from aliasing. */
+/* Elevation above the waterline, z[j * nx + i] at (xs[i], ys[j]): linear Bernoulli on the
+ * double-body flow, plus behind each real source a transverse Kelvin train tapered to the 19.47
+ * degree wedge, averaged over the lump's length and depth band so short waves do not alias. */
 MC_API int mc_wave_elevation(void *hull, double V, double heave, double trim, const double *xs, int nx,
                              const double *ys, int ny, double *z, double *waterline)
 {
     const Hull *h = hull;
-    int rc = check_hull(h, 1);
-    if (rc || (rc = check_pose(V, heave, trim))) return rc;
-    if (nx < 0 || ny < 0 || (nx * ny > 0 && (!xs || !ys || !z)) || !waterline)
+    Field f;
+    int rc = check_pose(h, V, heave, trim);
+    if (rc) return rc;
+    if (nx < 0 || ny < 0 || (nx > 0 && ny > 0 && (!xs || !ys || !z)) || !waterline)
         return fail(MC_E_ARG, "The grid or its output array is null.");
     if (!all_finite(xs, nx) || !all_finite(ys, ny)) return fail(MC_E_ARG, "A grid coordinate is not finite.");
     *waterline = h->zw;
-    if (!(V > 0)) {
-        memset(z, 0, sizeof(double) * (size_t)nx * ny);
-        return MC_OK;
-    }
-    double *v = malloc(sizeof(double) * 3 * (size_t)h->nv);
-    if (!v) return fail(MC_E_NOMEM, "Out of memory for the posed hull.");
-    pose_vertices(h, heave, trim, v);
-    Field f;
+    if (!(V > 0)) { memset(z, 0, sizeof(double) * (size_t)nx * ny); return MC_OK; }
+    double *v = posed(h, heave, trim);
+    if (!v) return MC_E_NOMEM;
     rc = build_field(h, v, V, 1, &f);
     free(v);
     if (rc) return rc;
-    double k0 = h->g / (V * V), tw = tan(rad(19.47)), band = h->r.draft / LUMP_Z;
-    double sx = sin(0.5 * k0 * f.dx) / (0.5 * k0 * f.dx);
+    double k0 = h->g / (V * V), kb = k0 * h->r.draft / LUMP_Z, tw = tan(rad(19.47));
+    double along = sin(0.5 * k0 * f.dx) / (0.5 * k0 * f.dx), band = kb > 1e-6 ? sinh(0.5 * kb) / (0.5 * kb) : 1;
     for (int j = 0; j < ny; j++)
         for (int i = 0; i < nx; i++) {
-            double r[3] = { xs[i], ys[j], h->zw }, u[3], e;
+            double r[3] = { xs[i], ys[j], h->zw }, u[3];
             velocity(&f, V, r, u);
-            e = V / h->g * (u[0] + V);
+            double e = V / h->g * (u[0] + V);
             for (int k = 0; k < f.n; k++) {
                 const Src *s = f.s + k;
-                double xi = s->x - xs[i];
-                if (!s->real || xi <= 0) continue;
-                double taper = 1 - sq(fabs(ys[j] - s->y) / (xi * tw + 1 / k0));
-                if (taper <= 0) continue;
-                double d = fmax(h->zw - s->z, 0), kb = k0 * band;
-                double depth = exp(-k0 * d) * (kb > 1e-6 ? sinh(0.5 * kb) / (0.5 * kb) : 1);
-                e += s->m * k0 / (PI * V) * depth * sx * sqrt(2 / (PI * (k0 * xi + 1)))
-                   * sin(k0 * xi + PI / 4) * taper;
+                double xi = s->x - xs[i], taper = 1 - sq((ys[j] - s->y) / (fmax(xi, 0) * tw + 1 / k0));
+                if (!s->real || xi <= 0 || taper <= 0) continue;
+                e += s->m * k0 / (PI * V) * exp(-k0 * (h->zw - s->z)) * band * along
+                   * sqrt(2 / (PI * (k0 * xi + 1))) * sin(k0 * xi + PI / 4) * taper;
             }
             z[j * nx + i] = e;
         }
@@ -857,31 +781,27 @@ MC_API int mc_wave_elevation(void *hull, double V, double heave, double trim, co
     return MC_OK;
 }
 
+/* out = { planing weight, lift per hull [N], lift centroid - LCG, aft edge of bin 0 - LCG, bin
+ * width, nb line loads [N/m] }; nothing (*nout = 0) when there is no dynamic lift. */
 MC_API int mc_planing_load(void *hull, double V, double heave, double trim, int nb, double *out, int *nout)
 {
     const Hull *h = hull;
-    int rc = check_hull(h, 1);
-    if (rc || (rc = check_pose(V, heave, trim))) return rc;
+    Wet w;
+    int rc = check_pose(h, V, heave, trim);
+    if (rc) return rc;
     if (!out || !nout || nb < 1) return fail(MC_E_ARG, "The load array is null or asks for no bins.");
     *nout = 0;
-    double *v = malloc(sizeof(double) * 3 * (size_t)h->nv), px0 = HUGE_VAL, px1 = -HUGE_VAL;
-    if (!v) return fail(MC_E_NOMEM, "Out of memory for the posed hull.");
-    pose_vertices(h, heave, trim, v);
-    for (int i = 0; i < h->nv; i++) { px0 = fmin(px0, v[3 * i]); px1 = fmax(px1, v[3 * i]); }
-    Wet w;
-    wet_sums(v, h->tri, h->nt, h->zw, px0, px1, &w);
+    double *v = posed(h, heave, trim), x0 = HUGE_VAL, x1 = -HUGE_VAL;
+    if (!v) return MC_E_NOMEM;
+    for (int i = 0; i < h->nv; i++) { x0 = fmin(x0, v[3 * i]); x1 = fmax(x1, v[3 * i]); }
+    wet_sums(v, h->tri, h->nt, h->zw, x0, x1, &w);
     free(v);
-    double wp = planing_weight(h, V), L = w.nsub ? w.x1 - w.x0 : 0;
-    double D = planing_lift(h, V, wp, trim, L);
+    double wp = planing_weight(h, V), L = w.nsub ? w.x1 - w.x0 : 0, D = planing_lift(h, V, wp, trim, L), sum = 0;
     if (!(D > 0)) return MC_OK;
-    double width = L / nb, xc = load_shape(&w, nb, out + 5), sum = 0;
+    double width = L / nb, xc = load_shape(&w, nb, out + 5);
     for (int i = 0; i < nb; i++) sum += out[5 + i] * width;
     for (int i = 0; i < nb; i++) out[5 + i] *= D / sum;
-    out[0] = wp;
-    out[1] = D;
-    out[2] = xc - h->lcg;
-    out[3] = w.x0 - h->lcg;
-    out[4] = width;
+    out[0] = wp; out[1] = D; out[2] = xc - h->lcg; out[3] = w.x0 - h->lcg; out[4] = width;
     *nout = 5 + nb;
     return MC_OK;
 }
@@ -893,26 +813,16 @@ typedef struct {
     const McPropCase *c;
     int Z, perhull, planing, disk, ndisk;
     double V, R, hub;
-    double *pv, sgn, xwet;                    /* posed vertices, their orientation, aftmost wetted x */
+    double *pv, sgn, xwet;          /* virtual disk: posed vertices, their orientation, aftmost wetted x */
     double rest[3], cen[3], ax[3], ang, depth, dist, fit;
-    double lastD;                             /* the disk block last computed, for this diameter */
-    McPropPoint last;
 } Prop;
 
-static void ear_range(int Z, double *lo, double *hi)
-{
-    static const double r[6][2] = { { 0.30, 0.38 }, { 0.35, 0.80 }, { 0.40, 1.00 },
-                                    { 0.45, 1.05 }, { 0.50, 0.80 }, { 0.55, 0.85 } };
-    *lo = r[Z - 2][0];
-    *hi = r[Z - 2][1];
-}
-
-static int prop_setup(const Hull *h, const McPropCase *c, int Z, int force_disk, Prop *p)
+static int prop_setup(const Hull *h, const McPropCase *c, int Z, int disk, Prop *p)
 {
     int rc = check_hull(h, 1);
     if (rc) return rc;
     if (!c) return fail(MC_E_ARG, "The propulsion case is null.");
-    if (c->StructSize < sizeof *c) return fail(MC_E_ABI, "The propulsion case is smaller than this library's.");
+    CHECK_SIZE(c, "propulsion case");
     if (Z && (Z < 2 || Z > 7)) return fail(MC_E_ARG, "The B-series has 2 to 7 blades, not %d.", Z);
     if (c->NProps < 1) return fail(MC_E_ARG, "At least one propeller is needed.");
     if (!all_finite(&c->Speed, 4) || !all_finite(&c->W, 3) || !all_finite(&c->HeaveM, 6))
@@ -921,144 +831,113 @@ static int prop_setup(const Hull *h, const McPropCase *c, int Z, int force_disk,
     memset(p, 0, sizeof *p);
     p->h = h; p->c = c; p->Z = Z;
     p->V = c->Speed; p->R = c->ResistanceN; p->hub = c->HubDepthM;
-    p->perhull = h->sep > 0 ? c->NProps / 2 : c->NProps;
-    if (p->perhull < 1) p->perhull = 1;
+    p->perhull = (int)fmax(1, h->sep > 0 ? c->NProps / 2 : c->NProps);
     p->planing = h->r.planing;
-    p->disk = force_disk || c->TModel == 1;
-    p->lastD = NAN;
+    p->disk = disk || c->TModel == 1;
     if (!p->disk) return MC_OK;
 
-    /* rest centre: below the lowest point, aft of the aftmost point of the mesh at its height */
-    double zc = h->zmin - c->DiskZBelowBaseM, xa = HUGE_VAL;
+    /* rest centre: below the lowest point, aft of the mesh's aftmost point at the centre's height */
+    double xa = HUGE_VAL, zc = h->zmin - c->DiskZBelowBaseM;
     for (int k = 0; k < 3 * h->nt; k++) {
         const double *u = h->xyz + 3 * h->tri[k], *v = h->xyz + 3 * h->tri[k % 3 == 2 ? k - 2 : k + 1];
-        if ((u[2] - zc) * (v[2] - zc) > 0) continue;
-        xa = fmin(xa, u[2] == v[2] ? fmin(u[0], v[0]) : u[0] + (zc - u[2]) / (v[2] - u[2]) * (v[0] - u[0]));
+        if ((u[2] - zc) * (v[2] - zc) <= 0)
+            xa = fmin(xa, u[2] == v[2] ? fmin(u[0], v[0]) : u[0] + (zc - u[2]) / (v[2] - u[2]) * (v[0] - u[0]));
     }
-    p->rest[0] = (isfinite(xa) ? xa : h->xmin) - c->DiskXAftM;
-    p->rest[1] = c->DiskYM;
-    p->rest[2] = zc;
-    pose_point(h, c->HeaveM, c->TrimDeg, p->rest, p->cen);
+    p->rest[0] = (isfinite(xa) ? xa : h->xmin) - c->DiskXAftM; p->rest[1] = c->DiskYM; p->rest[2] = zc;
+    pose(h, c->HeaveM, c->TrimDeg, p->rest, 1, p->cen);
     p->ang = rad(c->ShaftAngleDeg + c->TrimDeg);
-    p->ax[0] = -cos(p->ang); p->ax[1] = 0; p->ax[2] = -sin(p->ang);
+    p->ax[0] = -cos(p->ang); p->ax[2] = -sin(p->ang);           /* aft and down, along the slipstream */
     p->ndisk = p->perhull >= 2 && c->DiskYM != 0 ? 2 : 1;
     p->depth = p->hub = h->zw - p->cen[2];
-    if (!(p->pv = malloc(sizeof(double) * 3 * (size_t)h->nv))) return fail(MC_E_NOMEM, "Out of memory for the posed hull.");
-    pose_vertices(h, c->HeaveM, c->TrimDeg, p->pv);
+    if (!(p->pv = posed(h, c->HeaveM, c->TrimDeg))) return MC_E_NOMEM;
     Wet w;
     wet_sums(p->pv, h->tri, h->nt, h->zw, h->xmin, h->xmax, &w);
-    p->sgn = w.sgn;
-    p->xwet = w.x0;
+    p->sgn = w.sgn; p->xwet = w.x0;
     p->dist = HUGE_VAL;
-    for (int i = 0; i < h->nv; i++) {
-        const double *q = p->pv + 3 * i;
+    for (int i = 0; i < 2 * h->nv; i++) {                       /* the half mesh and its mirror */
+        const double *q = p->pv + 3 * (i / 2);
         if (q[2] <= h->zw)
-            for (int side = -1; side <= 1; side += 2)
-                p->dist = fmin(p->dist, sqrt(sq(q[0] - p->cen[0]) + sq(side * q[1] - p->cen[1]) + sq(q[2] - p->cen[2])));
+            p->dist = fmin(p->dist, sqrt(sq(q[0] - p->cen[0]) + sq((i % 2 ? -q[1] : q[1]) - p->cen[1]) + sq(q[2] - p->cen[2])));
     }
     p->fit = fmax(0, 2 * fmin(p->depth, p->dist) / 1.05);
     return MC_OK;
 }
 
 /* Disk pressure at r per newton of the hull's propeller thrust: a smoothed pressure dipole along
- * the slipstream axis, with its image in the free surface of the same sign (a rigid lid) or of
- * the opposite sign (zero pressure). */
+ * the slipstream (suction ahead), with its image in the free surface of the same sign (a rigid
+ * lid) or of the opposite sign (zero pressure). */
 static void disk_kp(const Prop *p, double R, const double *r, double *rigid, double *zero)
 {
     *rigid = *zero = 0;
-    for (int k = 0; k < p->ndisk; k++)
-        for (int img = 0; img < 2; img++) {
-            double d[3] = { r[0] - p->cen[0], r[1] - (k ? -p->cen[1] : p->cen[1]),
-                            r[2] - (img ? 2 * p->h->zw - p->cen[2] : p->cen[2]) };
-            double q = d[0] * d[0] + d[1] * d[1] + d[2] * d[2] + 0.25 * R * R;
-            double kp = (p->ax[0] * d[0] + (img ? -p->ax[2] : p->ax[2]) * d[2]) / (4 * PI * q * sqrt(q) * p->ndisk);
-            *rigid += kp;
-            *zero += img ? -kp : kp;
-        }
+    for (int k = 0; k < 2 * p->ndisk; k++) {
+        int img = k % 2;
+        double d[3] = { r[0] - p->cen[0], r[1] - (k / 2 ? -p->cen[1] : p->cen[1]),
+                        r[2] - (img ? 2 * p->h->zw - p->cen[2] : p->cen[2]) };
+        double q = d[0] * d[0] + d[1] * d[1] + d[2] * d[2] + 0.25 * R * R;
+        double kp = (p->ax[0] * d[0] + (img ? -p->ax[2] : p->ax[2]) * d[2]) / (4 * PI * q * sqrt(q) * p->ndisk);
+        *rigid += kp;
+        *zero += img ? -kp : kp;
+    }
 }
 
-/* The virtual disk's thrust deduction for diameter D, with its block of o. */
-static double disk_t(Prop *p, double D, McPropPoint *o)
+/* The virtual disk's thrust deduction for diameter D: the force of its pressure on the wetted
+ * hull (transom faces left out), per newton of thrust; fills the disk block of o. */
+static double disk_t(const Prop *p, double D, McPropPoint *o)
 {
     const Hull *h = p->h;
-    if (D == p->lastD) {
-        memcpy(&o->TX, &p->last.TX, (char *)(&o->DiskAxisZ + 1) - (char *)&o->TX);
-        o->FactorsFlags = p->last.FactorsFlags;
-        return o->TX + o->TIncl;
-    }
     double R = 0.5 * D, F[2][3] = { { 0 } }, M[2] = { 0 }, excl = 0, gz = h->vcg + p->c->HeaveM;
     for (int k = 0; k < h->nt; k++) {
-        double t[2][3][3], cr[3];
-        int m = clip(p->pv + 3 * h->tri[3 * k], p->pv + 3 * h->tri[3 * k + 1], p->pv + 3 * h->tri[3 * k + 2], h->zw, t);
+        double t[2][3][3], n[3], c[3];
+        int m = clip_face(p->pv, h->tri + 3 * k, h->zw, t);
         for (int j = 0; j < m; j++) {
-            cross_tri(t[j], cr);
-            double a = 0.5 * sqrt(cr[0] * cr[0] + cr[1] * cr[1] + cr[2] * cr[2]), na[3], cc[3];
-            for (int i = 0; i < 3; i++) {
-                na[i] = 0.5 * p->sgn * cr[i];
-                cc[i] = (t[j][0][i] + t[j][1][i] + t[j][2][i]) / 3;
-            }
+            double a = tri_geom(t[j], n, c), na[3] = { 0.5 * p->sgn * n[0], 0.5 * p->sgn * n[1], 0.5 * p->sgn * n[2] };
             if (!(a > 0)) continue;
-            if (h->r.transom && fabs(na[0]) > 0.7 * a && cc[0] < p->xwet + 0.02 * h->r.lwl) {
-                excl += 2 * a;                /* transom faces, both sides */
-                continue;
-            }
+            if (h->r.transom && fabs(na[0]) > 0.7 * a && c[0] < p->xwet + 0.02 * h->r.lwl) { excl += 2 * a; continue; }
             for (int side = -1; side <= 1; side += 2) {
-                double r[3] = { cc[0], side * cc[1], cc[2] }, kp[2];
+                double r[3] = { c[0], side * c[1], c[2] }, kp[2];
                 disk_kp(p, R, r, &kp[0], &kp[1]);
                 for (int s = 0; s < 2; s++) {
                     F[s][0] -= kp[s] * na[0]; F[s][1] -= kp[s] * side * na[1]; F[s][2] -= kp[s] * na[2];
-                    M[s] += kp[s] * ((r[2] - gz) * na[0] - (r[0] - h->lcg) * na[2]);
+                    M[s] += kp[s] * ((r[2] - gz) * na[0] - (r[0] - h->lcg) * na[2]);   /* bow up */
                 }
             }
         }
     }
-    int s = p->planing;
-    o->TRigid = -F[0][0];
-    o->TZero = -F[1][0];
-    o->TX = -F[s][0];
+    int s = p->planing;             /* a planing hull's free surface: zero pressure */
+    o->TRigid = -F[0][0]; o->TZero = -F[1][0]; o->TX = -F[s][0];
     o->TIncl = 1 - cos(p->ang);
     o->FnH = p->depth > 0 ? p->V / sqrt(h->g * p->depth) : NAN;
-    o->DfzPerT = F[s][2];
-    o->DmyPerT = M[s];
+    o->DfzPerT = F[s][2]; o->DmyPerT = M[s];
     o->TransomExcludedM2 = excl;
-    o->DiskDFitM = p->fit;
-    o->HubDepthUsedM = p->depth;
+    o->DiskDFitM = p->fit; o->HubDepthUsedM = p->depth;
     o->DiskCentreX = p->cen[0]; o->DiskCentreY = p->cen[1]; o->DiskCentreZ = p->cen[2];
     o->DiskAxisX = p->ax[0]; o->DiskAxisY = p->ax[1]; o->DiskAxisZ = p->ax[2];
-    o->FactorsFlags = (R > p->depth ? FF_EMERGED : 0) | (R > p->dist ? FF_INTERSECTS : p->dist - R < 0.05 * R ? FF_CLEARANCE : 0)
-                    | (o->FnH > 0.5 && o->FnH < 2 ? FF_TRANSITION : 0);
-    p->lastD = D;
-    p->last = *o;
+    o->FactorsFlags = (R > p->depth ? FF_EMERGED : 0) | (o->FnH > 0.5 && o->FnH < 2 ? FF_TRANSITION : 0)
+                    | (R > p->dist ? FF_INTERSECTS : p->dist - R < 0.05 * R ? FF_CLEARANCE : 0);
     return o->TX + o->TIncl;
 }
 
-/* w, t and eta_R into o (Given, Blount-Fox, Holtrop twin, open stern or single screw); tdisk is
- * the virtual disk's t, NaN without one. */
+/* w, t and eta_R into o: given, Blount-Fox (planing), Holtrop twin screw, open stern or single
+ * screw; tdisk is the virtual disk's t, NaN without one. */
 static void factors(const Prop *p, double D, double PD, double ear, double tdisk, McPropPoint *o)
 {
     const Rest *r = &p->h->r;
-    double cb = r->cb, lcb = 100 * (r->lcb - r->xmid) / r->lwl, w, t, e;
-    double k = clampd(-0.095 + 25.6 * cb / (sq(r->lwl / r->bwl) * sqrt(r->bwl / r->draft)), 0, 0.5);
-    double cv = (1 + k) * ittc57(p->V * r->lwl / p->h->nu), dbt = D / sqrt(r->bwl * r->draft);
-    int method, flags = o->FactorsFlags & ~(FF_OUTSIDE | FF_CLAMPED);
-    if (!p->c->EstimateFactors) {
-        method = 5; w = p->c->W; t = p->c->T; e = p->c->EtaR;
-    } else {
+    double cb = r->cb, lcb = 100 * (r->lcb - r->xmid) / r->lwl, w = p->c->W, t = p->c->T, e = p->c->EtaR;
+    double cv = (1 + r->k) * ittc57(p->V * r->lwl / p->h->nu), dbt = D / sqrt(r->bwl * r->draft);
+    int method = 5, flags = o->FactorsFlags & ~(FF_OUTSIDE | FF_CLAMPED);
+    if (p->c->EstimateFactors) {
         if (p->planing) {
             double f = p->V / sqrt(p->h->g * cbrt(r->vol));
             if (f < 1 || f > 4) flags |= FF_OUTSIDE;
             f = clampd(f, 1, 4);
             method = 3; w = 0.02 + 0.01 * (f - 1); t = 0.04 + 0.02 * (f - 1); e = 0.95;
         } else if (p->perhull >= 2) {
-            method = 2;
-            w = 0.3095 * cb + 10 * cv * cb - 0.23 * dbt;
-            t = 0.325 * cb - 0.1885 * dbt;
+            method = 2; w = 0.3095 * cb + 10 * cv * cb - 0.23 * dbt; t = 0.325 * cb - 0.1885 * dbt;
             e = 0.9737 + 0.111 * (cb - 0.0225 * lcb) - 0.06325 * PD;
         } else if (p->c->OpenStern) {
             method = 4; w = 0.3 * cb + 10 * cv * cb - 0.1; t = 0.1; e = 0.98;
         } else {
-            method = 1; w = 0.5 * cb - 0.05; t = 0.6 * w;
-            e = 0.9922 - 0.05908 * ear + 0.07424 * (cb - 0.0225 * lcb);
+            method = 1; w = 0.5 * cb - 0.05; t = 0.6 * w; e = 0.9922 - 0.05908 * ear + 0.07424 * (cb - 0.0225 * lcb);
         }
         if (!isnan(tdisk)) { method = 6; t = tdisk; }
         if (w != clampd(w, 0, 0.6) || t != clampd(t, 0, 0.5) || e != clampd(e, 0.85, 1.15)) flags |= FF_CLAMPED;
@@ -1069,7 +948,8 @@ static void factors(const Prop *p, double D, double PD, double ear, double tdisk
     o->FactorsFlags = flags;
 }
 
-/* Open water, linear in J (B-series-like, not the Wageningen polynomials). */
+/* Open water linear in J, B-series-like (not the Wageningen polynomials): the torque is fitted so
+ * that the best efficiency runs from about 0.53 at P/D 0.5 to 0.72 at P/D 1.4. */
 static double kt_of(double J, double PD, double ear)
 {
     return (0.5 * PD - 0.05) * (1 + 0.1 * (ear - 0.55)) * (1 - J / (1.05 * PD + 0.05));
@@ -1077,18 +957,24 @@ static double kt_of(double J, double PD, double ear)
 
 static double kq_of(double J, double PD, double ear, int Z)
 {
-    return (0.085 * PD - 0.015) * (1 + 0.25 * (ear - 0.55)) * (1 + 0.03 * (Z - 4)) * (1 - J / (1.05 * PD + 0.15));
+    return 0.072 * PD * PD * (1 + 0.25 * (ear - 0.55)) * (1 + 0.03 * (Z - 4)) * (1 - J / (1.05 * PD + 0.15));
 }
 
-static double sigma_p(const Prop *p) { return P_ATM + p->h->rho * p->h->g * p->hub - P_VAP; }
+static double sigma_p(const Prop *p) { return 101325.0 + p->h->rho * p->h->g * p->hub - 1700.0; }
 static double thrust1(const Prop *p, double t) { return p->R / ((1 - t) * p->c->NProps); }
 static double keller(const Prop *p, double D, double T1) { return (1.3 + 0.3 * p->Z) * T1 / (sigma_p(p) * D * D) + p->c->KellerK; }
 
+static void ear_range(int Z, double *lo, double *hi)
+{
+    static const double r[6][2] = { { 0.30, 0.38 }, { 0.35, 0.80 }, { 0.40, 1.00 }, { 0.45, 1.05 }, { 0.50, 0.80 }, { 0.55, 0.85 } };
+    *lo = r[Z - 2][0];
+    *hi = r[Z - 2][1];
+}
+
+/* Every field NaN or zero, except the blade count. */
 static void blank(McPropPoint *o, int Z)
 {
-    uint32_t size = o->StructSize;
-    memset(o, 0, sizeof *o);
-    o->StructSize = size;
+    CLEAR(o);
     o->Blades = Z;
     for (double *d = &o->DiameterM; d <= &o->DiskAxisZ; d++) *d = NAN;
 }
@@ -1102,9 +988,9 @@ static void finish(const Prop *p, double D, double PD, double ear, double J, McP
     o->Kq = kq_of(J, PD, ear, p->Z);
     o->Eta0 = J * o->Kt / (2 * PI * o->Kq);
     o->Rpm = 60 * n;
-    o->ThrustN = T1;
+    o->ThrustN = T1;                                            /* per propeller */
     o->VAdvance = VA;
-    o->TorqueNm = o->Kq * rho * n * n * pow(D, 5) / o->EtaR;     /* per shaft */
+    o->TorqueNm = o->Kq * rho * n * n * pow(D, 5) / o->EtaR;    /* per shaft */
     o->PowerW = p->c->NProps * 2 * PI * n * o->TorqueNm;        /* all propellers */
     o->KellerEar = keller(p, D, T1);
     o->Sigma07 = sigma_p(p) / (0.5 * rho * (VA * VA + sq(0.7 * PI * n * D)));
@@ -1112,10 +998,10 @@ static void finish(const Prop *p, double D, double PD, double ear, double J, McP
     o->Flags |= (ear < o->KellerEar ? F_KELLER : 0) | (o->Rn075 < 2e6 ? F_LOW_RN : 0);
 }
 
-static int check_point(const McPropPoint *o)
+static int check_point(McPropPoint *o)
 {
     if (!o) return fail(MC_E_ARG, "The propeller record is null.");
-    if (o->StructSize < sizeof *o) return fail(MC_E_ABI, "The propeller record is smaller than this library's.");
+    CHECK_SIZE(o, "propeller");
     return MC_OK;
 }
 
@@ -1131,12 +1017,12 @@ MC_API int mc_prop_operate(void *hull, const McPropCase *c, int Z, double D, dou
     o->DiameterM = D; o->PitchRatio = PD; o->Ear = ear;
     factors(&p, D, PD, ear, p.disk ? disk_t(&p, D, o) : NAN, o);
     free(p.pv);
-    double VA = p.V * (1 - o->W), T1 = thrust1(&p, o->T), J0 = 1.05 * PD + 0.05, lo = 0.05, hi = J0;
+    double VA = p.V * (1 - o->W), T1 = thrust1(&p, o->T), lo = 0.05, hi = 1.05 * PD + 0.05;
     o->ThrustN = T1; o->VAdvance = VA; o->KellerEar = keller(&p, D, T1);
     if (p.disk && D > p.fit) o->Flags |= F_DISK_MISFIT;
     if (!(VA > 0) || !(T1 > 0)) { o->Flags |= F_INFEASIBLE; return MC_OK; }
-    double target = T1 / (p.h->rho * D * D * VA * VA);          /* Kt/J^2 falls with J */
-    if (J0 <= lo || kt_of(lo, PD, ear) / (lo * lo) < target) { o->Flags |= F_INFEASIBLE | F_SEARCH_BOUND; return MC_OK; }
+    double target = T1 / (p.h->rho * D * D * VA * VA);          /* Kt/J^2, which falls with J */
+    if (hi <= lo || kt_of(lo, PD, ear) / (lo * lo) < target) { o->Flags |= F_INFEASIBLE | F_SEARCH_BOUND; return MC_OK; }
     for (int i = 0; i < 100; i++) {
         double J = 0.5 * (lo + hi);
         if (kt_of(J, PD, ear) / (J * J) > target) lo = J; else hi = J;
@@ -1146,13 +1032,13 @@ MC_API int mc_prop_operate(void *hull, const McPropCase *c, int Z, double D, dou
 }
 
 /* One design candidate at n rev/s and diameter D: 0 if usable, else the flag saying why not. */
-static int candidate(Prop *p, double n, double D, double dmax, int check_j, McPropPoint *o)
+static int candidate(const Prop *p, double n, double D, double dmax, int check_j, McPropPoint *o)
 {
-    double lo = 0.5, hi = 1.4, elo, ehi;
+    double lo = 0.5, hi = 1.4, elo, ehi, td = NAN;
     blank(o, p->Z);
     if (dmax > 0 && D > dmax * (1 + 1e-9)) return F_D_LIMIT;
     if (p->disk && D > p->fit) return F_DISK_MISFIT;
-    double td = p->disk ? disk_t(p, D, o) : NAN;
+    if (p->disk) td = disk_t(p, D, o);
     factors(p, D, 1.0, 0.55, td, o);
     double T1 = thrust1(p, o->T), J = p->V * (1 - o->W) / (n * D), target = T1 / (p->h->rho * n * n * pow(D, 4));
     if (check_j && (J < 0.05 || J > 1.8)) return F_SEARCH_BOUND;
@@ -1161,32 +1047,32 @@ static int candidate(Prop *p, double n, double D, double dmax, int check_j, McPr
     if (kel > ehi) return F_KELLER_SERIES;
     if (!(T1 > 0) || kt_of(J, lo, ear) > target || kt_of(J, hi, ear) < target) return F_NO_PITCH;
     for (int i = 0; i < 60; i++) {                              /* Kt rises with P/D */
-        double PD = 0.5 * (lo + hi);
-        if (kt_of(J, PD, ear) < target) lo = PD; else hi = PD;
+        if (kt_of(J, 0.5 * (lo + hi), ear) < target) lo = 0.5 * (lo + hi); else hi = 0.5 * (lo + hi);
     }
     factors(p, D, 0.5 * (lo + hi), ear, td, o);
     finish(p, D, 0.5 * (lo + hi), ear, J, o);
     return 0;
 }
 
-/* The least-power candidate over J = 0.05-1.8: at a fixed rpm (D from J) or a fixed D (rpm from J). */
+/* The least-power candidate over J = 0.05-1.8 in steps of 0.01: at a fixed rpm (D from J; plus
+ * D = dmax when a limit is set) or at a fixed diameter (rpm from J, when rpm is 0). */
 static int design(void *hull, const McPropCase *c, int Z, double rpm, double dmax, McPropPoint *o)
 {
     Prop p;
-    McPropPoint cur = { sizeof cur }, best = { sizeof best };
+    McPropPoint cur = { .StructSize = sizeof cur }, best = { .StructSize = sizeof best };
     int rc = check_point(o), have = 0, why = 0, fixed_d = !(rpm > 0);
     double elo, ehi;
     if (rc || (rc = prop_setup(hull, c, Z, 0, &p))) return rc;
     for (int k = 0; k <= 175 + (dmax > 0 && !fixed_d); k++) {
         double J = 0.05 + 0.01 * k, D = dmax, n = rpm / 60;
         if (k == 176) {
-            rc = candidate(&p, n, dmax, dmax, 1, &cur);          /* the largest diameter allowed */
+            rc = candidate(&p, n, dmax, dmax, 1, &cur);
         } else if (fixed_d) {
             factors(&p, D, 1.0, 0.55, NAN, &cur);
             rc = candidate(&p, p.V * (1 - cur.W) / (J * D), D, dmax, 0, &cur);
         } else {
             D = p.V / (n * J);
-            for (int it = 0; it < 3; it++) {                    /* w may depend on D */
+            for (int it = 0; it < 3; it++) {                    /* the wake fraction may depend on D */
                 factors(&p, D, 1.0, 0.55, NAN, &cur);
                 D = p.V * (1 - cur.W) / (n * J);
             }
@@ -1196,27 +1082,26 @@ static int design(void *hull, const McPropCase *c, int Z, double rpm, double dma
         if (!rc && isfinite(cur.PowerW) && (!have || cur.PowerW < best.PowerW)) { best = cur; have = 1; }
     }
     free(p.pv);
-    uint32_t size = o->StructSize;
+    blank(o, Z);
     if (!have) {
-        blank(o, Z);
         o->Flags = F_INFEASIBLE | why;
         o->DiameterM = dmax > 0 ? dmax : NAN;
         return MC_OK;
     }
+    best.StructSize = o->StructSize;
     *o = best;
-    o->StructSize = size;
     ear_range(Z, &elo, &ehi);
     if (o->J < 0.05 + 1e-6 || o->J > 1.8 - 1e-6) o->Flags |= F_SEARCH_BOUND;
     if (dmax > 0 && o->DiameterM >= 0.995 * dmax) o->Flags |= F_D_LIMIT;
     if (o->PitchRatio < 0.505 || o->PitchRatio > 1.395) o->Flags |= F_PITCH_BOUND;
-    if (o->Ear > 0.97 * ehi) o->Flags |= F_EAR_BOUND;            /* cavitation sets the design */
+    if (o->Ear > 0.97 * ehi) o->Flags |= F_EAR_BOUND;          /* cavitation, not efficiency, sets it */
     return MC_OK;
 }
 
 MC_API int mc_prop_design_rpm(void *hull, const McPropCase *c, int Z, double rpm, double dmax, McPropPoint *o)
 {
     if (!(rpm > 0) || !isfinite(rpm) || !(dmax >= 0) || !isfinite(dmax))
-        return fail(MC_E_ARG, "The rpm must be positive and the largest diameter 0 (none) or more.");
+        return fail(MC_E_ARG, "The rpm must be positive and the largest diameter 0 (no limit) or more.");
     return design(hull, c, Z, rpm, dmax, o);
 }
 
@@ -1226,8 +1111,9 @@ MC_API int mc_prop_design_diameter(void *hull, const McPropCase *c, int Z, doubl
     return design(hull, c, Z, 0, dmax, o);
 }
 
-MC_API int mc_prop_disk_pressure(void *hull, const McPropCase *c, double D, const double *xyz, int n,
-                                 double *kp, double *centre)
+/* The disk pressure per newton of thrust at posed-frame points, and the disk's rest centre. */
+MC_API int mc_prop_disk_pressure(void *hull, const McPropCase *c, double D, const double *xyz, int n, double *kp,
+                                 double *centre)
 {
     Prop p;
     int rc;
@@ -1245,52 +1131,45 @@ MC_API int mc_prop_disk_pressure(void *hull, const McPropCase *c, double D, cons
     return MC_OK;
 }
 
-/* The hull's flow across the propeller disc, as fractions of the speed. */
+/* The hull's potential flow across the propeller disc at the posed rest centre, as fractions of
+ * the speed; point k = i * nth + j at radius i and angle j (from +z towards +y). */
 MC_API int mc_propeller_wake(void *hull, double V, double heave, double trim, const double *cref, double dhub,
                              double dprop, int nr, int nth, int local, double *axial, double *radial,
                              double *tangential, McWake *wk)
 {
     const Hull *h = hull;
-    int rc = check_hull(h, 1);
-    if (rc || (rc = check_pose(V, heave, trim))) return rc;
+    int rc = check_pose(h, V, heave, trim), bad = 0;
+    if (rc) return rc;
     if (!(V > 0)) return fail(MC_E_ARG, "The wake needs a positive speed.");
     if (!cref || !all_finite(cref, 3) || !(dhub >= 0) || !(dprop > dhub) || !isfinite(dprop) || nr < 2 || nth < 3)
         return fail(MC_E_ARG, "The disc needs a finite centre, 0 <= hub < diameter, 2+ radii and 3+ angles.");
     if (!axial || !radial || !tangential || !wk) return fail(MC_E_ARG, "An output array is null.");
-    if (wk->StructSize < sizeof *wk) return fail(MC_E_ABI, "The wake record is smaller than this library's.");
-    double *v = malloc(sizeof(double) * 3 * (size_t)h->nv), c[3];
-    Field f;
-    if (!v) return fail(MC_E_NOMEM, "Out of memory for the posed hull.");
-    pose_vertices(h, heave, trim, v);
-    pose_point(h, heave, trim, cref, c);
-    rc = build_field(h, v, V, !local, &f);
-    free(v);
-    if (rc) return rc;
+    CHECK_SIZE(wk, "wake");
+    double c[3], *pts = malloc(sizeof(double) * 3 * (size_t)nr * nth), *u = malloc(sizeof(double) * 3 * (size_t)nr * nth);
+    if (!pts || !u) { free(pts); free(u); return fail(MC_E_NOMEM, "Out of memory for the wake grid."); }
+    pose(h, heave, trim, cref, 1, c);
+    for (int k = 0; k < nr * nth; k++) {
+        double r = 0.5 * dhub + 0.5 * (dprop - dhub) * (k / nth) / (nr - 1), th = 2 * PI * (k % nth) / nth;
+        pts[3 * k] = c[0]; pts[3 * k + 1] = c[1] + r * sin(th); pts[3 * k + 2] = c[2] + r * cos(th);
+    }
+    rc = flow_at(h, V, heave, trim, pts, nr * nth, !local, NULL, u);
     double sw = 0, sa = 0, sr = 0, st = 0, amin = HUGE_VAL, amax = -HUGE_VAL;
-    int bad = 0;
-    for (int i = 0; i < nr; i++)
-        for (int j = 0; j < nth; j++) {
-            int k = i * nth + j;
-            double r = 0.5 * dhub + 0.5 * (dprop - dhub) * i / (nr - 1), th = 2 * PI * j / nth;
-            double pt[3] = { c[0], c[1] + r * sin(th), c[2] + r * cos(th) }, u[3];
-            velocity(&f, V, pt, u);
-            axial[k] = -u[0] / V;
-            radial[k] = (u[1] * sin(th) + u[2] * cos(th)) / V;
-            tangential[k] = (u[1] * cos(th) - u[2] * sin(th)) / V;
-            bad |= !isfinite(axial[k]) || !isfinite(radial[k]) || !isfinite(tangential[k]);
-            sw += r; sa += r * axial[k]; sr += sq(radial[k]); st += sq(tangential[k]);
-            amin = fmin(amin, axial[k]); amax = fmax(amax, axial[k]);
-        }
-    free(f.s);
-    uint32_t size = wk->StructSize;
-    memset(wk, 0, sizeof *wk);
-    wk->StructSize = size;
-    wk->MeanAxial = sa / sw;
-    wk->AxialMin = amin;
-    wk->AxialMax = amax;
+    for (int k = 0; k < nr * nth && !rc; k++) {
+        double r = 0.5 * dhub + 0.5 * (dprop - dhub) * (k / nth) / (nr - 1), th = 2 * PI * (k % nth) / nth;
+        axial[k] = -u[3 * k] / V;
+        radial[k] = (u[3 * k + 1] * sin(th) + u[3 * k + 2] * cos(th)) / V;
+        tangential[k] = (u[3 * k + 1] * cos(th) - u[3 * k + 2] * sin(th)) / V;
+        bad |= !isfinite(axial[k]) || !isfinite(radial[k]) || !isfinite(tangential[k]);
+        sw += r; sa += r * axial[k]; sr += sq(radial[k]); st += sq(tangential[k]);
+        amin = fmin(amin, axial[k]); amax = fmax(amax, axial[k]);
+    }
+    free(pts);
+    free(u);
+    if (rc) return rc;
+    CLEAR(wk);
+    wk->MeanAxial = sa / sw; wk->AxialMin = amin; wk->AxialMax = amax;
     wk->NonUniformity = (amax - amin) / wk->MeanAxial;
-    wk->RadialRms = sqrt(sr / (nr * nth));
-    wk->SwirlRms = sqrt(st / (nr * nth));
+    wk->RadialRms = sqrt(sr / (nr * nth)); wk->SwirlRms = sqrt(st / (nr * nth));
     wk->CentreX = c[0]; wk->CentreY = c[1]; wk->CentreZ = c[2];
     wk->WaterlineZ = h->zw;
     wk->Flags = (c[2] + 0.5 * dprop > h->zw ? 1 : 0) | (bad ? 2 : 0);
