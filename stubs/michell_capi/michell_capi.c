@@ -31,7 +31,6 @@
 
 #define MC_ABI_VERSION 9
 #define PI 3.14159265358979323846
-#define NBIN 64                     /* stations of the wetted-beam table */
 #define LUMP_X 48                   /* source lumps along the hull ... */
 #define LUMP_Z 6                    /* ... and in depth */
 
@@ -116,23 +115,20 @@ typedef struct {                    /* sums over the part of a mesh below zw, fo
     double vol, mx, mz, area, awp, sgn;   /* volume, its moments, wetted and waterplane areas */
     double wx0, wx1, wy;                  /* waterline cut: x range and largest y */
     double x0, x1, z0, y1;                /* submerged part: x range, lowest z, largest y */
-    double bx0, bdx, b[NBIN];             /* wetted beam per station */
 } Wet;
 
-/* The part of triangle (a, b, c) with z <= zw (Sutherland-Hodgman), fanned into t. */
-static int clip(const double *a, const double *b, const double *c, double zw, double t[2][3][3])
+/* The part of face f of the vertices v with z <= zw (Sutherland-Hodgman), fanned into t. */
+static int clip(const double *v, const int *f, double zw, double t[2][3][3])
 {
-    const double *p[3] = { a, b, c };
+    const double *p[3] = { v + 3 * f[0], v + 3 * f[1], v + 3 * f[2] };
     double poly[4][3];
     int n = 0;
     for (int i = 0; i < 3; i++) {
-        const double *u = p[i], *v = p[(i + 1) % 3];
-        int iu = u[2] <= zw, iv = v[2] <= zw;
-        if (iu) memcpy(poly[n++], u, sizeof poly[0]);
-        if (iu != iv) {
-            double s = (zw - u[2]) / (v[2] - u[2]);
-            poly[n][0] = u[0] + s * (v[0] - u[0]); poly[n][1] = u[1] + s * (v[1] - u[1]); poly[n][2] = zw;
-            n++;
+        const double *a = p[i], *b = p[(i + 1) % 3];
+        if (a[2] <= zw) memcpy(poly[n++], a, sizeof poly[0]);
+        if ((a[2] <= zw) != (b[2] <= zw)) {
+            double s = (zw - a[2]) / (b[2] - a[2]);
+            poly[n][0] = a[0] + s * (b[0] - a[0]); poly[n][1] = a[1] + s * (b[1] - a[1]); poly[n++][2] = zw;
         }
     }
     for (int k = 0; k + 2 < n; k++) {
@@ -141,11 +137,6 @@ static int clip(const double *a, const double *b, const double *c, double zw, do
         memcpy(t[k][2], poly[k + 2], sizeof poly[0]);
     }
     return n < 3 ? 0 : n - 2;
-}
-
-static int clip_face(const double *v, const int *f, double zw, double t[2][3][3])
-{
-    return clip(v + 3 * f[0], v + 3 * f[1], v + 3 * f[2], zw, t);
 }
 
 /* Twice the area vector of a triangle, its area and its centroid. */
@@ -162,26 +153,22 @@ static double tri_geom(const double p[3][3], double *n, double *c)
 
 /* Volume and moments by the divergence theorem on (0, 0, z - zw) and its moments: the waterplane
  * and the centreplane carry no flux, so an open half mesh integrates correctly. */
-static void wet_sums(const double *v, const int *tri, int nt, double zw, double bx0, double bx1, Wet *w)
+static void wet_sums(const Hull *h, const double *v, double zw, Wet *w)
 {
     memset(w, 0, sizeof *w);
     w->wx0 = w->x0 = w->z0 = HUGE_VAL;
     w->wx1 = w->x1 = -HUGE_VAL;
-    w->bx0 = bx0;
-    w->bdx = bx1 > bx0 ? (bx1 - bx0) / NBIN : 1.0;
-    for (int k = 0; k < nt; k++) {
+    for (int k = 0; k < h->nt; k++) {
         double t[2][3][3], n[3], c[3];
-        int m = clip_face(v, tri + 3 * k, zw, t);
+        int m = clip(v, h->tri + 3 * k, zw, t);
         for (int j = 0; j < m; j++) {
             const double (*p)[3] = t[j];
-            double a = tri_geom(p, n, c), nza = 0.5 * n[2], sx = 0, sg = 0, sxg = 0, sz2 = 0, ty = 0;
-            double tx0 = HUGE_VAL, tx1 = -HUGE_VAL;
+            double a = tri_geom(p, n, c), nza = 0.5 * n[2], sx = 0, sg = 0, sxg = 0, sz2 = 0;
             if (!(a > 0)) continue;
             for (int i = 0; i < 3; i++) {
                 double x = p[i][0], y = p[i][1], z = p[i][2];
                 sx += x; sg += z - zw; sxg += x * (z - zw); sz2 += z * z + z * p[(i + 1) % 3][2];
                 w->x0 = fmin(w->x0, x); w->x1 = fmax(w->x1, x); w->z0 = fmin(w->z0, z); w->y1 = fmax(w->y1, y);
-                tx0 = fmin(tx0, x); tx1 = fmax(tx1, x); ty = fmax(ty, y);
                 if (z == zw) {
                     w->nwl++;
                     w->wx0 = fmin(w->wx0, x); w->wx1 = fmax(w->wx1, x); w->wy = fmax(w->wy, y);
@@ -192,8 +179,6 @@ static void wet_sums(const double *v, const int *tri, int nt, double zw, double 
             w->mz += nza * (sz2 / 6.0 - zw * zw) / 2.0;        /* n_z integral of (z^2 - zw^2)/2 */
             w->area += a;
             w->awp += nza;
-            for (int i = (int)fmax(0, floor((tx0 - bx0) / w->bdx)); i <= floor((tx1 - bx0) / w->bdx) && i < NBIN; i++)
-                w->b[i] = fmax(w->b[i], 2 * ty);
             w->nsub++;
         }
     }
@@ -201,12 +186,6 @@ static void wet_sums(const double *v, const int *tri, int nt, double zw, double 
     w->vol *= 2 * w->sgn; w->mx *= 2 * w->sgn; w->mz *= 2 * w->sgn;
     w->area *= 2;
     w->awp = 2 * fabs(w->awp);
-}
-
-static double beam_at(const Wet *w, double x)
-{
-    int i = (int)floor((x - w->bx0) / w->bdx);
-    return w->b[i < 0 ? 0 : i >= NBIN ? NBIN - 1 : i];
 }
 
 /* Deadrise at the LCB section (the bottom's rise from the keel to half the section's half beam),
@@ -217,7 +196,7 @@ static void rest_shape(const Hull *h, Rest *r, double xaft)
     for (int pass = 0; pass < 2; pass++)
         for (int k = 0; k < h->nt; k++) {
             double t[2][3][3];
-            int m = clip_face(h->xyz, h->tri + 3 * k, h->zw, t);
+            int m = clip(h->xyz, h->tri + 3 * k, h->zw, t);
             for (int j = 0; j < m; j++) {
                 double s[4];
                 int ns = 0;
@@ -246,7 +225,7 @@ static void rest_compute(Hull *h)
     Wet w;
     memset(r, 0, sizeof *r);
     if (!h->has_wl) return;
-    wet_sums(h->xyz, h->tri, h->nt, h->zw, h->xmin, h->xmax, &w);
+    wet_sums(h, h->xyz, h->zw, &w);
     if (w.nsub == 0 || !(w.vol > 1e-12 * (h->xmax - h->xmin) * (h->zmax - h->zmin) * fmax(h->ymax, 1e-3))) return;
     int cut = w.nwl > 1 && w.wx1 > w.wx0;
     r->ok = 1;
@@ -285,6 +264,8 @@ static double *posed(const Hull *h, double heave, double trim)
     return v;
 }
 
+#define TRY(call) do { int rc_ = (call); if (rc_) return rc_; } while (0)
+
 static int check_hull(const Hull *h, int need_final)
 {
     if (!h) return fail(MC_E_ARG, "The hull handle is null.");
@@ -295,8 +276,7 @@ static int check_hull(const Hull *h, int need_final)
 
 static int check_pose(const Hull *h, double V, double heave, double trim)
 {
-    int rc = check_hull(h, 1);
-    if (rc) return rc;
+    TRY(check_hull(h, 1));
     if (!(V >= 0) || !isfinite(V)) return fail(MC_E_ARG, "The speed must be 0 or more m/s.");
     if (!isfinite(heave) || !isfinite(trim)) return fail(MC_E_ARG, "The heave and trim must be finite.");
     return MC_OK;
@@ -381,16 +361,15 @@ MC_API int mc_hull_float_to_mass(void *hull, double mass, double *waterline)
 {
     Hull *h = hull;
     Wet w;
-    int rc = check_hull(h, 0);
-    if (rc) return rc;
+    TRY(check_hull(h, 0));
     if (!waterline) return fail(MC_E_ARG, "The waterline output pointer is null.");
     if (!(mass > 0) || !isfinite(mass)) return fail(MC_E_ARG, "The mass must be a positive number of kg.");
-    wet_sums(h->xyz, h->tri, h->nt, h->zmax, h->xmin, h->xmax, &w);
+    wet_sums(h, h->xyz, h->zmax, &w);
     if (h->rho * w.vol < mass)
         return fail(MC_E_NOSOLN, "The hull cannot float %.1f kg: submerged to its top it holds at most %.1f kg.", mass, h->rho * w.vol);
     double lo = h->zmin, hi = h->zmax;
     for (int i = 0; i < 80 && hi - lo > 1e-10 * (h->zmax - h->zmin); i++) {
-        wet_sums(h->xyz, h->tri, h->nt, 0.5 * (lo + hi), h->xmin, h->xmax, &w);
+        wet_sums(h, h->xyz, 0.5 * (lo + hi), &w);
         if (h->rho * w.vol < mass) lo = 0.5 * (lo + hi); else hi = 0.5 * (lo + hi);
     }
     h->zw = *waterline = 0.5 * (lo + hi);
@@ -402,8 +381,7 @@ MC_API int mc_hull_float_to_mass(void *hull, double mass, double *waterline)
 MC_API int mc_hull_set_waterline(void *hull, double z)
 {
     Hull *h = hull;
-    int rc = check_hull(h, 0);
-    if (rc) return rc;
+    TRY(check_hull(h, 0));
     if (!isfinite(z)) return fail(MC_E_ARG, "The waterline height is not a finite number.");
     h->zw = z;
     h->has_wl = 1;
@@ -414,8 +392,7 @@ MC_API int mc_hull_set_waterline(void *hull, double z)
 MC_API int mc_hull_set_form(void *hull, int form)
 {
     Hull *h = hull;
-    int rc = check_hull(h, 0);
-    if (rc) return rc;
+    TRY(check_hull(h, 0));
     if (form < 0 || form > 2) return fail(MC_E_ARG, "Unknown hull form %d (0 automatic, 1 planing, 2 displacement).", form);
     h->form = form;
     rest_compute(h);
@@ -425,8 +402,7 @@ MC_API int mc_hull_set_form(void *hull, int form)
 MC_API int mc_hull_set_catamaran(void *hull, double separation)
 {
     Hull *h = hull;
-    int rc = check_hull(h, 0);
-    if (rc) return rc;
+    TRY(check_hull(h, 0));
     if (!(separation >= 0) || !isfinite(separation)) return fail(MC_E_ARG, "The catamaran spacing must be 0 or more metres.");
     h->sep = separation;
     return MC_OK;
@@ -435,8 +411,7 @@ MC_API int mc_hull_set_catamaran(void *hull, double separation)
 MC_API int mc_hull_finalise(void *hull, double lcg, double vcg)
 {
     Hull *h = hull;
-    int rc = check_hull(h, 0);
-    if (rc) return rc;
+    TRY(check_hull(h, 0));
     if (!h->has_wl) return fail(MC_E_STATE, "The hull has no waterline yet: float it to a mass or set the waterline.");
     if (!isfinite(lcg) || !isfinite(vcg)) return fail(MC_E_ARG, "The centre of gravity is not finite.");
     rest_compute(h);
@@ -450,8 +425,7 @@ MC_API int mc_hull_finalise(void *hull, double lcg, double vcg)
 MC_API int mc_hull_hydrostatics(void *hull, McHydro *o)
 {
     const Hull *h = hull;
-    int rc = check_hull(h, 0);
-    if (rc) return rc;
+    TRY(check_hull(h, 0));
     const Rest *r = &h->r;
     if (!o) return fail(MC_E_ARG, "The hydrostatics record is null.");
     CHECK_SIZE(o, "hydrostatics");
@@ -531,7 +505,7 @@ static void at_heave(const Run *u, double trim, double heave, State *s)
 {
     const Hull *h = u->h;
     Wet w;
-    wet_sums(u->v, h->tri, h->nt, h->zw - heave, u->px0, u->px1, &w);
+    wet_sums(h, u->v, h->zw - heave, &w);
     s->heave = heave;
     s->B = h->rho * h->g * w.vol;
     s->xB = w.vol > 0 ? w.mx / w.vol : h->lcg;
@@ -650,7 +624,7 @@ static int build_field(const Hull *h, const double *v, double V, int lump, Field
     Wet w;
     double zw = h->zw, cell[LUMP_X * LUMP_Z][4] = { { 0 } };
     int nb = 0, copies = h->sep > 0 ? 4 : 2;
-    wet_sums(v, h->tri, h->nt, zw, h->xmin, h->xmax, &w);
+    wet_sums(h, v, zw, &w);
     memset(f, 0, sizeof *f);
     f->eps = 0.02 * h->r.lwl;
     if (w.nsub == 0) return MC_OK;
@@ -660,7 +634,7 @@ static int build_field(const Hull *h, const double *v, double V, int lump, Field
     f->dx = lx / LUMP_X;
     for (int k = 0; k < h->nt; k++) {
         double t[2][3][3], n[3], c[3];
-        int m = clip_face(v, h->tri + 3 * k, zw, t);
+        int m = clip(v, h->tri + 3 * k, zw, t);
         for (int j = 0; j < m; j++) {
             double a = tri_geom(t[j], n, c), ms = V * w.sgn * n[0];
             if (!(a > 0)) continue;
@@ -710,8 +684,7 @@ static int flow_at(const Hull *h, double V, double heave, double trim, const dou
 MC_API int mc_hull_posed_vertices(void *hull, double heave, double trim, double *xyz, double *waterline)
 {
     const Hull *h = hull;
-    int rc = check_pose(h, 0, heave, trim);
-    if (rc) return rc;
+    TRY(check_pose(h, 0, heave, trim));
     if (!xyz || !waterline) return fail(MC_E_ARG, "An output array is null.");
     pose(h, heave, trim, h->xyz, h->nv, xyz);
     *waterline = h->zw;
@@ -722,8 +695,7 @@ MC_API int mc_hull_flow_at_vertices(void *hull, double V, double heave, double t
                                     double *waterline)
 {
     const Hull *h = hull;
-    int rc = check_pose(h, V, heave, trim);
-    if (rc) return rc;
+    TRY(check_pose(h, V, heave, trim));
     if (!xyz || !uvw || !waterline) return fail(MC_E_ARG, "An output array is null.");
     *waterline = h->zw;
     return flow_at(h, V, heave, trim, NULL, h->nv, 1, xyz, uvw);
@@ -733,8 +705,7 @@ MC_API int mc_flow_at_points(void *hull, double V, double heave, double trim, co
                              double *uvw, double *waterline)
 {
     const Hull *h = hull;
-    int rc = check_pose(h, V, heave, trim);
-    if (rc) return rc;
+    TRY(check_pose(h, V, heave, trim));
     if (n < 0 || (n > 0 && (!xyz || !uvw))) return fail(MC_E_ARG, "The points or the velocity array are null.");
     if (!all_finite(xyz, 3L * n)) return fail(MC_E_ARG, "A point coordinate is not finite.");
     if (waterline) *waterline = h->zw;
@@ -749,8 +720,7 @@ MC_API int mc_wave_elevation(void *hull, double V, double heave, double trim, co
 {
     const Hull *h = hull;
     Field f;
-    int rc = check_pose(h, V, heave, trim);
-    if (rc) return rc;
+    TRY(check_pose(h, V, heave, trim));
     if (nx < 0 || ny < 0 || (nx > 0 && ny > 0 && (!xs || !ys || !z)) || !waterline)
         return fail(MC_E_ARG, "The grid or its output array is null.");
     if (!all_finite(xs, nx) || !all_finite(ys, ny)) return fail(MC_E_ARG, "A grid coordinate is not finite.");
@@ -758,7 +728,7 @@ MC_API int mc_wave_elevation(void *hull, double V, double heave, double trim, co
     if (!(V > 0)) { memset(z, 0, sizeof(double) * (size_t)nx * ny); return MC_OK; }
     double *v = posed(h, heave, trim);
     if (!v) return MC_E_NOMEM;
-    rc = build_field(h, v, V, 1, &f);
+    int rc = build_field(h, v, V, 1, &f);
     free(v);
     if (rc) return rc;
     double k0 = h->g / (V * V), kb = k0 * h->r.draft / LUMP_Z, tw = tan(rad(19.47));
@@ -787,14 +757,13 @@ MC_API int mc_planing_load(void *hull, double V, double heave, double trim, int 
 {
     const Hull *h = hull;
     Wet w;
-    int rc = check_pose(h, V, heave, trim);
-    if (rc) return rc;
+    TRY(check_pose(h, V, heave, trim));
     if (!out || !nout || nb < 1) return fail(MC_E_ARG, "The load array is null or asks for no bins.");
     *nout = 0;
     double *v = posed(h, heave, trim), x0 = HUGE_VAL, x1 = -HUGE_VAL;
     if (!v) return MC_E_NOMEM;
     for (int i = 0; i < h->nv; i++) { x0 = fmin(x0, v[3 * i]); x1 = fmax(x1, v[3 * i]); }
-    wet_sums(v, h->tri, h->nt, h->zw, x0, x1, &w);
+    wet_sums(h, v, h->zw, &w);
     free(v);
     double wp = planing_weight(h, V), L = w.nsub ? w.x1 - w.x0 : 0, D = planing_lift(h, V, wp, trim, L), sum = 0;
     if (!(D > 0)) return MC_OK;
@@ -819,8 +788,7 @@ typedef struct {
 
 static int prop_setup(const Hull *h, const McPropCase *c, int Z, int disk, Prop *p)
 {
-    int rc = check_hull(h, 1);
-    if (rc) return rc;
+    TRY(check_hull(h, 1));
     if (!c) return fail(MC_E_ARG, "The propulsion case is null.");
     CHECK_SIZE(c, "propulsion case");
     if (Z && (Z < 2 || Z > 7)) return fail(MC_E_ARG, "The B-series has 2 to 7 blades, not %d.", Z);
@@ -851,7 +819,7 @@ static int prop_setup(const Hull *h, const McPropCase *c, int Z, int disk, Prop 
     p->depth = p->hub = h->zw - p->cen[2];
     if (!(p->pv = posed(h, c->HeaveM, c->TrimDeg))) return MC_E_NOMEM;
     Wet w;
-    wet_sums(p->pv, h->tri, h->nt, h->zw, h->xmin, h->xmax, &w);
+    wet_sums(h, p->pv, h->zw, &w);
     p->sgn = w.sgn; p->xwet = w.x0;
     p->dist = HUGE_VAL;
     for (int i = 0; i < 2 * h->nv; i++) {                       /* the half mesh and its mirror */
@@ -888,7 +856,7 @@ static double disk_t(const Prop *p, double D, McPropPoint *o)
     double R = 0.5 * D, F[2][3] = { { 0 } }, M[2] = { 0 }, excl = 0, gz = h->vcg + p->c->HeaveM;
     for (int k = 0; k < h->nt; k++) {
         double t[2][3][3], n[3], c[3];
-        int m = clip_face(p->pv, h->tri + 3 * k, h->zw, t);
+        int m = clip(p->pv, h->tri + 3 * k, h->zw, t);
         for (int j = 0; j < m; j++) {
             double a = tri_geom(t[j], n, c), na[3] = { 0.5 * p->sgn * n[0], 0.5 * p->sgn * n[1], 0.5 * p->sgn * n[2] };
             if (!(a > 0)) continue;
@@ -1008,11 +976,10 @@ static int check_point(McPropPoint *o)
 MC_API int mc_prop_operate(void *hull, const McPropCase *c, int Z, double D, double PD, double ear, McPropPoint *o)
 {
     Prop p;
-    int rc = check_point(o);
-    if (rc) return rc;
+    TRY(check_point(o));
     if (!(D > 0) || !(PD > 0) || !(ear > 0) || !isfinite(D + PD + ear))
         return fail(MC_E_ARG, "The diameter, pitch ratio and blade area ratio must be positive.");
-    if ((rc = prop_setup(hull, c, Z, 0, &p))) return rc;
+    TRY(prop_setup(hull, c, Z, 0, &p));
     blank(o, Z);
     o->DiameterM = D; o->PitchRatio = PD; o->Ear = ear;
     factors(&p, D, PD, ear, p.disk ? disk_t(&p, D, o) : NAN, o);
