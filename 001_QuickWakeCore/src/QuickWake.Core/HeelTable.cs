@@ -43,6 +43,8 @@ public static class HeelTable
             }
             finally { h0.Dispose(); }
             System.Collections.Generic.List<HeelTableEntry> rows = [];
+            // The shared upright pass is the zero-heel row, when one is asked for.
+            if (heelsDeg.Contains(0)) rows.AddRange(speeds.Select((v, i) => new HeelTableEntry(0, v, up[i], up[i] is null ? fail[i] : null)));
             foreach (double heel in hs)
             {
                 HeeledHull geo;
