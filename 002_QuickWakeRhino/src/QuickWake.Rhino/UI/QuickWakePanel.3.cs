@@ -107,7 +107,6 @@ public partial class QuickWakePanel : Panel
         ScheduleHullCheck();
         UpdateSpeedCount();
         UpdateCgNote();
-        UpdateStaticMarks();
 
         if (!_quiet && !_running && (_results.Count > 0 || _failures.Count > 0))
         {
@@ -120,6 +119,7 @@ public partial class QuickWakePanel : Panel
             }
             _gzRun.Enabled = false;
         }
+        UpdateStaticMarks();
     }
 
     void SetStale(bool stale, string why = "Inputs changed since this sweep")

@@ -140,7 +140,7 @@ public partial class QuickWakePanel : Panel
     private readonly CheckBox _showPressure;
     private readonly CheckBox _showDisc;
     private readonly DropDown _streamDensity;
-    private static readonly int[] StreamDensities = { 12, 24, 48, 80 };
+    private static readonly int[] StreamDensities = { 12, 24, 32, 48, 80 };
     private readonly CheckBox _previewOn;
     private readonly Slider _exaggeration;
     private readonly Label _exaggerationValue;
