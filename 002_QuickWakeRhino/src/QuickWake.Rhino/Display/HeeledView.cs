@@ -78,7 +78,14 @@ public sealed class HeeledView
         });
         var height = box.Diagonal.Z;
         var bVertical = new Line(new Point3d(b.X, b.Y, b.Z - 0.25 * height), new Point3d(b.X, b.Y, System.Math.Max(g.Z, b.Z) + 0.25 * height));
-        var lever = new Line(g, new Point3d(b.X, b.Y, g.Z));
+        // GZ is measured square to the hull's fore-and-aft axis (in the waterplane): a held trim leaves B
+        // off G along it, which is no part of the lever.
+        var (nx, ny, nz) = Stability.UpNormal(p.HeelDeg, p.TrimDeg);
+        var fore = new Vector3d(1 - nx * nx, -nx * ny, -nx * nz);
+        fore.Transform(toEarth);
+        fore.Unitize();
+        var across = new Vector3d(b.X - g.X, b.Y - g.Y, 0);
+        var lever = new Line(g, g + (across - (across * fore) * fore));
 
         var toModel = setup.Frame.FromSolver;
         hull.Transform(toModel);
