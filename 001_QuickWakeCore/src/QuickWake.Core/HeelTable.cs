@@ -8,7 +8,8 @@ public sealed record HeelTableEntry(double HeelDeg, double Speed, SpeedPoint? Po
 
 /// <summary>
 /// The heel table: for every non-zero heel and every speed, the heel composition
-/// against one shared upright pass, with failures kept as rows.
+/// against one shared upright pass (its own rows too when the heels include zero),
+/// with failures kept as rows.
 /// </summary>
 public static class HeelTable
 {
@@ -42,7 +43,7 @@ public static class HeelTable
                 });
             }
             finally { h0.Dispose(); }
-            System.Collections.Generic.List<HeelTableEntry> rows = [];
+            System.Collections.Generic.List<HeelTableEntry> rows = heelsDeg.Contains(0) ? [.. speeds.Select((v, i) => new HeelTableEntry(0, v, up[i], fail[i]))] : [];
             foreach (double heel in hs)
             {
                 HeeledHull geo;
