@@ -8,7 +8,8 @@ public sealed record HeelTableEntry(double HeelDeg, double Speed, SpeedPoint? Po
 
 /// <summary>
 /// The heel table: for every non-zero heel and every speed, the heel composition
-/// against one shared upright pass, with failures kept as rows.
+/// against one shared upright pass (its own rows too when the heels include zero),
+/// with failures kept as rows.
 /// </summary>
 public static class HeelTable
 {
