@@ -20,9 +20,9 @@ internal static class Models
     public static string Wigley(double offsetY = 0) =>
         Closed(x => 1 - x * x, z => z < 0.125 ? 1 - Math.Pow((0.125 - z) / 0.125, 2) : 1, 2.0, 0.1, 0.2, offsetY);
 
-    /// <summary>A hard-chine planing hull: flat-ish V bottom to a chine, vertical sides, a wide transom; 2 m long.</summary>
+    /// <summary>A hard-chine planing hull: a V bottom (10 deg deadrise) to a chine, vertical sides, a wide transom; 2 m long.</summary>
     public static string Planing() =>
-        Closed(x => x < 0.4 ? 1 : 1 - Math.Pow((x - 0.4) / 0.6, 2) * 0.9, z => Math.Min(1, 0.55 + 4.5 * z), 2.0, 0.3, 0.25, 0);
+        Closed(x => x < 0.4 ? 1 : 1 - Math.Pow((x - 0.4) / 0.6, 2) * 0.9, z => Math.Min(1, z / (0.125 * 3 / 7)), 2.0, 0.3, 0.25, 0);
 
     /// <summary>The OBJ text of both hulls' objects, each its own 'o' line.</summary>
     public static string File(params (string Name, string Obj)[] objects)

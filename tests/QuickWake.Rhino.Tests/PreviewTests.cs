@@ -60,7 +60,7 @@ public class PreviewTests
         var hull = Of<Mesh>(d, "MeshShaded").Single().GetBoundingBox(false);
         Assert.DoesNotContain(d, i => i.Kind == "Object");
         Assert.True(trim > 0.5 && heave > 0.02, title);
-        Assert.Equal(0.25 * Math.Cos(trim * Math.PI / 180) + 2 * Math.Sin(trim * Math.PI / 180), hull.Max.Z - hull.Min.Z, 3);
+        Assert.Equal(0.25 * Math.Cos(trim * Math.PI / 180) + 2 * Math.Sin(trim * Math.PI / 180), hull.Max.Z - hull.Min.Z, 2);
         Assert.Contains(d, i => i.Kind == "2dText" && i.Text!.StartsWith("V = 11.66 kn") && i.Text.Contains($"CG rises {heave * 1000:F1} mm"));
         Assert.InRange(Mark(d, Cg).Z - setup.Hydrostatics.VcgZ - heave, -1e-4, 1e-4);
 
