@@ -1,4 +1,4 @@
-// Stand-in for RhinoCommon (Rhino is the host CAD program): plain own code written from the callers.
+// Stand-in for RhinoCommon (Rhino is the host CAD program): plain code holding the members the plug-in calls.
 // Commands: a plug-in's command classes, found by RhinoApp.LoadPlugIn and run by RhinoApp.RunScript.
 namespace Rhino.Commands;
 

@@ -1,4 +1,4 @@
-// Stand-in for RhinoCommon (Rhino is the host CAD program): plain own code written from the callers.
+// Stand-in for RhinoCommon (Rhino is the host CAD program): plain code holding the members the plug-in calls.
 // Prompts with command-line options, answered by the command line's words: an option name, Name=value,
 // an object's name or id, a point x,y,z, Enter (nothing), or no input left (cancel).
 using Rhino.Commands;

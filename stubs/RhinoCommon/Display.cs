@@ -1,4 +1,4 @@
-// Stand-in for RhinoCommon (Rhino is the host CAD program): plain own code written from the callers.
+// Stand-in for RhinoCommon (Rhino is the host CAD program): plain code holding the members the plug-in calls.
 // Display: conduits run by a redraw, with a pipeline that records what is drawn instead of drawing it.
 using System.Drawing;
 using Rhino.DocObjects;

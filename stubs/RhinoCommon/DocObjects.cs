@@ -1,4 +1,4 @@
-// Stand-in for RhinoCommon (Rhino is the host CAD program): plain own code written from the callers.
+// Stand-in for RhinoCommon (Rhino is the host CAD program): plain code holding the members the plug-in calls.
 // Document objects: an object's id, geometry and attributes (name, layer, colour, groups, user strings); layers.
 using System.Drawing;
 using Rhino.Geometry;

@@ -1,4 +1,4 @@
-// Stand-in for RhinoCommon (Rhino is the host CAD program): plain own code written from the callers.
+// Stand-in for RhinoCommon (Rhino is the host CAD program): plain code holding the members the plug-in calls.
 // Input results and the plain string prompt, read from the command line's words.
 using Rhino.Commands;
 

@@ -1,4 +1,4 @@
-// Stand-in for RhinoCommon (Rhino is the host CAD program): plain own code written from the callers.
+// Stand-in for RhinoCommon (Rhino is the host CAD program): plain code holding the members the plug-in calls.
 // Plug-ins: loaded once by RhinoApp.LoadPlugIn, with settings kept in a plain dictionary for the run.
 namespace Rhino.PlugIns;
 

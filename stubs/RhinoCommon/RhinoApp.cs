@@ -1,4 +1,4 @@
-// Stand-in for RhinoCommon (Rhino is the host CAD program): plain own code written from the callers.
+// Stand-in for RhinoCommon (Rhino is the host CAD program): plain code holding the members the plug-in calls.
 // The application: the command history, plug-in loading and the command line that runs scripts and typed input.
 using System.Globalization;
 using System.Text;

@@ -1,4 +1,4 @@
-// Stand-in for RhinoCommon (Rhino is the host CAD program): plain own code written from the callers.
+// Stand-in for RhinoCommon (Rhino is the host CAD program): plain code holding the members the plug-in calls.
 // The document: its tables, units and tolerance, and the static document events.
 using Rhino.DocObjects;
 using Rhino.DocObjects.Tables;

@@ -1,4 +1,4 @@
-// Stand-in for RhinoCommon (Rhino is the host CAD program): plain own code written from the callers.
+// Stand-in for RhinoCommon (Rhino is the host CAD program): plain code holding the members the plug-in calls.
 // The document's tables: objects (add, replace, delete, undelete, selection), layers, groups and views.
 using System.Collections;
 using Rhino.Display;

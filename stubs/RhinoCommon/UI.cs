@@ -1,4 +1,4 @@
-// Stand-in for RhinoCommon (Rhino is the host CAD program): plain own code written from the callers.
+// Stand-in for RhinoCommon (Rhino is the host CAD program): plain code holding the members the plug-in calls.
 // Panels: registered types, constructed per document when opened; the main window the dialogs belong to.
 using System.Reflection;
 using Eto.Forms;

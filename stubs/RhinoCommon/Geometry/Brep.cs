@@ -1,5 +1,5 @@
-// Stand-in for RhinoCommon's geometry (Rhino is the host CAD program): plain own code written from the
-// callers, not taken from the real library. The geometry base class, and the NURBS kinds whose kernel
+// Stand-in for RhinoCommon's geometry (Rhino is the host CAD program): plain code holding the members
+// the plug-in calls, not the real library. The geometry base class, and the NURBS kinds whose kernel
 // work (meshing, booleans, mass properties) is not done here: those answers are empty.
 namespace Rhino.Geometry;
 

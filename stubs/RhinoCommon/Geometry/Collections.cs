@@ -1,5 +1,5 @@
-// Stand-in for RhinoCommon's geometry (Rhino is the host CAD program): plain own code written from the
-// callers, not taken from the real library. The point list a polyline is built on.
+// Stand-in for RhinoCommon's geometry (Rhino is the host CAD program): plain code holding the members
+// the plug-in calls, not the real library. The point list a polyline is built on.
 using System.Collections;
 using Rhino.Geometry;
 

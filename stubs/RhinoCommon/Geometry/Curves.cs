@@ -1,5 +1,5 @@
-// Stand-in for RhinoCommon's geometry (Rhino is the host CAD program): plain own code written from the
-// callers, not taken from the real library. Lines, polylines, circles and the curves made from them.
+// Stand-in for RhinoCommon's geometry (Rhino is the host CAD program): plain code holding the members
+// the plug-in calls, not the real library. Lines, polylines, circles and the curves made from them.
 using Rhino.Collections;
 
 namespace Rhino.Geometry;

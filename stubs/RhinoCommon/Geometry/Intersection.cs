@@ -1,5 +1,5 @@
-// Stand-in for RhinoCommon's geometry (Rhino is the host CAD program): plain own code written from the
-// callers, not taken from the real library. Mesh-plane and mesh-line intersections.
+// Stand-in for RhinoCommon's geometry (Rhino is the host CAD program): plain code holding the members
+// the plug-in calls, not the real library. Mesh-plane and mesh-line intersections.
 namespace Rhino.Geometry.Intersect;
 
 public static class Intersection

@@ -1,5 +1,5 @@
-// Stand-in for RhinoCommon's geometry (Rhino is the host CAD program): plain own code written from the
-// callers, not taken from the real library. Mesh topology, welding, closest points, box meshes and the
+// Stand-in for RhinoCommon's geometry (Rhino is the host CAD program): plain code holding the members
+// the plug-in calls, not the real library. Mesh topology, welding, closest points, box meshes and the
 // mesh-by-convex-mesh boolean intersection.
 namespace Rhino.Geometry;
 

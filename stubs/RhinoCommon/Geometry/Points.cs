@@ -1,5 +1,5 @@
-// Stand-in for RhinoCommon's geometry (Rhino is the host CAD program): plain own code written from the
-// callers, not taken from the real library. Points, vectors and bounding boxes.
+// Stand-in for RhinoCommon's geometry (Rhino is the host CAD program): plain code holding the members
+// the plug-in calls, not the real library. Points, vectors and bounding boxes.
 namespace Rhino.Geometry;
 
 public struct Point3d

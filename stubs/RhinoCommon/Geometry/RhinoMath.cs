@@ -1,5 +1,5 @@
-// Stand-in for RhinoCommon's geometry (Rhino is the host CAD program): plain own code written from the
-// callers, not taken from the real library. Unit systems and their scales.
+// Stand-in for RhinoCommon's geometry (Rhino is the host CAD program): plain code holding the members
+// the plug-in calls, not the real library. Unit systems and their scales.
 namespace Rhino;
 
 /// <summary>The length units a model can be drawn in.</summary>

@@ -1,5 +1,5 @@
-// Stand-in for RhinoCommon's geometry (Rhino is the host CAD program): plain own code written from the
-// callers, not taken from the real library. 4x4 transforms and planes.
+// Stand-in for RhinoCommon's geometry (Rhino is the host CAD program): plain code holding the members
+// the plug-in calls, not the real library. 4x4 transforms and planes.
 namespace Rhino.Geometry;
 
 /// <summary>A 4x4 matrix acting on column vectors: a * b applies b first, then a.</summary>
