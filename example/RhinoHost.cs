@@ -68,6 +68,7 @@ public sealed class RhinoHost
                     }).ToArray();
                     if (at.Length == 3) mesh.Faces.AddFace(at[0], at[1], at[2]);
                     else if (at.Length == 4) mesh.Faces.AddFace(at[0], at[1], at[2], at[3]);
+                    else for (int j = 1; j + 1 < at.Length; j++) mesh.Faces.AddFace(at[0], at[j], at[j + 1]);
                     break;
             }
         }

@@ -29,6 +29,22 @@ public class CommandTests
     }
 
     [Fact]
+    public void The_host_opens_a_model_whose_faces_have_five_corners_whole()
+    {
+        // A pentagonal prism: five quads round it, a pentagon at each end.
+        var obj = new System.Text.StringBuilder();
+        for (int i = 0; i < 10; i++)
+            obj.Append(string.Create(CultureInfo.InvariantCulture, $"v {(i < 5 ? -1 : 1)} {Math.Cos(i * 0.4 * Math.PI) * 0.1} {0.1 + Math.Sin(i * 0.4 * Math.PI) * 0.1}\n"));
+        for (int i = 1; i <= 5; i++)
+            obj.Append($"f {i} {i % 5 + 1} {i % 5 + 6} {i + 5}\n");
+        obj.Append("f 5 4 3 2 1\nf 6 7 8 9 10\n");
+        var s = new Session(("prism", obj.ToString()));
+        var mesh = (global::Rhino.Geometry.Mesh)s.Object("prism").Geometry;
+        Assert.Equal(5 + 2 * 3, mesh.Faces.Count);
+        Assert.True(mesh.IsClosed);
+    }
+
+    [Fact]
     public void QuickWakeHull_says_why_when_no_mass_is_given()
     {
         var s = new Session();

@@ -170,7 +170,10 @@ public class PreviewTests
         Assert.InRange(hull.Max.Y + hull.Min.Y, -0.1, -0.01);   // symmetric upright; heeled to starboard (-y) its deck edge swings out
         Assert.Contains(d, i => i.Kind == "2dText" && i.Text!.Contains("heel 10.0 deg"));
         Assert.False(Text(d, "CB") || Text(d, "CL") || d.Any(i => i.Kind is "Line" or "ArrowHead"));
-        Assert.Same(Priv.Get<FlowScene>(s.Panel, "_scene").FreeSurface, Of<Mesh>(d, "MeshFalseColors").Single());
+        var surface = Priv.Get<FlowScene>(s.Panel, "_scene").FreeSurface;
+        Assert.Same(surface, Of<Mesh>(d, "MeshFalseColors").Single());
+        Point3d V(int i) => surface.Vertices.Point3dAt(i);                      // both sides' faces wound upward
+        Assert.All(surface.Faces, f => Assert.True(Vector3d.CrossProduct(V(f.C) - V(f.A), V(f.D) - V(f.B)).Z > 0));
         Assert.Contains(d, i => i.Text == "equivalent symmetric hull's wave elevation, true scale (waves drawn x1.0)");
         Assert.StartsWith("At a heel the waves are those of the equivalent symmetric hull", Priv.Get<Label>(s.Panel, "_flowStatus").Text);
     }

@@ -177,6 +177,8 @@ public class StabilityTests
         Assert.Contains($"flooding {angle.ToString("F1", CultureInfo.InvariantCulture)} deg", Priv.Get<object>(Plot(s), "Mark").ToString());
         Assert.Contains("Downflooding: the lowest opening is 0.043 m above the water at rest", Priv.Get<string>(s.Panel, "_gzFullText"));
         Assert.True(Value(flooded, "Area 0-40") < Value(dry, "Area 0-40"));
+        Plot(s).Width = 120;                                                  // narrower than the flooding mark's label
+        Plot(s).Invalidate();
 
         var cleared = Gz(s, () => Ui.Click(s.Panel, "Clear"));
         Assert.Null(s.Object("hull").Attributes.GetUserString("QuickWake.Downflooding"));

@@ -26,7 +26,7 @@ public static class HeelTable
         {
             double[] hs = heelsDeg.Where(h => h != 0).Select(System.Math.Abs).ToArray();
             int total = (2 + hs.Length) * speeds.Count;
-            int done = 0; int n = System.Math.Clamp(threads < 1 ? 1 : threads, 1, speeds.Count);
+            int done = 0; int n = System.Math.Clamp(threads < 1 ? 1 : threads, 1, System.Math.Max(1, speeds.Count));
             // One upright and one upright-equivalent solve per speed, shared by every heel.
             SpeedPoint RunFixed(Hull x, double v) => fixedAtRest ? x.SolveFixed(v, 0, 0) : x.Solve(v, 0);
             SpeedPoint[] up = new SpeedPoint[speeds.Count], p0 = new SpeedPoint[speeds.Count];

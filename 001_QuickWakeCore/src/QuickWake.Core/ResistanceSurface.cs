@@ -114,7 +114,7 @@ public sealed class ResistanceSurface
     }
 
     /// <summary>
-    /// Resistance on a grid of heels <see cref="DHeel"/> apart and Nv + 1 speeds evenly spaced from
+    /// Resistance on a grid of heels <see cref="DHeel"/> apart (the last step up to MaxHeelDeg may be shorter) and Nv + 1 speeds evenly spaced from
     /// MinSpeed to MaxSpeed, built by the constructor; <see cref="At"/> interpolates it linearly.
     /// </summary>
     double[,]? _grid;
@@ -125,7 +125,7 @@ public sealed class ResistanceSurface
     double[,] Grid()
     {
         if (_grid != null) return _grid;
-        int nh = (int)Math.Round(MaxHeelDeg / DHeel) + 1; // heels 0, DHeel, ..., MaxHeelDeg
+        int nh = (int)Math.Ceiling(MaxHeelDeg / DHeel - 1e-9) + 1; // heels 0, DHeel, ..., MaxHeelDeg
         var g = new double[nh, Nv + 1];
         var col = new double[_heels.Length];
         for (int i = 0; i <= Nv; i++)
@@ -158,7 +158,7 @@ public sealed class ResistanceSurface
         double hIdx = Math.Min(absHeel, MaxHeelDeg) / DHeel;
         double sIdx = (s - MinSpeed) / (MaxSpeed - MinSpeed) * Nv;
         int h = Math.Min((int)hIdx, nh - 2 < 0 ? 0 : nh - 2), i = Math.Min((int)sIdx, Nv - 1);
-        double ft = nh > 1 ? hIdx - h : 0, gt = sIdx - i;
+        double ft = nh > 1 ? (hIdx - h) * DHeel / (Math.Min((h + 1) * DHeel, MaxHeelDeg) - h * DHeel) : 0, gt = sIdx - i;
         double lo = grid[h, i] + gt * (grid[h, i + 1] - grid[h, i]);
         double hi = lo; // the single-heel surface's only row
         if (nh > 1) { double hi2 = grid[h + 1, i] + gt * (grid[h + 1, i + 1] - grid[h + 1, i]); hi = lo + ft * (hi2 - lo); }

@@ -257,7 +257,7 @@ public static class Stability
 
         trimSeed = points.Count > 0 ? points[0].TrimDeg * Math.PI / 180 : trimSeed;
         var gm = PointAt(0.25).GzM / Math.Sin(0.25 * Math.PI / 180);
-        var max = points.OrderByDescending(p => p.GzM).First();
+        var max = points.OrderByDescending(p => p.GzM).FirstOrDefault();
 
         double? vanishing = null;
         for (var i = 1; i < points.Count; i++)
@@ -289,7 +289,7 @@ public static class Stability
         var to30 = AreaTo(30);
         var to40 = AreaTo(Math.Min(40, limit));
         var from30To40 = limit < 30 ? double.NaN : to40 - to30;
-        return new GzCurve(points, gm, max.GzM, max.HeelDeg, vanishing, to30, to40, from30To40, volume, flooding,
+        return new GzCurve(points, gm, max?.GzM ?? double.NaN, max?.HeelDeg ?? double.NaN, vanishing, to30, to40, from30To40, volume, flooding,
             points.Count > 0 ? points[0].FloodMarginM : double.NaN);
 
         // the waterplane offset that floats the hull at its volume, by a guarded secant search

@@ -104,6 +104,7 @@ public partial class QuickWakePanel : Panel
         var running = SelectedRunning(out var why);
         if (!restToo && running is null)
         {
+            _gzGen++; _gzRun.Enabled = true;
             _gzSpeed = null; _gzRunning = null; _gzNoSpeed = why; _heeledCache.Clear(); ShowGz();
             return;
         }

@@ -633,7 +633,6 @@ public sealed class FlowScene
             var meshStarboard = BuildSide(1, yStarboard, exaggeration, colours, out int right);
             var meshPort = BuildSide(-1, yPort, exaggeration, colours, out int left);
             clipped = right + left;
-            meshPort.Flip(true, true, true);
             var mesh = meshStarboard.DuplicateMesh();
             int offVertices = mesh.Vertices.Count;
             mesh.Append(meshPort);

@@ -181,7 +181,7 @@ internal sealed class PlotView : Drawable
             .Where(p => double.IsFinite(p.Y))
             .OrderBy(p => p.X)
             .ToArray();
-        _hover = -1;
+        SetHover((-1, false));
         Invalidate();
     }
 
@@ -350,7 +350,7 @@ internal sealed class PlotView : Drawable
             g.DrawLine(grid, foot, ToScreen(v, ay1));
             var text = Tick(v, xStep);
             var sz = g.MeasureString(font, text);
-            float x = Math.Clamp(foot.X - sz.Width / 2, r.Left + 1, r.Right - sz.Width - 1);
+            float x = Math.Clamp(foot.X - sz.Width / 2, r.Left + 1, Math.Max(r.Left + 1, r.Right - sz.Width - 1));
             if (x > lastX + 4) { g.DrawText(font, fg, x, plot.Bottom + 2, text); lastX = x + sz.Width; }
         }
         g.DrawRectangle(grid, plot);
@@ -364,7 +364,7 @@ internal sealed class PlotView : Drawable
             var tag = m.label;
             var sz = g.MeasureString(font, tag);
             // a gutter either side keeps long labels off the axis rule
-            float tx = Math.Clamp(foot.X - sz.Width - 4, plot.Left + 2, plot.Right - sz.Width - 2);
+            float tx = Math.Clamp(foot.X - sz.Width - 4, plot.Left + 2, Math.Max(plot.Left + 2, plot.Right - sz.Width - 2));
             g.FillRectangle(bg, new RectangleF(tx - 2, plot.Top + 2, sz.Width + 4, sz.Height));
             g.DrawText(font, fg, tx, plot.Top + 2, tag);
         }

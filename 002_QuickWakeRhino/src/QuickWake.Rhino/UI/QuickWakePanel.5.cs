@@ -133,7 +133,7 @@ namespace QuickWake.Rhino.UI
                     if (string.IsNullOrEmpty(Name.Text))
                         Name.Text = Path.GetFileNameWithoutExtension(open.FileName);
                 }
-                catch (IOException ex)
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {
                     MessageBox.Show(Owner, "Could not read the file: " + ex.Message, MessageBoxType.Error);
                 }

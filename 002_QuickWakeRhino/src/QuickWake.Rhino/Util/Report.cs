@@ -19,7 +19,7 @@ internal static class Report
         {
             File.AppendAllText(LogPath, text + Environment.NewLine);
         }
-        catch (IOException)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
         }
     }

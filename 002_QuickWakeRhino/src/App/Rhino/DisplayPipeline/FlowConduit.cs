@@ -69,7 +69,7 @@ internal sealed class FlowConduit : DisplayConduit
     /// <summary>Static-display marks: no attitude exists yet, so they cannot
     /// ride a running pose. Cleared by <see cref="Clear"/>.</summary>
     public void ShowStaticMarks(Point3d? cg, Point3d? cb)
-    { _staticCg = cg; _staticCb = cb; Enabled = _attitude is not null || _scene is not null || cg is { } || cb is { }; }
+    { _staticCg = cg; _staticCb = cb; Enabled = _attitude is not null || _scene is not null || cg is { } || cb is { } || _heeled is not null || _propRings is not null; }
 
     /// <summary>Drop the flow scene, keep the attitude (control turned off).</summary>
     public void ClearFlow() => _scene = null;
@@ -101,7 +101,7 @@ internal sealed class FlowConduit : DisplayConduit
     /// <summary>Controls-off: the displays are state the toolbar holds, and
     /// toggling the control removes them; static marks stay.</summary>
     public void ClearSelection()
-    { _attitude = null; _scene = null; _propRings = null; _propView = null; _propLabel = null; Enabled = _staticCg is not null || _staticCb is not null; }
+    { _attitude = null; _scene = null; _propRings = null; _propView = null; _propLabel = null; Enabled = _staticCg is not null || _staticCb is not null || _heeled is not null; }
 
     /// <summary>The heeled-hull view; the given hull object is hidden while it shows.</summary>
     public void ShowHeeled(HeeledView view, Guid hullObject)
