@@ -29,9 +29,8 @@ public static class DsyhsHeel
         double t = (fn - Fn[i]) / (Fn[i + 1] - Fn[i]);
         double C(int j) => 0.001 * (B[i, j] + t * (B[i + 1, j] - B[i, j]));
 
-        double b = 1;
-        return (C(0) + C(1) * b * (heeled.Bwl / heeled.Tc - upright.Bwl / upright.Tc)
-                     + C(2) * b * (heeled.Cx - upright.Cx) + C(3) * heeled.Lwl / upright.Lwl)
+        return (C(0) + C(1) * DifferenceSign * (heeled.Bwl / heeled.Tc - upright.Bwl / upright.Tc)
+                     + C(2) * DifferenceSign * (heeled.Cx - upright.Cx) + C(3) * heeled.Lwl / upright.Lwl)
                * rho * gravity * volume;
     }
 

@@ -104,7 +104,7 @@ public sealed class Hull : IDisposable
             p.RSpray, p.RResiduaryExcess, p.RNssEnvelope, p.RAir, p.ROther,
             p.RTotal);
         var status = Enum.IsDefined(typeof(HeaveBalance), p.HeaveStatus)
-            ? (HeaveBalance)p.HeaveStatus : (HeaveBalance)(-1);
+            ? (HeaveBalance)p.HeaveStatus : HeaveBalance.Unknown;
         return new SpeedPoint(
             p.Speed, p.FnLength, p.FnVolume, ledger, p.HeaveM, p.TrimDeg,
             p.PlaningWeight, status, p.HeaveResidN, p.HeaveResidFrac,

@@ -84,14 +84,14 @@ public static class Native
     public static void CheckAbi()
     {
         var got = AbiVersion;
-        if (got != 9)
+        if (got != NativeMethods.AbiVersion)
             throw new QuickWakeException(
                 -2,
-                $"michell_capi ABI {got}, expected 9");
+                $"michell_capi ABI {got}, expected {NativeMethods.AbiVersion}");
     }
 
     internal static void Check(int rc)
     {
-        if (rc != 0) throw new QuickWakeException(rc, NativeMethods.LastError());
+        if (rc != NativeMethods.MC_OK) throw new QuickWakeException(rc, NativeMethods.LastError());
     }
 }

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace QuickWake.Core;
 
-// Mirrors ralvibex_capi.h. Every entry point takes/returns only
+// Mirrors michell_capi.h. Every entry point takes/returns only
 // scalars, arrays and simple structs.
 internal static class NativeMethods
 {
