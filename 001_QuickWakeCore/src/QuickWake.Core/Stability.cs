@@ -21,7 +21,7 @@ public static class Stability
     /// <summary>Volume of a triangle mesh below the plane n·p = c, and the centre of that volume.
     /// The mesh is given as alternating x,y,z vertices and triangle indices in threes; each face
     /// is clipped to the plane and its part of the volume taken by the divergence theorem.</summary>
-    public static (double Area, double Heel, double LcbFromMidship, double KbFromKeel) Submerged(
+    public static (double Volume, double X, double Y, double Z) Submerged(
         double[] xyz, int[] tri, (double X, double Y, double Z) n, double c)
     {
         double V = 0, mx = 0, my = 0, mz = 0;
@@ -73,18 +73,18 @@ public static class Stability
     /// Volume of the stations below the plane n·p = c, and the centre of that volume. Each
     /// station's outline is cut by the plane and the part below it measured by Green's theorem.
     /// </summary>
-    public static (double Area, double Heel, double LcbFromMidship, double KbFromKeel)
+    public static (double Volume, double X, double Y, double Z)
         Submerged(IReadOnlyList<Section> sections, (double X, double Y, double Z) n, double c)
     {
-        double A = 0, Mh = 0, mx = 0, mz = 0;
-        var M = new List<(double y, double z)>(64);
+        double V = 0, mx = 0, my = 0, mz = 0;
+        var kept = new List<(double y, double z)>(64);
         foreach (var s in sections)
         {
             // the plane's offset on this station
             var k = c - n.X * s.X;
             var YZ = s.YZ;
             var n2 = YZ.Length / 2;
-            M.Clear();
+            kept.Clear();
             for (var i = 0; i < n2; i++)
             {
                 var ya = YZ[2 * i]; var za = YZ[2 * i + 1];
@@ -92,34 +92,34 @@ public static class Stability
                 var yb = YZ[2 * ib]; var zb = YZ[2 * ib + 1];
                 var da = n.Y * ya + n.Z * za - k;
                 var db = n.Y * yb + n.Z * zb - k;
-                if (da <= 0) M.Add((ya, za));                                  // below: keep it whole
+                if (da <= 0) kept.Add((ya, za));                               // below: keep it whole
                 if ((da <= 0) != (db <= 0))                                    // the water-line crosses the outline here
                 {
                     var t = da / (da - db);
-                    M.Add((ya + t * (yb - ya), za + t * (zb - za)));
+                    kept.Add((ya + t * (yb - ya), za + t * (zb - za)));
                 }
             }
             // its area and centroid by Green's theorem along it
             double sa = 0, sy = 0, sz = 0;
-            for (var i = 0; i < M.Count; i++)
+            for (var i = 0; i < kept.Count; i++)
             {
-                var (p, q) = M[i];
-                var (r, w) = M[(i + 1) % M.Count];
+                var (p, q) = kept[i];
+                var (r, w) = kept[(i + 1) % kept.Count];
                 var cr = p * w - r * q;
                 sa += cr; sy += (p + r) * cr; sz += (q + w) * cr;
             }
             sa *= 0.5;
             if (!(sa > 0)) continue;                       // the station is clear of the water
             var area = sa * s.Dx;
-            A += area;                                     // displacement volume
-            Mh += area * s.X;                              // its moments, for the centre of buoyancy
-            mx += sy / 6 * s.Dx; mz += sz / 6 * s.Dx;
+            V += area;                                     // displacement volume
+            mx += area * s.X;                              // its moments, for the centre of buoyancy
+            my += sy / 6 * s.Dx; mz += sz / 6 * s.Dx;
         }
-        if (!(A > 0)) return (0, double.NaN, double.NaN, double.NaN);
-        return (A, Mh / A, mx / A, mz / A);
+        if (!(V > 0)) return (0, double.NaN, double.NaN, double.NaN);
+        return (V, mx / V, my / V, mz / V);
     }
 
-    public static (double Area, double Heel, double LcbFromMidship, double KbFromKeel) UprightBelow(
+    public static (double Volume, double X, double Y, double Z) UprightBelow(
         IReadOnlyList<Section> sections, double wl) => Submerged(sections, (0, 0, 1), wl);
 
     /// <summary>The GZ curve of the stations at the given heels, continued in 5° steps while the
@@ -196,13 +196,13 @@ public static class Stability
 
     private static (double X, double Y, double Z) Up(double heel, double trim)
     {
-        var sh = Math.Cos(heel); var st = Math.Sin(heel); var sc = Math.Cos(trim);
-        return (Math.Sin(trim), st * sc, sh * sc);
+        var ch = Math.Cos(heel); var sh = Math.Sin(heel); var ct = Math.Cos(trim);
+        return (Math.Sin(trim), sh * ct, ch * ct);
     }
 
     /// <summary>Volume and centre below a level waterline for a mesh: alternating x,y,z
     /// vertices in one array, triangle indices in another.</summary>
-    public static (double Area, double Heel, double LcbFromMidship, double KbFromKeel) UprightBelow(
+    public static (double Volume, double X, double Y, double Z) UprightBelow(
         double[] xyz, int[] tri, double wl) => Submerged(xyz, tri, (0, 0, 1), wl);
 
     private static ((double X, double Y, double Z) RightingAxis, (double X, double Y, double Z) ForeAxis) Axes(
@@ -225,7 +225,7 @@ public static class Stability
             g, heelsDeg, startTrimDeg, downflooding);
 
     private static GzCurve Solve(
-        Func<(double X, double Y, double Z), double, (double Area, double Heel, double LcbFromMidship, double KbFromKeel)> submerged,
+        Func<(double X, double Y, double Z), double, (double Volume, double X, double Y, double Z)> submerged,
         double[] xyz, double volume, (double X, double Y, double Z) g, IReadOnlyList<double> heelsDeg,
         double startTrimDeg, IReadOnlyList<(double X, double Y, double Z)>? downflooding,
         bool curve = true, double? fixedTrimDeg = null, double leverScale = 1)
@@ -293,7 +293,7 @@ public static class Stability
             points.Count > 0 ? points[0].FloodMarginM : double.NaN);
 
         // the waterplane offset that floats the hull at its volume, by a guarded secant search
-        (double C, (double Area, double Heel, double LcbFromMidship, double KbFromKeel) Sub, bool Floated) FloatPlane(
+        (double C, (double Volume, double X, double Y, double Z) Sub, bool Floated) FloatPlane(
             double heel, double trim)
         {
             var up = Up(heel, trim);
@@ -305,18 +305,18 @@ public static class Stability
                 hi = Math.Max(hi, h);
             }
             var fLo = -volume;
-            var fHi = submerged(up, hi).Area - volume;
+            var fHi = submerged(up, hi).Volume - volume;
             if (fHi < 0)                                   // too little volume even fully immersed
                 return (hi, submerged(up, hi), false);
             var c = lo + (hi - lo) * 0.5;
-            (double Area, double Heel, double LcbFromMidship, double KbFromKeel) sub = default;
+            (double Volume, double X, double Y, double Z) sub = default;
             var floated = false;
             for (var it = 0; it < 80; it++)
             {
                 var secant = lo - fLo * (hi - lo) / (fHi - fLo);
                 c = secant > lo + 0.01 * (hi - lo) && secant < hi - 0.01 * (hi - lo) ? secant : 0.5 * (lo + hi);
                 sub = submerged(up, c);
-                var err = sub.Area - volume;
+                var err = sub.Volume - volume;
                 if (Math.Abs(err) <= 1e-10 * volume || hi - lo < 1e-12 * Math.Max(1, lx))
                 {
                     floated = Math.Abs(err) <= 1e-6 * volume;
@@ -330,7 +330,7 @@ public static class Stability
 
         // the fore-and-aft lever between the centres of buoyancy and gravity
         double TrimMoment(double heel, double trim,
-            out (double Area, double Heel, double LcbFromMidship, double KbFromKeel) sub, out double c, out bool floated)
+            out (double Volume, double X, double Y, double Z) sub, out double c, out bool floated)
         {
             (c, sub, floated) = FloatPlane(heel, trim);
             var fore = Axes(heel, trim).ForeAxis;

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 public sealed record GzPoint(double HeelDeg, double GzM, double TrimDeg, bool Converged)
 {
     public double WaterplaneC { get; init; } = double.NaN;
-    public (double Plate, double Normal, double Rake) B { get; init; } = (double.NaN, double.NaN, double.NaN);
+    public (double X, double Y, double Z) B { get; init; } = (double.NaN, double.NaN, double.NaN);
     public double FloodMarginM { get; init; } = double.NaN;
 }
 

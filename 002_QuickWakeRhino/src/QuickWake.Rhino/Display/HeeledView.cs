@@ -60,7 +60,7 @@ public sealed class HeeledView
         hull.Transform(toEarth);
         var g = cg;
         g.Transform(toEarth);
-        var b = new Point3d(p.B.Plate, p.B.Normal, p.B.Rake);
+        var b = new Point3d(p.B.X, p.B.Y, p.B.Z);
         b.Transform(toEarth);
 
         // Waterline panel around the heeled hull, as the attitude view draws it.
