@@ -124,7 +124,7 @@ public class HullJobTests
         var table = DsyhsResistance.Table(f, new DsyhsHeel.Particulars(f.Lwl, f.Bwl, f.Tc, f.Cm), [0, 20], 0.6, Wigley.Water);
         foreach (var heel in new[] { 0.0, 20 })
         {
-            var r = table.Where(t => t.HeelDeg == heel).OrderBy(t => t.Fn).Select(t => t.R).ToList();
+            var r = table.Where(t => t.HeelDeg == heel).OrderBy(t => t.Speed).Select(t => t.R).ToList();
             Assert.Equal(10, r.Count);
             Assert.Equal(r.Order(), r);
         }

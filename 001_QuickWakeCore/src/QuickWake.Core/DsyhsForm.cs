@@ -117,7 +117,7 @@ public static class DsyhsResistance
         double A0(int j) => A[fnIndex, j];
         var lwl = f.Lwl;
         var vol = f.Volume;
-        var lOverV = Math.Cbrt(vol) / lwl;
+        var vOverL = Math.Cbrt(vol) / lwl;
         var rRr =
             A0(1) * f.LcbFromFp / lwl                       // LCB from the FP over Lwl
             + A0(2) * f.Cp                                  // prismatic coefficient
@@ -126,7 +126,7 @@ public static class DsyhsResistance
             + A0(5) * f.LcbFromFp / f.LcfFromFp             // LCB over LCF
             + A0(6) * f.Bwl / f.Tc                          // beam over depth
             + A0(7) * f.Cm;                                 // midship coefficient
-        return Math.Max(0, (A0(0) + lOverV * rRr) * rho * g * vol);
+        return Math.Max(0, (A0(0) + vOverL * rRr) * rho * g * vol);
     }
 
     // Wetted-area change with heel, in percent: a0 + a1(B/T) + a2(B/T)^2 + a3*Cm at the
@@ -198,10 +198,10 @@ public static class DsyhsResistance
     /// on the heeled wetted area, and the heel increment scaled with the heel angle.
     /// Each row holds the heel, the boat speed and the total resistance.
     /// </summary>
-    public static List<(double HeelDeg, double Fn, double R)> Table(
+    public static List<(double HeelDeg, double Speed, double R)> Table(
         DsyhsForm f, DsyhsHeel.Particulars heeled20, IReadOnlyList<double> heelsDeg, double fnMax, Water water)
     {
-        var heeled = new DsyhsHeel.Particulars(f.Lwl, f.Bwl, f.Tc, f.Cm);
+        var upright = new DsyhsHeel.Particulars(f.Lwl, f.Bwl, f.Tc, f.Cm);
         var grid = new List<(double, double, double)>();
         for (var i = 0; i < FnA.Length && FnA[i] <= fnMax + 1e-9; i++)
         {
@@ -210,12 +210,12 @@ public static class DsyhsResistance
             var rr = UprightResiduary(f, i, water.Density, water.Gravity);
             var cf = Ittc.Cf57(v * 0.7 * f.Lwl / water.Viscosity);
             var q = 0.5 * water.Density * v * v;
-            var bubble = DsyhsHeel.DeltaResiduary(
-                Math.Min(fn, 0.45), heeled, heeled20, f.Volume, water.Density, water.Gravity) ?? 0.0;
+            var delta20 = DsyhsHeel.DeltaResiduary(
+                Math.Min(fn, 0.45), upright, heeled20, f.Volume, water.Density, water.Gravity) ?? 0.0;
             foreach (var phi in heelsDeg)
             {
                 var ph = Math.Abs(phi) * Math.PI / 180;
-                var dThetaN = phi == 0 ? 0 : bubble * 6.0 * Math.Pow(ph, 1.7);
+                var dThetaN = phi == 0 ? 0 : delta20 * 6.0 * Math.Pow(ph, 1.7);
                 var r = rr + q * cf * HeeledWettedArea(f, phi) + dThetaN;
                 grid.Add((phi, v, Math.Max(r, 1e-9)));
             }
