@@ -64,23 +64,23 @@ public static class Propulsion
 
     /// <summary>
     /// The virtual disk's pressure at the points xyz (three coordinates each), one value per point,
-    /// and the normal-force vector from the same computation.
+    /// and the disk's centre at rest from the same computation.
     /// </summary>
-    public static (double[] KpT, double[] Normal) DiskPressure(Hull hull, SpeedPoint p, PropulsionSettings s,
+    public static (double[] KpT, double[] CentreAtRest) DiskPressure(Hull hull, SpeedPoint p, PropulsionSettings s,
         double diameterM, double[] xyz)
     {
         if (!s.VirtualDisk) throw new ArgumentException("needs the virtual disk", nameof(s));
         var c = Case(p, s);
         int n = xyz.Length / 3;
         var kp = new double[n];
-        var normal = new double[3];
-        Native.Check(NativeMethods.mc_prop_disk_pressure(hull.Handle, ref c, diameterM, xyz, n, kp, normal));
-        return (kp, normal);
+        var centre = new double[3];
+        Native.Check(NativeMethods.mc_prop_disk_pressure(hull.Handle, ref c, diameterM, xyz, n, kp, centre));
+        return (kp, centre);
     }
 
-    /// <summary>The normal-force vector of <see cref="DiskPressure"/>, with a single point at the origin.</summary>
+    /// <summary>The disk's centre at rest of <see cref="DiskPressure"/>, with a single point at the origin.</summary>
     public static double[] DiskCentreAtRest(Hull hull, SpeedPoint p, PropulsionSettings s, double diameterM)
-        => DiskPressure(hull, p, s, diameterM, new double[3]).Normal;
+        => DiskPressure(hull, p, s, diameterM, new double[3]).CentreAtRest;
 
     /// <summary>
     /// Every blade count the series has and the settings allow, sized by that blade count's own design rule.
