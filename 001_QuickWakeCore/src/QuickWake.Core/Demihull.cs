@@ -66,9 +66,9 @@ public static class Demihull
         for (int i = 0; i < s.Length; i++)
         {
             double dx = 0.5 * ((i + 1 < s.Length ? s[i + 1].X : s[i].X) - (i > 0 ? s[i - 1].X : s[i].X));
-            var (area, signed) = Below(s[i], waterlineZ);
+            var (area, sectionMoment) = Below(s[i], waterlineZ);
             volume += dx * area;
-            moment += dx * signed;
+            moment += dx * sectionMoment;
         }
         return volume > 0 ? moment / volume : double.NaN;
     }
@@ -127,7 +127,7 @@ public static class Demihull
         return ys[i - 1] + w * (ys[i] - ys[i - 1]);
     }
 
-    internal static (double Area, double SignedArea) Below(DemihullStation s, double z)
+    internal static (double Area, double Moment) Below(DemihullStation s, double z)
     {
         double area = 0, moment = 0;
         for (int i = 0; i + 1 < s.Z.Length; i++)

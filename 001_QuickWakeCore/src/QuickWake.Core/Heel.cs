@@ -73,7 +73,7 @@ public static class Heel
       if (deep) split++;
       girth[k] = WettedGirth(yz);
       sectionArea[k] = ImmersedArea(yz);
-      bwl[k] = lo < 0 && hi > 0 ? ChordPieces(yz, 0).Item1 : 0;
+      bwl[k] = lo < 0 && hi > 0 ? ChordPieces(yz, 0).Width : 0;
       keel[k] = Math.Max(0, -lo);
 
       // The equivalent section's girth: its bottom first, then both sides walked up the levels to
@@ -125,10 +125,10 @@ public static class Heel
     var crossing = Enumerable.Range(0, count).Where(k => bwl[k] > 0).Select(k => xs[k]).ToList();
     var lpp = crossing.Count > 1 ? crossing.Max() - crossing.Min() : double.NaN;
     var bwlMax = bwl.Max();
-    var drp = keel.Max();
-    var area2 = sectionArea.Max();
-    var particulars = new DsyhsHeel.Particulars(lpp, bwlMax, drp,
-      bwlMax > 0 && drp > 0 ? area2 / (bwlMax * drp) : double.NaN);
+    var draught = keel.Max();
+    var areaMax = sectionArea.Max();
+    var particulars = new DsyhsHeel.Particulars(lpp, bwlMax, draught,
+      bwlMax > 0 && draught > 0 ? areaMax / (bwlMax * draught) : double.NaN);
 
     // The equivalent hull as a mesh. Each station, in x order, is a column: from the centre line at
     // the bottom, up its half breadths level by level, and back to the centre line at the top.
@@ -141,11 +141,11 @@ public static class Heel
       for (int j = 0; j < width; j++)
       {
         int l = Math.Clamp(j - 1, 0, levels);
-        var eps = (j == 0 || j == width - 1) ? 0 : half[k, l];
+        var halfBreadth = (j == 0 || j == width - 1) ? 0 : half[k, l];
         var o = 3 * (p * width + j);
         // `x` comes from the station; `y` and `z` come from the level.
         hull[o + 0] = xs[k];
-        hull[o + 1] = eps;
+        hull[o + 1] = halfBreadth;
         hull[o + 2] = zs[k, l];
       }
     }

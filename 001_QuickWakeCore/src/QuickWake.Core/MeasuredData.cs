@@ -174,7 +174,7 @@ namespace QuickWake.Core
         /// measured value is not zero (a relative error against zero is not defined); no usable pair
         /// gives no statistics rather than a misleading one.
         /// </summary>
-        public static (int count, double average, double rms) Compare(
+        public static (int count, double average, double meanAbs) Compare(
             IReadOnlyList<(double x, double y)> predicted,
             IEnumerable<(double x, double y)> measured,
             bool relative)

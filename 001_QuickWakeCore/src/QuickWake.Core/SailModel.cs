@@ -111,7 +111,7 @@ public sealed class SailModel
         double flat, double reef)
     {
         var r = _rig;
-        var (hbi, mainArea, towers) = (r.Hbi, r.MainArea * reef * reef, r.Bas + CdMastFront * r.P * reef);
+        var (hbi, mainArea, mainCe) = (r.Hbi, r.MainArea * reef * reef, r.Bas + 0.4 * r.P * reef);
 
         (double Area, double Height, Pchip Cl, Pchip Cd, double Kp) sh = set switch
         {
@@ -120,12 +120,12 @@ public sealed class SailModel
             _ => (r.GennakerArea, r.SpinnakerCeHeight, _asyCl, _asyCd, KpAsym),
         };
         var area = sh.Area * reef * reef;
-        var chi = sh.Height * reef;
+        var sailCe = sh.Height * reef;
 
         var total = mainArea + area;
         var cosHeel = Math.Cos(heelRad);
-        var zhad = hbi + (mainArea * towers + area * chi) / total;
-        var (awa, v) = Apparent(tws10, twaRad, speed, heelRad, zhad * cosHeel);
+        var ceEstimate = hbi + (mainArea * mainCe + area * sailCe) / total;
+        var (awa, v) = Apparent(tws10, twaRad, speed, heelRad, ceEstimate * cosHeel);
 
         double ceHeight = 0, lift = 0, drag = 0, efficiency = 0, awaDeg = 0, cdSail = 0, cTarget = 1;
         for (var pass = 0; pass < 2; pass++)
@@ -154,7 +154,7 @@ public sealed class SailModel
             var mainForce = Math.Sqrt(clMain * clMain + cdMain * cdMain);
             var sailForce = Math.Sqrt(clSail * clSail + cdSail * cdSail);
             var resultant = Math.Sqrt(lift * lift + drag * drag);
-            var arm = resultant > 1e-12 ? (towers * mainForce * m + chi * sailForce * s) / resultant : towers;
+            var arm = resultant > 1e-12 ? (mainCe * mainForce * m + sailCe * sailForce * s) / resultant : mainCe;
             if (set == SailSet.Jib)
             {
                 var fractionality = r.Fractionality;
@@ -206,12 +206,12 @@ public sealed class SailModel
         {
             // The mast alongside the main's luff.
             var up = Math.Min(r.MastHeight, r.P * reef + r.Bas);
-            var wl = r.MastHeight - up;
+            var bare = r.MastHeight - up;
             AddForce(hbi + 0.5 * up, CdMastFront * r.MastDiameter * up, CdMastSide * r.MastDiameter * up, vertical: false);
 
             // The bare mast above the sails.
-            if (wl > 0)
-                AddForce(hbi + up + 0.5 * wl, CdMastBare * r.MastDiameter * wl, CdMastBare * r.MastDiameter * wl, vertical: false);
+            if (bare > 0)
+                AddForce(hbi + up + 0.5 * bare, CdMastBare * r.MastDiameter * bare, CdMastBare * r.MastDiameter * bare, vertical: false);
         }
 
         return new AeroForce(drive, heel, moment, Math.Abs(awa) * 180.0 / Math.PI, v, carried);
