@@ -371,7 +371,7 @@ public sealed class Vpp
                     var what = j.A >= 0 ? Invariant($"TWA {twaDeg[j.A]:0.#} deg")
                              : j.A == -1 ? "the beat VMG"
                              : "the run VMG";
-                    failures.Add(Invariant($"TWS {tws[j.W] / Speeds.Knot:0.#} kn, {what}: {e.Message}"));
+                    failures.Add(Invariant($"TWS {tws[j.W] / 0.514444:0.#} kn, {what}: {e.Message}"));
                     if (j.A >= 0)
                         cells[j.W, j.A] = new VppPolarCell(tws[j.W], twaDeg[j.A], null, Array.Empty<VppPoint>());
                 }
