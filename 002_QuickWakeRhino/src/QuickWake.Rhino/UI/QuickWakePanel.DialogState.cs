@@ -15,7 +15,7 @@ namespace QuickWake.Rhino.UI
         // Status
         // ============================================================
 
-        void OnSetupReport(int gen, string key, Task<(List<string> lines, string oneLiner, string detail, string key)> t) =>
+        void OnSetupReport(int gen, string key, Task<(List<string> notes, string report, string summary, string tip)> t) =>
             Application.Instance.AsyncInvoke(() =>
             {
                 if (gen != _checkGen) return;                          // superseded
@@ -31,8 +31,8 @@ namespace QuickWake.Rhino.UI
                         "not prepared (open for why)", null);
                     return;
                 }
-                var (lines, one, detail, k) = t.Result;
-                ShowSetupReport(lines, one, detail, k);
+                var (notes, report, summary, tip) = t.Result;
+                ShowSetupReport(notes, report, summary, tip);
             });
 
         // ============================================================

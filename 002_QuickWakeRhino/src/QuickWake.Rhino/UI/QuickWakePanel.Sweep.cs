@@ -471,10 +471,10 @@ public partial class QuickWakePanel : Eto.Forms.Panel
     {
         if (_setup is null)
             return;
-        var (notes, text, tip, manifoldCsv) = HullReport(_setup);
+        var (notes, report, summary, tip) = HullReport(_setup);
         _sweepNotes.Clear();
         _sweepNotes.AddRange(notes);
-        ShowSetupReport(notes, text, tip, manifoldCsv);
+        ShowSetupReport(notes, report, summary, tip);
         _checkedKey = InputKey();
         UpdateHeader();
     }
