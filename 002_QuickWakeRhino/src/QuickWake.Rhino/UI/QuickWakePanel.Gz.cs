@@ -128,7 +128,7 @@ public partial class QuickWakePanel : Panel
             var runningGz = running is null ? null
                 : Stability.RunningGzFor(sections, up.Item1, running.BuoyantFraction, vcg, angles, running.TrimDeg, openings);
             var disp = h.Displacement * (setup0.CatamaranSpacing > 0 ? 2 : 1);
-            return (rest: restGz, run: runningGz, leanDeg: up.Item1, disp, mesh: keepRestMesh ?? Display.HeeledView.RestMesh(setup0));
+            return (rest: restGz, run: runningGz, sectionVolume: up.Item1, disp, mesh: keepRestMesh ?? Display.HeeledView.RestMesh(setup0));
         }).ContinueWith(t => Application.Instance.AsyncInvoke(() =>
         {
             if (gen != _gzGen) return;
@@ -138,9 +138,9 @@ public partial class QuickWakePanel : Panel
                 _gzSummary.Text = $"The GZ curve could not be computed: {(t.Exception.InnerException ?? t.Exception).Message}";
                 return;
             }
-            var (restGz, runGz, leanDeg, disp, mesh) = t.Result;
+            var (restGz, runGz, sectionVolume, disp, mesh) = t.Result;
             _gz = restGz; _gzSpeed = runGz; _gzRunning = runGz is null ? null : running; _gzNoSpeed = why;
-            _heeledCache.Clear(); _gzRest = mesh; _gzSetup = setup0; _gzV = leanDeg; _gzSolverV = disp;
+            _heeledCache.Clear(); _gzRest = mesh; _gzSetup = setup0; _gzV = sectionVolume; _gzSolverV = disp;
             ShowGz();
         }));
     }
