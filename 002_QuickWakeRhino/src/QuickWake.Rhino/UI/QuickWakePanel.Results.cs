@@ -308,14 +308,14 @@ public partial class QuickWakePanel : Panel
 
     /// <summary>Write the waiting editor values to the hull at once: the save timer also does it, but a value still waiting is lost when the page closes.</summary>
     void FlushPropeller() { _propStore.Stop(); Store(PropKey, _propPending); Store(SailKey, _sailPending); _propPending = default; _sailPending = default; }
-    void Store(string key, (Guid Id, string Json)? pending)
+    void Store(string key, (Guid Id, string Settings)? pending)
     {
-        if (pending is not { Json: { } json }) return;
+        if (pending is not { Settings: { } settings }) return;
         var doc = Doc;
         var obj = doc is null || pending.Value.Id == Guid.Empty ? null : doc.Objects.FindId(pending.Value.Id);
-        if (obj is null || obj.Attributes.GetUserString(key) == json) return;   // already stored: record no undo step
+        if (obj is null || obj.Attributes.GetUserString(key) == settings) return;   // already stored: record no undo step
         var attributes = obj.Attributes.Duplicate();
-        attributes.SetUserString(key, json);
+        attributes.SetUserString(key, settings);
         bool was = doc.UndoRecordingEnabled;
         doc.UndoRecordingEnabled = false;        // blade count and detail are display choices, not model edits
         try { doc.Objects.ModifyAttributes(obj, attributes, true); }

@@ -170,7 +170,7 @@ public partial class QuickWakePanel : Panel
     private readonly UITimer _propStore;
     private readonly SailingSection _sail;
     private const string SailKey = "QuickWake.Sailing";
-    private (Guid hull, string name)? _sailPending;
+    private (Guid hull, string settings)? _sailPending;
     private FlowScene _scene;
     private int _flowRequest;
     private bool _flowBusy, _flowPending;
@@ -191,7 +191,7 @@ public partial class QuickWakePanel : Panel
     private DateTime _sweepStarted;
     private int _sweepCount;
     private string _editedDuringSweep;
-    private (Guid hull, string name)? _propPending;
+    private (Guid hull, string settings)? _propPending;
     private int _propDiskRequest;
 
     public static Guid PanelId => typeof(QuickWakePanel).GUID;
