@@ -301,11 +301,11 @@ internal sealed class PlotView : Drawable
         static bool Joinable(Pt p) => !p.Flagged && double.IsFinite(p.Y);
 
         // the legend appears only when there is a second series to tell apart
-        var aeq = Measured.Count > 0 || Reference.Count > 0;
+        var showLegend = Measured.Count > 0 || Reference.Count > 0;
         // the top band is sized to the text it contains
         var legLh = g.MeasureString(font, "Ag").Height;
-        float o = 8 + yTicks.Max(t => g.MeasureString(font, t.text).Width), s = aeq ? 18 + legLh + 4 + legLh / 2 + 2 : 18 + legLh / 2;
-        if (aeq)
+        float o = 8 + yTicks.Max(t => g.MeasureString(font, t.text).Width), s = showLegend ? 18 + legLh + 4 + legLh / 2 + 2 : 18 + legLh / 2;
+        if (showLegend)
         {
             // each pip is a line sample seated on the text's vertical centre
             var pipY = 18 + legLh / 2;
