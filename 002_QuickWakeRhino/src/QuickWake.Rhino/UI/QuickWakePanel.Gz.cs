@@ -65,7 +65,7 @@ public partial class QuickWakePanel : Panel
         var heeled = _gzSpeed ?? _gz;
         var restMesh = _gzRest;
         var gzSetup = _gzSetup;
-        if (heelDeg is not { } d || heeled is null || restMesh is null || gzSetup is null || (object?)gzSetup != _setup)
+        if (heelDeg is not { } d || heeled is null || restMesh is null || gzSetup is null || gzSetup != _setup)
         {
             _conduit.ShowHeeled(null, Guid.Empty);
             Doc?.Views.Redraw();
@@ -100,7 +100,7 @@ public partial class QuickWakePanel : Panel
     private void ComputeGz(bool restToo = true)
     {
         if (_setup is not { } setup0) return;
-        if (_gz is null || (object?)_gzSetup != setup0 || _gzRest is null) restToo = true;
+        if (_gz is null || _gzSetup != setup0 || _gzRest is null) restToo = true;
         var running = SelectedRunning(out var why);
         if (!restToo && running is null)
         {
@@ -132,7 +132,7 @@ public partial class QuickWakePanel : Panel
         }).ContinueWith(t => Application.Instance.AsyncInvoke(() =>
         {
             if (gen != _gzGen) return;
-            _gzRun.Enabled = (object?)_setup == setup0;
+            _gzRun.Enabled = _setup == setup0;
             if (t.Exception is not null)
             {
                 _gzSummary.Text = $"The GZ curve could not be computed: {(t.Exception.InnerException ?? t.Exception).Message}";
@@ -293,7 +293,7 @@ public partial class QuickWakePanel : Panel
         Task.Run(() => Display.PropellerDiskView.Build(setup, sp, p, s, wSource))
             .ContinueWith(t => Application.Instance.AsyncInvoke(() =>
             {
-                if (req != _propDiskRequest || (object?)setup != _setup) return;
+                if (req != _propDiskRequest || setup != _setup) return;
                 if (t.Exception is null) { _conduit.ShowPropellerView(t.Result); Doc?.Views.Redraw(); }
             }));
     }
