@@ -112,7 +112,7 @@ public partial class QuickWakePanel : Panel
         var keepRestMesh = restToo ? null : _gzRest;
         var gen = ++_gzGen;
         _gzRun.Enabled = false;
-        _gzSummary.Text = (restToo ? "Computing the GZ curve" : "Computing the GZ curve")
+        _gzSummary.Text = "Computing the GZ curve"
                         + (restToo ? (running is null ? "..." : "s at rest and at " + running.SpeedText + "...")
                                    : " at " + running!.SpeedText + "...");
         if (restToo) { _gzFullText = ""; _gzHost.Content = null; }
