@@ -48,12 +48,12 @@ namespace QuickWake.Rhino.UI
             4 => p.Resistance.Total / weight,
             5 => _prop.CheckWn(p.Speed),
             6 => 100.0 * p.Support.DynamicFraction,
-            >= 7 => _prop.CheckValue(quantity - 7, p.Speed),
+            >= PropPlotBase => _prop.CheckValue(quantity - PropPlotBase, p.Speed),
             _ => p.Resistance.Total,
         };
 
         bool IsFlagged(int quantity, SpeedPoint p) =>
-            p.IsDoubtful || quantity >= 7 && _prop.CheckFlagged(p.Speed);
+            p.IsDoubtful || quantity >= PropPlotBase && _prop.CheckFlagged(p.Speed);
 
         double PlotSpeed(double speed) => Speeds.FromMetresPerSecond(speed, _lastUnit);
 

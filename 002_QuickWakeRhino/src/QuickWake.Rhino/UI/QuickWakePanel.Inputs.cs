@@ -71,8 +71,8 @@ public partial class QuickWakePanel : Panel
         // The self-propelled quantities are there only while the propeller check is on.
         _prop.CheckChanged += () =>
         {
-            if (_prop.HasCheck && _plotQuantity.SelectedIndex < 7) _plotQuantity.SelectedIndex = 8;
-            else if (!_prop.HasCheck && _plotQuantity.SelectedIndex >= 7) _plotQuantity.SelectedIndex = 0;
+            if (_prop.HasCheck && _plotQuantity.SelectedIndex < PropPlotBase) _plotQuantity.SelectedIndex = 8;
+            else if (!_prop.HasCheck && _plotQuantity.SelectedIndex >= PropPlotBase) _plotQuantity.SelectedIndex = 0;
             else UpdatePlot();
         };
         _prop.DiskShown += ShowPropellerRings;
