@@ -60,8 +60,8 @@ public partial class QuickWakePanel : Panel
         _showSurface.CheckedChanged += (s, e) => PreviewChanged();
         _showStreamlines.CheckedChanged += (s, e) => PreviewChanged();
         _showPressure.CheckedChanged += (s, e) => PreviewChanged();
-        foreach (int n in StreamDensities) _streamDensity.Items.Add($"{n} per side" + (n == 32 ? " (default)" : ""));
-        _streamDensity.SelectedIndex = System.Array.IndexOf(StreamDensities, 32);
+        foreach (int n in StreamDensities) _streamDensity.Items.Add($"{n} per side" + (n == FlowScene.DefaultStreamlines ? " (default)" : ""));
+        _streamDensity.SelectedIndex = System.Array.IndexOf(StreamDensities, FlowScene.DefaultStreamlines);
         _streamDensity.SelectedIndexChanged += (s, e) =>
         {
             if (_showStreamlines.Checked == true && _grid.SelectedItem is Row row && row.Point != null
