@@ -791,7 +791,7 @@ public sealed class PropellerSection
         int factorFlags = ok.Count(q => (q.FactorFlags & ~FactorFlags.OutsideData) != 0);
         int outside = pts.Count - ok.Count;
         if (keller > 0) txt += $" ⚠ {keller} below Keller's blade area (cavitation likely).";
-        if (cavitating > 0) txt += $" ⚠ {cavitating} at a cavitation number below {QuickWakePanel.F(0.25, "F2")} (thrust likely cut).";
+        if (cavitating > 0) txt += $" ⚠ {cavitating} at a cavitation number below {QuickWakePanel.F(Propulsion.LowSigma, "F2")} (thrust likely cut).";
         if (factorFlags > 0) txt += $" ⚠ {factorFlags} with w, t or η_R outside their data or clamped.";
         if (outside > 0) txt += $" ⚠ {outside} outside the series range (overloaded or too light).";
         return txt + " Select a speed for its details.";
