@@ -190,7 +190,7 @@ namespace QuickWake.Rhino.UI
             _switchingView = false;
         }
 
-        // RESTORE: what the user was last looking at, kept in the plug-in's settings.
+        // What the user was last looking at, kept in the plug-in's settings.
         private void RestoreLayout()
         {
             var settings = QuickWakePlugIn.Instance?.Settings;
