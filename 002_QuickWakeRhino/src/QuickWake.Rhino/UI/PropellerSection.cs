@@ -76,13 +76,13 @@ public sealed class PropellerSection
         _rpm = new NumericStepper { MinValue = 1, MaxValue = 100000, DecimalPlaces = 0, Increment = 10, Value = 1000 };
         _dMax = new NumericStepper { MinValue = 0, MaxValue = 100, DecimalPlaces = 3, Increment = 0.01 };
         _dMaxLabel = QuickWakePanel.L("Largest diameter (m)");
-        _gZ = new NumericStepper { MinValue = 2, MaxValue = 7, DecimalPlaces = 0, Value = 4 };
+        _gZ = new NumericStepper { MinValue = Propulsion.MinBlades, MaxValue = Propulsion.MaxBlades, DecimalPlaces = 0, Value = 4 };
         _gD = new NumericStepper { MinValue = 0.01, MaxValue = 100, DecimalPlaces = 3, Increment = 0.01, Value = 0.5 };
-        _gPd = new NumericStepper { MinValue = 0.5, MaxValue = 1.4, DecimalPlaces = 3, Increment = 0.01, Value = 1.0 };
+        _gPd = new NumericStepper { MinValue = Propulsion.PitchRatioMin, MaxValue = Propulsion.PitchRatioMax, DecimalPlaces = 3, Increment = 0.01, Value = 1.0 };
         _gEar = new NumericStepper { MinValue = 0.30, MaxValue = 1.05, DecimalPlaces = 3, Increment = 0.01, Value = 0.55 };
         _props = new NumericStepper { MinValue = 1, MaxValue = 16, DecimalPlaces = 0, Value = 1 };
-        _zMin = new NumericStepper { MinValue = 2, MaxValue = 7, DecimalPlaces = 0, Value = 3 };
-        _zMax = new NumericStepper { MinValue = 2, MaxValue = 7, DecimalPlaces = 0, Value = 5 };
+        _zMin = new NumericStepper { MinValue = Propulsion.MinBlades, MaxValue = Propulsion.MaxBlades, DecimalPlaces = 0, Value = 3 };
+        _zMax = new NumericStepper { MinValue = Propulsion.MinBlades, MaxValue = Propulsion.MaxBlades, DecimalPlaces = 0, Value = 5 };
         _hub = new NumericStepper { MinValue = 0, MaxValue = 1000, DecimalPlaces = 3, Increment = 0.01, Value = 1.0 };
         _keller = new NumericStepper { MinValue = 0, MaxValue = 1, DecimalPlaces = 2, Increment = 0.05, Value = 0.2 };
         _factors = new DropDown();
