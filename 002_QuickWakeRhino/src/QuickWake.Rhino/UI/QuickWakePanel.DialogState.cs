@@ -15,7 +15,7 @@ namespace QuickWake.Rhino.UI
         // Status
         // ============================================================
 
-        void OnSetupReport(int gen, string key, Task<(List<string> lines, string oneLiner, string detail, string key)> t) =>
+        void OnSetupReport(int gen, string key, Task<(List<string> notes, string report, string summary, string tip)> t) =>
             Application.Instance.AsyncInvoke(() =>
             {
                 if (gen != _checkGen) return;                          // superseded
@@ -31,8 +31,8 @@ namespace QuickWake.Rhino.UI
                         "not prepared (open for why)", null);
                     return;
                 }
-                var (lines, one, detail, k) = t.Result;
-                ShowSetupReport(lines, one, detail, k);
+                var (notes, report, summary, tip) = t.Result;
+                ShowSetupReport(notes, report, summary, tip);
             });
 
         // ============================================================
@@ -48,12 +48,12 @@ namespace QuickWake.Rhino.UI
             4 => p.Resistance.Total / weight,
             5 => _prop.CheckWn(p.Speed),
             6 => 100.0 * p.Support.DynamicFraction,
-            >= 7 => _prop.CheckValue(quantity - 7, p.Speed),
+            >= PropPlotBase => _prop.CheckValue(quantity - PropPlotBase, p.Speed),
             _ => p.Resistance.Total,
         };
 
         bool IsFlagged(int quantity, SpeedPoint p) =>
-            p.IsDoubtful || quantity >= 7 && _prop.CheckFlagged(p.Speed);
+            p.IsDoubtful || quantity >= PropPlotBase && _prop.CheckFlagged(p.Speed);
 
         double PlotSpeed(double speed) => Speeds.FromMetresPerSecond(speed, _lastUnit);
 

@@ -65,7 +65,7 @@ public partial class QuickWakePanel : Panel
         var heeled = _gzSpeed ?? _gz;
         var restMesh = _gzRest;
         var gzSetup = _gzSetup;
-        if (heelDeg is not { } d || heeled is null || restMesh is null || gzSetup is null || (object?)gzSetup != _setup)
+        if (heelDeg is not { } d || heeled is null || restMesh is null || gzSetup is null || gzSetup != _setup)
         {
             _conduit.ShowHeeled(null, Guid.Empty);
             Doc?.Views.Redraw();
@@ -100,7 +100,7 @@ public partial class QuickWakePanel : Panel
     private void ComputeGz(bool restToo = true)
     {
         if (_setup is not { } setup0) return;
-        if (_gz is null || (object?)_gzSetup != setup0 || _gzRest is null) restToo = true;
+        if (_gz is null || _gzSetup != setup0 || _gzRest is null) restToo = true;
         var running = SelectedRunning(out var why);
         if (!restToo && running is null)
         {
@@ -112,7 +112,7 @@ public partial class QuickWakePanel : Panel
         var keepRestMesh = restToo ? null : _gzRest;
         var gen = ++_gzGen;
         _gzRun.Enabled = false;
-        _gzSummary.Text = (restToo ? "Computing the GZ curve" : "Computing the GZ curve")
+        _gzSummary.Text = "Computing the GZ curve"
                         + (restToo ? (running is null ? "..." : "s at rest and at " + running.SpeedText + "...")
                                    : " at " + running!.SpeedText + "...");
         if (restToo) { _gzFullText = ""; _gzHost.Content = null; }
@@ -128,19 +128,19 @@ public partial class QuickWakePanel : Panel
             var runningGz = running is null ? null
                 : Stability.RunningGzFor(sections, up.Item1, running.BuoyantFraction, vcg, angles, running.TrimDeg, openings);
             var disp = h.Displacement * (setup0.CatamaranSpacing > 0 ? 2 : 1);
-            return (rest: restGz, run: runningGz, leanDeg: up.Item1, disp, mesh: keepRestMesh ?? Display.HeeledView.RestMesh(setup0));
+            return (rest: restGz, run: runningGz, sectionVolume: up.Item1, disp, mesh: keepRestMesh ?? Display.HeeledView.RestMesh(setup0));
         }).ContinueWith(t => Application.Instance.AsyncInvoke(() =>
         {
             if (gen != _gzGen) return;
-            _gzRun.Enabled = (object?)_setup == setup0;
+            _gzRun.Enabled = _setup == setup0;
             if (t.Exception is not null)
             {
                 _gzSummary.Text = $"The GZ curve could not be computed: {(t.Exception.InnerException ?? t.Exception).Message}";
                 return;
             }
-            var (restGz, runGz, leanDeg, disp, mesh) = t.Result;
+            var (restGz, runGz, sectionVolume, disp, mesh) = t.Result;
             _gz = restGz; _gzSpeed = runGz; _gzRunning = runGz is null ? null : running; _gzNoSpeed = why;
-            _heeledCache.Clear(); _gzRest = mesh; _gzSetup = setup0; _gzV = leanDeg; _gzSolverV = disp;
+            _heeledCache.Clear(); _gzRest = mesh; _gzSetup = setup0; _gzV = sectionVolume; _gzSolverV = disp;
             ShowGz();
         }));
     }
@@ -293,7 +293,7 @@ public partial class QuickWakePanel : Panel
         Task.Run(() => Display.PropellerDiskView.Build(setup, sp, p, s, wSource))
             .ContinueWith(t => Application.Instance.AsyncInvoke(() =>
             {
-                if (req != _propDiskRequest || (object?)setup != _setup) return;
+                if (req != _propDiskRequest || setup != _setup) return;
                 if (t.Exception is null) { _conduit.ShowPropellerView(t.Result); Doc?.Views.Redraw(); }
             }));
     }

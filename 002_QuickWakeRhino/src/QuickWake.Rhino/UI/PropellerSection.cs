@@ -76,13 +76,13 @@ public sealed class PropellerSection
         _rpm = new NumericStepper { MinValue = 1, MaxValue = 100000, DecimalPlaces = 0, Increment = 10, Value = 1000 };
         _dMax = new NumericStepper { MinValue = 0, MaxValue = 100, DecimalPlaces = 3, Increment = 0.01 };
         _dMaxLabel = QuickWakePanel.L("Largest diameter (m)");
-        _gZ = new NumericStepper { MinValue = 2, MaxValue = 7, DecimalPlaces = 0, Value = 4 };
+        _gZ = new NumericStepper { MinValue = Propulsion.MinBlades, MaxValue = Propulsion.MaxBlades, DecimalPlaces = 0, Value = 4 };
         _gD = new NumericStepper { MinValue = 0.01, MaxValue = 100, DecimalPlaces = 3, Increment = 0.01, Value = 0.5 };
-        _gPd = new NumericStepper { MinValue = 0.5, MaxValue = 1.4, DecimalPlaces = 3, Increment = 0.01, Value = 1.0 };
+        _gPd = new NumericStepper { MinValue = Propulsion.PitchRatioMin, MaxValue = Propulsion.PitchRatioMax, DecimalPlaces = 3, Increment = 0.01, Value = 1.0 };
         _gEar = new NumericStepper { MinValue = 0.30, MaxValue = 1.05, DecimalPlaces = 3, Increment = 0.01, Value = 0.55 };
         _props = new NumericStepper { MinValue = 1, MaxValue = 16, DecimalPlaces = 0, Value = 1 };
-        _zMin = new NumericStepper { MinValue = 2, MaxValue = 7, DecimalPlaces = 0, Value = 3 };
-        _zMax = new NumericStepper { MinValue = 2, MaxValue = 7, DecimalPlaces = 0, Value = 5 };
+        _zMin = new NumericStepper { MinValue = Propulsion.MinBlades, MaxValue = Propulsion.MaxBlades, DecimalPlaces = 0, Value = 3 };
+        _zMax = new NumericStepper { MinValue = Propulsion.MinBlades, MaxValue = Propulsion.MaxBlades, DecimalPlaces = 0, Value = 5 };
         _hub = new NumericStepper { MinValue = 0, MaxValue = 1000, DecimalPlaces = 3, Increment = 0.01, Value = 1.0 };
         _keller = new NumericStepper { MinValue = 0, MaxValue = 1, DecimalPlaces = 2, Increment = 0.05, Value = 0.2 };
         _factors = new DropDown();
@@ -791,7 +791,7 @@ public sealed class PropellerSection
         int factorFlags = ok.Count(q => (q.FactorFlags & ~FactorFlags.OutsideData) != 0);
         int outside = pts.Count - ok.Count;
         if (keller > 0) txt += $" ⚠ {keller} below Keller's blade area (cavitation likely).";
-        if (cavitating > 0) txt += $" ⚠ {cavitating} at a cavitation number below {QuickWakePanel.F(0.25, "F2")} (thrust likely cut).";
+        if (cavitating > 0) txt += $" ⚠ {cavitating} at a cavitation number below {QuickWakePanel.F(Propulsion.LowSigma, "F2")} (thrust likely cut).";
         if (factorFlags > 0) txt += $" ⚠ {factorFlags} with w, t or η_R outside their data or clamped.";
         if (outside > 0) txt += $" ⚠ {outside} outside the series range (overloaded or too light).";
         return txt + " Select a speed for its details.";
