@@ -195,10 +195,10 @@ public sealed class HullSetup : IDisposable
         var upright = HullSections.Build(setup);
         // the same hull again, with its stations clustered towards the ends
         var ends = HullSections.BuildAt(setup, HullSections.EndClustered(setup));
-        var waterZ = Stability.UprightBelow(upright, h.WaterlineZ).Item1;
+        var volume = Stability.UprightBelow(upright, h.WaterlineZ).Item1;
         var cg = (h.LcgX, 0.0, h.VcgZ);
-        var uprightHull = QuickWake.Core.Heel.Equivalent(upright, ends, waterZ, cg, 0.0, 0.0, 64);
-        var heeled = QuickWake.Core.Heel.Equivalent(upright, ends, waterZ, cg, heelDeg, uprightHull.StaticTrimDeg, 64);
+        var uprightHull = QuickWake.Core.Heel.Equivalent(upright, ends, volume, cg, 0.0, 0.0, 64);
+        var heeled = QuickWake.Core.Heel.Equivalent(upright, ends, volume, cg, heelDeg, uprightHull.StaticTrimDeg, 64);
 
         IReadOnlyList<string> outside;
         try { outside = DsyhsResistance.OutsideRange(DsyhsForm.FromSections(ends, h.WaterlineZ, h.WettedArea)); }
