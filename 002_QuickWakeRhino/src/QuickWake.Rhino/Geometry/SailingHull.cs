@@ -129,14 +129,14 @@ public sealed record SailingHull(
             // Comparison at upright against the DSYHS table, when the form is in range.
             var comparison = new List<ResistanceComparison>();
             if (shape is not null && outside.Count == 0)
-                foreach (var (_, total, wave) in DsyhsResistance.Table(
+                foreach (var (_, speed, dsyhsN) in DsyhsResistance.Table(
                     shape,
                     new DsyhsHeel.Particulars(shape.Lwl, shape.Bwl, shape.Tc, shape.Cm),
                     new[] { 0.0 }, DsyhsFnMax, water))
                 {
-                    double fn = Math.Round(total / Math.Sqrt(water.Gravity * shape.Lwl), 4);
+                    double fn = Math.Round(speed / Math.Sqrt(water.Gravity * shape.Lwl), 4);
                     double rt = thin.TryGetValue(fn, out var v) ? v : double.NaN;
-                    comparison.Add(new ResistanceComparison(fn, rt, wave));
+                    comparison.Add(new ResistanceComparison(fn, rt, dsyhsN));
                 }
 
             // Righting arm from upright to sixty degrees, one degree apart.
