@@ -1,5 +1,5 @@
 // Stand-in for RhinoCommon's geometry (Rhino is the host CAD program): plain code holding the members
-// the plug-in calls, not the real library. Unit systems and their scales.
+// the plug-in calls, not the real library. Unit systems and their scales; degrees to radians.
 namespace Rhino;
 
 /// <summary>The length units a model can be drawn in.</summary>
@@ -14,6 +14,8 @@ public static class RhinoMath
         double a = Metres(from), b = Metres(to);
         return double.IsNaN(a) || double.IsNaN(b) ? 1.0 : a / b;
     }
+
+    public static double ToRadians(double degrees) => degrees * Math.PI / 180.0;
 
     static double Metres(UnitSystem u) => u switch
     {

@@ -25,11 +25,8 @@ namespace QuickWake.Rhino.Geometry
             MinimumEdgeLength = modelLength / 4000.0,
             Tolerance = modelLength / 4000.0,
             RelativeTolerance = 0,
-            RefineAngle = RhinoMathDeg(10.0)
+            RefineAngle = global::Rhino.RhinoMath.ToRadians(10.0)
         };
-
-        /// <summary>Degrees to radians.</summary>
-        static double RhinoMathDeg(double deg) => deg * Math.PI / 180.0;
 
         /// <summary>Mesh any supported geometry: a Mesh, a SubD, or a Brep or Extrusion built from faces.</summary>
         public static Mesh ToMesh(GeometryBase g, MeshingParameters mp)
