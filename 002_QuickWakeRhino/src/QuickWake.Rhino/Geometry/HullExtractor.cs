@@ -368,29 +368,29 @@ namespace QuickWake.Rhino.Geometry
         /// no height.</summary>
         static DemihullStation Station(List<Polyline> cut, double x, int levels, double length)
         {
-            var render = new List<((double Y, double Z) A, (double Y, double Z) B)>();
+            var segments = new List<((double Y, double Z) A, (double Y, double Z) B)>();
             foreach (var p in cut)
                 for (int i = 0; i + 1 < p.Count; i++)
-                    render.Add(((p[i].Y, p[i].Z), (p[i + 1].Y, p[i + 1].Z)));
-            if (render.Count == 0) return null;
+                    segments.Add(((p[i].Y, p[i].Z), (p[i + 1].Y, p[i + 1].Z)));
+            if (segments.Count == 0) return null;
 
-            double z0 = render.Min(s => Math.Min(s.A.Z, s.B.Z));
-            double z1 = render.Max(s => Math.Max(s.A.Z, s.B.Z));
+            double z0 = segments.Min(s => Math.Min(s.A.Z, s.B.Z));
+            double z1 = segments.Max(s => Math.Max(s.A.Z, s.B.Z));
             if (z1 - z0 <= 1e-6 * length) return null;
 
             double eps = 1e-9 * (z1 - z0);
             var Z = new double[levels];
-            var Y = new double[levels];
-            var far = new double[levels];
+            var chords = new double[levels];
+            var moments = new double[levels];
             var girth = new double[levels];
             for (int j = 0; j < levels; j++)
             {
                 Z[j] = z0 + (z1 - z0) * j / (levels - 1);
-                var (y, f, ok) = Demihull.ChordAt(render, Math.Clamp(Z[j], z0 + eps, z1 - eps));
-                Y[j] = y; far[j] = f;
-                girth[j] = Demihull.GirthBelow(render, Z[j]);
+                var (chord, moment, _) = Demihull.ChordAt(segments, Math.Clamp(Z[j], z0 + eps, z1 - eps));
+                chords[j] = chord; moments[j] = moment;
+                girth[j] = Demihull.GirthBelow(segments, Z[j]);
             }
-            return new DemihullStation(x, Z, Y, far) { Girth = girth };
+            return new DemihullStation(x, Z, chords, moments) { Girth = girth };
         }
 
         /// <summary>Height of the lowest point of the mesh on the plane y = y0.</summary>
@@ -399,12 +399,12 @@ namespace QuickWake.Rhino.Geometry
             double z = double.PositiveInfinity;
             foreach (var f in m.Faces)
             {
-                var tris = f.IsQuad
+                var corners = f.IsQuad
                     ? new[] { m.Vertices.Point3dAt(f.A), m.Vertices.Point3dAt(f.B), m.Vertices.Point3dAt(f.C), m.Vertices.Point3dAt(f.D) }
                     : new[] { m.Vertices.Point3dAt(f.A), m.Vertices.Point3dAt(f.B), m.Vertices.Point3dAt(f.C) };
-                for (int i = 0; i < tris.Length; i++)
+                for (int i = 0; i < corners.Length; i++)
                 {
-                    var a = tris[i]; var b = tris[(i + 1) % tris.Length];
+                    var a = corners[i]; var b = corners[(i + 1) % corners.Length];
                     double sa = a.Y - y0, sb = b.Y - y0;
                     if (Math.Abs(sa) <= tol) z = Math.Min(z, a.Z);
                     else if ((sa < 0) != (sb < 0) && Math.Abs(sb) > tol)
