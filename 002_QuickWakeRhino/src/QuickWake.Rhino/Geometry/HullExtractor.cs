@@ -92,18 +92,18 @@ namespace QuickWake.Rhino.Geometry
             var centreOfPair = 0.5 * (bb.Min.Y + bb.Max.Y);
 
             // a half hull has one side of its bounding box on the centreplane
-            bool dipsAtItsMiddle = Math.Abs(bb.Min.Y) <= tol || Math.Abs(bb.Max.Y) <= tol;
-            var below = wholeHull || !dipsAtItsMiddle ? SplitAt(mesh, centreOfPair) : (mesh, 0.0, 0.0, 1.0);
+            bool sideOnCentreplane = Math.Abs(bb.Min.Y) <= tol || Math.Abs(bb.Max.Y) <= tol;
+            var below = wholeHull || !sideOnCentreplane ? SplitAt(mesh, centreOfPair) : (mesh, 0.0, 0.0, 1.0);
 
-            double teeth = Math.Max(tol, MaxAsymmetry * (bb.Max.Y - bb.Min.Y));
+            double clearance = Math.Max(tol, MaxAsymmetry * (bb.Max.Y - bb.Min.Y));
 
             // hulls joined by a tunnel or a bridge deck meet along their middle; the catamaran must be cut below
             // that part, where each demihull is on its own
             double capZ = double.NaN;
             bool cappedBelow = false;
             string capNote = "";
-            if ((wholeHull || !dipsAtItsMiddle) && below.Item1.Faces.Count > 0
-                && Bounds(below.Item1).Min.Y - centreOfPair <= teeth)
+            if ((wholeHull || !sideOnCentreplane) && below.Item1.Faces.Count > 0
+                && Bounds(below.Item1).Min.Y - centreOfPair <= clearance)
             {
                 double join = LowestOnPlane(mesh, centreOfPair, tol);
                 if (join - bb.Min.Z > JoinedMinHeight * (bb.Max.Z - bb.Min.Z))
@@ -116,7 +116,7 @@ namespace QuickWake.Rhino.Geometry
                     if (splitBelow.Item1.Faces.Count > 0)
                         capNote = Invariant($" (below it they come {(bbBelow.Min.Y - centreOfPair) * 1000:F0} mm from the centreline and run {100 * (bbBelow.Max.X - bbBelow.Min.X) / length:F0} % of the length)");
 
-                    if (splitBelow.Item1.Faces.Count > 0 && bbBelow.Min.Y - centreOfPair > teeth
+                    if (splitBelow.Item1.Faces.Count > 0 && bbBelow.Min.Y - centreOfPair > clearance
                         && bbBelow.Max.X - bbBelow.Min.X >= 0.5 * length)
                     {
                         mesh = clipped;
@@ -132,12 +132,12 @@ namespace QuickWake.Rhino.Geometry
 
             // When the half beyond the centreplane stands clear of it, the model is a catamaran: the two demihulls
             // must be mirror images, and one of them is solved with their spacing.
-            if ((wholeHull || !dipsAtItsMiddle) && below.Item1.Faces.Count > 0)
+            if ((wholeHull || !sideOnCentreplane) && below.Item1.Faces.Count > 0)
             {
                 var demi = below.Item1;
                 var dbb = Bounds(demi);
 
-                if (dbb.Min.Y - centreOfPair > teeth)
+                if (dbb.Min.Y - centreOfPair > clearance)
                 {
                     if (below.Item4 > MaxAsymmetry)
                         throw new HullGeometryException(
@@ -181,7 +181,7 @@ namespace QuickWake.Rhino.Geometry
 
             // a hull flagged as a catamaran that is not symmetric is solved as its equivalent symmetric hull
             if (catamaran && pairSpacing == 0
-                && (wholeHull || !dipsAtItsMiddle) && below.Item4 > MaxAsymmetry
+                && (wholeHull || !sideOnCentreplane) && below.Item4 > MaxAsymmetry
                 && below.Item2 > 0 && below.Item3 > 0)
             {
                 var eq = Equivalent(mesh, length, below.Item4, notes);
@@ -192,7 +192,7 @@ namespace QuickWake.Rhino.Geometry
 
             // a full hull, a catamaran pair or a symmetric model is cut down to its half
             bool symmetric = wholeHull || pairSpacing > 0 || equivalent != null
-                || (!dipsAtItsMiddle && below.Item4 <= MaxAsymmetry && below.Item2 > 0 && below.Item3 > 0);
+                || (!sideOnCentreplane && below.Item4 <= MaxAsymmetry && below.Item2 > 0 && below.Item3 > 0);
 
             if (symmetric)
             {
