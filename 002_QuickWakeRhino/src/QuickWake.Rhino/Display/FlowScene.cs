@@ -799,7 +799,7 @@ public sealed class FlowScene
             return lines is { Length: > 0 } ? new HeeledSection(lines) : null;
         }
 
-        private (double zLo, double zHi)? Span(double z)
+        private (double yLo, double yHi)? Span(double z)
         {
             double min = double.PositiveInfinity, max = double.NegativeInfinity;
             foreach (var l in _lines)
@@ -822,7 +822,7 @@ public sealed class FlowScene
         {
             var span = Span(z);
             if (span == null || z > (side > 0 ? _zTopP : _zTopS)) return null;
-            return side > 0 ? span.Value.zHi : span.Value.zLo;
+            return side > 0 ? span.Value.yHi : span.Value.yLo;
         }
 
         /// <summary>
