@@ -261,7 +261,7 @@ internal sealed class FlowConduit : DisplayConduit
         // CG/CB: the attitude's poses when the running display has one, else the
         // static mark; the lift block is running-only.
         bool hasAtt = _attitude is not null;
-        if (Options.Cg && (hasAtt ? _attitude!.Cg as Point3d? : _staticCg) is Point3d cgAt)
+        if (Options.Cg && (hasAtt ? _attitude!.Cg : _staticCg) is Point3d cgAt)
             DrawMark(e, cgAt, CgColour, "CG", above: true);
         if (Options.Cb && (hasAtt ? _attitude!.Cb : _staticCb) is Point3d cbAt)
             DrawMark(e, cbAt, CbColour, "CB", above: false);
@@ -320,7 +320,7 @@ internal sealed class FlowConduit : DisplayConduit
             // the streamlines, unless the pressure surface is shown.
             if (Options.Streamlines && !PressureShown)
             {
-                const double Span = 0.25;
+                const double Span = FlowScene.SpeedColourSpan;
                 scales.Add(("hull flow speed / ship speed (streamlines)",
                     t => FlowScene.SpeedColour(1 + Span * t),
                     (1 - Span).ToString("F2", Inv), "1", (1 + Span).ToString("F2", Inv)));
