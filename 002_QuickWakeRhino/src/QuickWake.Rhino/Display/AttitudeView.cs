@@ -167,14 +167,14 @@ public sealed class AttitudeView
         local.Vertices.UseDoublePrecisionVertices = true;
         for (var i = 0; i < local.Vertices.Count; i++)
             local.Vertices.SetVertex(i, posedXyz[3 * i], posedXyz[3 * i + 1], posedXyz[3 * i + 2]);
-        var half = FlowScene.Mirror(local);
+        var hull = FlowScene.Mirror(local);
         if (setup.TwinOffsetY != 0)
         {
-            var other = half.DuplicateMesh();
+            var other = hull.DuplicateMesh();
             other.Translate(0, setup.TwinOffsetY, 0);
-            half.Append(other);
+            hull.Append(other);
         }
-        var hullBox = half.GetBoundingBox(true);
+        var hullBox = hull.GetBoundingBox(true);
         const double xFrac = 0.15, yFrac = 0.6, yFloor = 0.1;
         var xOff = xFrac * hullBox.Diagonal.X;
         var wlY = Math.Max(yFrac * hullBox.Diagonal.Y, yFloor * hullBox.Diagonal.X);
@@ -188,13 +188,13 @@ public sealed class AttitudeView
         };
         var waterline = new Polyline(pts);
         var toModel = setup.Frame.FromSolver;
-        half.Transform(toModel);
+        hull.Transform(toModel);
         waterline.Transform(toModel);
         var hyd = setup.Hydrostatics;
         var lateralOffset = 0.5 * setup.TwinOffsetY;
         var cgModel = new Point3d(hyd.LcgX, lateralOffset, hyd.VcgZ + p.HeaveM);
         cgModel.Transform(toModel);
-        var box = half.GetBoundingBox(false);
+        var box = hull.GetBoundingBox(false);
         box.Union(waterline.BoundingBox);
         var inv = CultureInfo.InvariantCulture;
         var (lifts, liftText) = LiftArrowsFor(setup, p, local, wl, toModel, inv);
@@ -205,7 +205,7 @@ public sealed class AttitudeView
         }
         return new AttitudeView
         {
-            Hull = half,
+            Hull = hull,
             Waterline = waterline,
             Label = $"V = {speedText}"
                 + $"    trim {Math.Abs(p.TrimDeg).ToString("F2", inv)} deg bow {(p.TrimDeg < 0 ? "down" : "up")}"
@@ -235,11 +235,11 @@ public sealed class AttitudeView
         var trim = p.TrimDeg;
         // The plane is skewed, so its level is taken along its normal.
         var normal = Stability.UpNormal(heel.HeelDeg, trim);
-        var cgHeight = normal.Item1 * cg.X + normal.Item2 * cg.Y + normal.Item3 * cg.Z
+        var waterplaneC = normal.Item1 * cg.X + normal.Item2 * cg.Y + normal.Item3 * cg.Z
             - (cg.Z - hyd.WaterlineZ + p.HeaveM);
         var waterAt0 = new GzPoint(heel.HeelDeg, double.NaN, trim, true)
         {
-            WaterplaneC = cgHeight,
+            WaterplaneC = waterplaneC,
         };
         var toView = HeeledView.EarthFromHull(waterAt0, hyd.WaterlineZ, cg);
         var rest = HeeledView.RestMesh(setup);
