@@ -46,7 +46,7 @@ public static class HullSections
         return result;
     }
 
-    public static double[] EndClustered(HullSetup setup, int count = 121, double inset = 0.001)
+    public static double[] EndClustered(HullSetup setup, int count = HullExtractor.EquivalentStationCount, double inset = 0.001)
     {
         var bb = setup.HalfBox;
         var len = bb.Max.X - bb.Min.X;

@@ -197,8 +197,8 @@ public sealed class HullSetup : IDisposable
         var ends = HullSections.BuildAt(setup, HullSections.EndClustered(setup));
         var volume = Stability.UprightBelow(upright, h.WaterlineZ).Item1;
         var cg = (h.LcgX, 0.0, h.VcgZ);
-        var uprightHull = QuickWake.Core.Heel.Equivalent(upright, ends, volume, cg, 0.0, 0.0, 64);
-        var heeled = QuickWake.Core.Heel.Equivalent(upright, ends, volume, cg, heelDeg, uprightHull.StaticTrimDeg, 64);
+        var uprightHull = QuickWake.Core.Heel.Equivalent(upright, ends, volume, cg, 0.0, 0.0, HullExtractor.EquivalentLevels);
+        var heeled = QuickWake.Core.Heel.Equivalent(upright, ends, volume, cg, heelDeg, uprightHull.StaticTrimDeg, HullExtractor.EquivalentLevels);
 
         IReadOnlyList<string> outside;
         try { outside = DsyhsResistance.OutsideRange(DsyhsForm.FromSections(ends, h.WaterlineZ, h.WettedArea)); }

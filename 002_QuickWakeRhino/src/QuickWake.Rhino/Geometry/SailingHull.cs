@@ -53,7 +53,7 @@ public sealed record SailingHull(
             // Sections twice: the fine resolution integrates displacement and stability, the second set carries the form.
             var integration = HullSections.Build(setup, 160, 64);
             // Endmost stations cluster geometrically onto the stem and the transom.
-            var form = HullSections.BuildAt(setup, HullSections.EndClustered(setup, 121, 0.001), 64);
+            var form = HullSections.BuildAt(setup, HullSections.EndClustered(setup, HullExtractor.EquivalentStationCount, 0.001), 64);
             // The volume below the declared waterline.
             double volume = Stability.UprightBelow(integration, hy.WaterlineZ).Item1;
             var centers = (hy.LcgX, 0.0, hy.VcgZ);
@@ -97,8 +97,8 @@ public sealed record SailingHull(
                 else
                 {
                     // The DSYHS particulars come from the equivalent hull at 20 degrees of heel.
-                    var pe = Heel.Equivalent(integration, form, volume, centers, 0, 0, 64);
-                    var pe20 = Heel.Equivalent(integration, form, volume, centers, 20, pe.StaticTrimDeg, 64);
+                    var pe = Heel.Equivalent(integration, form, volume, centers, 0, 0, HullExtractor.EquivalentLevels);
+                    var pe20 = Heel.Equivalent(integration, form, volume, centers, 20, pe.StaticTrimDeg, HullExtractor.EquivalentLevels);
                     resistance = new ResistanceSurface(
                         DsyhsResistance.Table(shape!, pe20.Particulars, Heels, DsyhsFnMax, water));
 
