@@ -629,13 +629,13 @@ public sealed class FlowScene
         public Mesh Build(double exaggeration, SurfaceColours colours, out int clipped)
         {
             int cols = _xs.Length;
-            var (yStarboard, yPort, first, last) = SideOffsets(exaggeration);
-            var meshStarboard = BuildSide(1, yStarboard, exaggeration, colours, out int right);
-            var meshPort = BuildSide(-1, yPort, exaggeration, colours, out int left);
+            var (yPort, yStarboard, first, last) = SideOffsets(exaggeration);
+            var meshPort = BuildSide(1, yPort, exaggeration, colours, out int right);
+            var meshStarboard = BuildSide(-1, yStarboard, exaggeration, colours, out int left);
             clipped = right + left;
-            var mesh = meshStarboard.DuplicateMesh();
+            var mesh = meshPort.DuplicateMesh();
             int offVertices = mesh.Vertices.Count;
-            mesh.Append(meshPort);
+            mesh.Append(meshStarboard);
 
             double eps = 1e-6 * _L;
             for (int i = 0; i + 1 < cols; i++)
@@ -643,7 +643,7 @@ public sealed class FlowScene
                 if (i >= first && i + 1 <= last) continue;   // hull-covered station
                 if (i == last || i + 1 == first) continue;   // open for the gap
                 int s0 = i * Rows, s1 = (i + 1) * Rows;
-                bool open0 = yStarboard[i] - yPort[i] > eps, open1 = yStarboard[i + 1] - yPort[i + 1] > eps;
+                bool open0 = yPort[i] - yStarboard[i] > eps, open1 = yPort[i + 1] - yStarboard[i + 1] > eps;
                 if (open0 && open1)
                     mesh.Faces.AddFace(offVertices + s0, s0, s1, offVertices + s1);
                 else if (open0)
@@ -733,12 +733,12 @@ public sealed class FlowScene
         /// meets the heeled section, faded ahead of the bow towards the bow section's centre and
         /// held at the last hull column's sides behind the stern.
         /// </summary>
-        private (double[] yStarboard, double[] yPort, int first, int last) SideOffsets(double exaggeration)
+        private (double[] yPort, double[] yStarboard, int first, int last) SideOffsets(double exaggeration)
         {
             static double Fade(double u) { u = Math.Clamp(u, 0, 1); return 1 - u * u * (3 - 2 * u); }
             int cols = _xs.Length;
-            var yStarboard = new double[cols];
             var yPort = new double[cols];
+            var yStarboard = new double[cols];
             int first = -1, last = -1;
             for (int i = 0; i < cols; i++)
             {
@@ -747,8 +747,8 @@ public sealed class FlowScene
                 double z = _wl + exaggeration * _e[i];
                 var (inward, outward) = sec.Contact(z);
                 if (outward - inward <= 1e-6 * _L) continue;
-                yStarboard[i] = outward;
-                yPort[i] = inward;
+                yPort[i] = outward;
+                yStarboard[i] = inward;
                 if (first < 0) first = i;
                 last = i;
             }
@@ -757,19 +757,19 @@ public sealed class FlowScene
 
             const double fwd = 0.3;
             var stem = fwd * _L;
-            var center = 0.5 * (yStarboard[first] + yPort[first]);
+            var center = 0.5 * (yPort[first] + yStarboard[first]);
             for (int i = 0; i < first; i++)
             {
                 double u = Fade((_xs[i] - _xs[first]) / stem);
-                yStarboard[i] = center + (yStarboard[first] - center) * u;
                 yPort[i] = center + (yPort[first] - center) * u;
+                yStarboard[i] = center + (yStarboard[first] - center) * u;
             }
             for (int i = last + 1; i < cols; i++)
             {
-                yStarboard[i] = yStarboard[last];
                 yPort[i] = yPort[last];
+                yStarboard[i] = yStarboard[last];
             }
-            return (yStarboard, yPort, first, last);
+            return (yPort, yStarboard, first, last);
         }
     }
 
