@@ -18,7 +18,7 @@ namespace QuickWake.Rhino.Geometry
 
  var bbox = work.GetBoundingBox(accurate: true);
  double pad = System.Math.Max(1.0, bbox.Diagonal.Length);
- var above = new BoundingBox(
+ var below = new BoundingBox(
  bbox.Min.X - pad, bbox.Min.Y - pad, bbox.Min.Z - pad,
  bbox.Max.X + pad, bbox.Max.Y + pad, waterlineZ);
 
@@ -26,7 +26,7 @@ namespace QuickWake.Rhino.Geometry
 
  if (work is Brep { IsSolid: true } brep)
  {
- var box = new Box(above);
+ var box = new Box(below);
  var parts = Brep.CreateBooleanIntersection(brep, box.ToBrep(), tolMetres);
  return Sum(parts, "Brep boolean");
  }
@@ -34,7 +34,7 @@ namespace QuickWake.Rhino.Geometry
  if (work is Mesh mesh && mesh.IsClosed)
  {
  var parts = Mesh.CreateBooleanIntersection(new[] { mesh },
- new[] { Mesh.CreateFromBox(above, 1, 1, 1) });
+ new[] { Mesh.CreateFromBox(below, 1, 1, 1) });
  return Sum(parts, "mesh boolean");
  }
 
