@@ -745,10 +745,10 @@ public sealed class FlowScene
                 var sec = _sections[i];
                 if (sec == null) continue;
                 double z = _wl + exaggeration * _e[i];
-                var (inward, outward) = sec.Contact(z);
-                if (outward - inward <= 1e-6 * _L) continue;
-                yPort[i] = outward;
-                yStarboard[i] = inward;
+                var (yLo, yHi) = sec.Contact(z);
+                if (yHi - yLo <= 1e-6 * _L) continue;
+                yPort[i] = yHi;
+                yStarboard[i] = yLo;
                 if (first < 0) first = i;
                 last = i;
             }
@@ -830,7 +830,7 @@ public sealed class FlowScene
         /// y-coordinate, falling back to the section's own range where the hull doesn't reach
         /// up that far on one side.
         /// </summary>
-        public (double inward, double outward) Contact(double z)
+        public (double yLo, double yHi) Contact(double z)
         {
             var span = Span(z);
             if (span == null && z < _zTop) return (0, 0);
