@@ -227,7 +227,7 @@ public sealed class AttitudeView
     /// Earth-fixed frame leans (HeeledView.EarthFromHull), so the heel and
     /// the trim are visible together.
     /// </summary>
-    internal static (Transform toView, Mesh rest) HeeledPose(HullSetup setup, SpeedPoint p)
+    internal static (Transform toView, Mesh posed) HeeledPose(HullSetup setup, SpeedPoint p)
     {
         var hyd = setup.Hydrostatics;
         var heel = setup.Heel!.Geometry;
