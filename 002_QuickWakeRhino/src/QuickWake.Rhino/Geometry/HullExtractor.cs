@@ -488,7 +488,7 @@ namespace QuickWake.Rhino.Geometry
         /// Split a triangle mesh at y = y0: the part with y &gt; y0 (clipped onto the plane), the area on the
         /// y &gt; y0 side, the area on the y &lt; y0 side, and the relative difference of those areas.
         /// </summary>
-        static (Mesh plus, double apInside, double amInside, double asym) SplitAt(Mesh m, double y0)
+        static (Mesh plus, double areaPlus, double areaMinus, double asym) SplitAt(Mesh m, double y0)
         {
             var plus = new Mesh();
             plus.Vertices.UseDoublePrecisionVertices = true;
