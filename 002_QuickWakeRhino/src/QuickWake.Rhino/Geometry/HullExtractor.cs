@@ -25,11 +25,8 @@ namespace QuickWake.Rhino.Geometry
             MinimumEdgeLength = modelLength / 4000.0,
             Tolerance = modelLength / 4000.0,
             RelativeTolerance = 0,
-            RefineAngle = RhinoMathDeg(10.0)
+            RefineAngle = global::Rhino.RhinoMath.ToRadians(10.0)
         };
-
-        /// <summary>Degrees to radians.</summary>
-        static double RhinoMathDeg(double deg) => deg * Math.PI / 180.0;
 
         /// <summary>Mesh any supported geometry: a Mesh, a SubD, or a Brep or Extrusion built from faces.</summary>
         public static Mesh ToMesh(GeometryBase g, MeshingParameters mp)
@@ -95,18 +92,18 @@ namespace QuickWake.Rhino.Geometry
             var centreOfPair = 0.5 * (bb.Min.Y + bb.Max.Y);
 
             // a half hull has one side of its bounding box on the centreplane
-            bool dipsAtItsMiddle = Math.Abs(bb.Min.Y) <= tol || Math.Abs(bb.Max.Y) <= tol;
-            var below = wholeHull || !dipsAtItsMiddle ? SplitAt(mesh, centreOfPair) : (mesh, 0.0, 0.0, 1.0);
+            bool sideOnCentreplane = Math.Abs(bb.Min.Y) <= tol || Math.Abs(bb.Max.Y) <= tol;
+            var below = wholeHull || !sideOnCentreplane ? SplitAt(mesh, centreOfPair) : (mesh, 0.0, 0.0, 1.0);
 
-            double teeth = Math.Max(tol, MaxAsymmetry * (bb.Max.Y - bb.Min.Y));
+            double clearance = Math.Max(tol, MaxAsymmetry * (bb.Max.Y - bb.Min.Y));
 
             // hulls joined by a tunnel or a bridge deck meet along their middle; the catamaran must be cut below
             // that part, where each demihull is on its own
             double capZ = double.NaN;
             bool cappedBelow = false;
             string capNote = "";
-            if ((wholeHull || !dipsAtItsMiddle) && below.Item1.Faces.Count > 0
-                && Bounds(below.Item1).Min.Y - centreOfPair <= teeth)
+            if ((wholeHull || !sideOnCentreplane) && below.Item1.Faces.Count > 0
+                && Bounds(below.Item1).Min.Y - centreOfPair <= clearance)
             {
                 double join = LowestOnPlane(mesh, centreOfPair, tol);
                 if (join - bb.Min.Z > JoinedMinHeight * (bb.Max.Z - bb.Min.Z))
@@ -119,7 +116,7 @@ namespace QuickWake.Rhino.Geometry
                     if (splitBelow.Item1.Faces.Count > 0)
                         capNote = Invariant($" (below it they come {(bbBelow.Min.Y - centreOfPair) * 1000:F0} mm from the centreline and run {100 * (bbBelow.Max.X - bbBelow.Min.X) / length:F0} % of the length)");
 
-                    if (splitBelow.Item1.Faces.Count > 0 && bbBelow.Min.Y - centreOfPair > teeth
+                    if (splitBelow.Item1.Faces.Count > 0 && bbBelow.Min.Y - centreOfPair > clearance
                         && bbBelow.Max.X - bbBelow.Min.X >= 0.5 * length)
                     {
                         mesh = clipped;
@@ -135,12 +132,12 @@ namespace QuickWake.Rhino.Geometry
 
             // When the half beyond the centreplane stands clear of it, the model is a catamaran: the two demihulls
             // must be mirror images, and one of them is solved with their spacing.
-            if ((wholeHull || !dipsAtItsMiddle) && below.Item1.Faces.Count > 0)
+            if ((wholeHull || !sideOnCentreplane) && below.Item1.Faces.Count > 0)
             {
                 var demi = below.Item1;
                 var dbb = Bounds(demi);
 
-                if (dbb.Min.Y - centreOfPair > teeth)
+                if (dbb.Min.Y - centreOfPair > clearance)
                 {
                     if (below.Item4 > MaxAsymmetry)
                         throw new HullGeometryException(
@@ -184,7 +181,7 @@ namespace QuickWake.Rhino.Geometry
 
             // a hull flagged as a catamaran that is not symmetric is solved as its equivalent symmetric hull
             if (catamaran && pairSpacing == 0
-                && (wholeHull || !dipsAtItsMiddle) && below.Item4 > MaxAsymmetry
+                && (wholeHull || !sideOnCentreplane) && below.Item4 > MaxAsymmetry
                 && below.Item2 > 0 && below.Item3 > 0)
             {
                 var eq = Equivalent(mesh, length, below.Item4, notes);
@@ -195,7 +192,7 @@ namespace QuickWake.Rhino.Geometry
 
             // a full hull, a catamaran pair or a symmetric model is cut down to its half
             bool symmetric = wholeHull || pairSpacing > 0 || equivalent != null
-                || (!dipsAtItsMiddle && below.Item4 <= MaxAsymmetry && below.Item2 > 0 && below.Item3 > 0);
+                || (!sideOnCentreplane && below.Item4 <= MaxAsymmetry && below.Item2 > 0 && below.Item3 > 0);
 
             if (symmetric)
             {
@@ -371,29 +368,29 @@ namespace QuickWake.Rhino.Geometry
         /// no height.</summary>
         static DemihullStation Station(List<Polyline> cut, double x, int levels, double length)
         {
-            var render = new List<((double Y, double Z) A, (double Y, double Z) B)>();
+            var segments = new List<((double Y, double Z) A, (double Y, double Z) B)>();
             foreach (var p in cut)
                 for (int i = 0; i + 1 < p.Count; i++)
-                    render.Add(((p[i].Y, p[i].Z), (p[i + 1].Y, p[i + 1].Z)));
-            if (render.Count == 0) return null;
+                    segments.Add(((p[i].Y, p[i].Z), (p[i + 1].Y, p[i + 1].Z)));
+            if (segments.Count == 0) return null;
 
-            double z0 = render.Min(s => Math.Min(s.A.Z, s.B.Z));
-            double z1 = render.Max(s => Math.Max(s.A.Z, s.B.Z));
+            double z0 = segments.Min(s => Math.Min(s.A.Z, s.B.Z));
+            double z1 = segments.Max(s => Math.Max(s.A.Z, s.B.Z));
             if (z1 - z0 <= 1e-6 * length) return null;
 
             double eps = 1e-9 * (z1 - z0);
             var Z = new double[levels];
-            var Y = new double[levels];
-            var far = new double[levels];
+            var chords = new double[levels];
+            var moments = new double[levels];
             var girth = new double[levels];
             for (int j = 0; j < levels; j++)
             {
                 Z[j] = z0 + (z1 - z0) * j / (levels - 1);
-                var (y, f, ok) = Demihull.ChordAt(render, Math.Clamp(Z[j], z0 + eps, z1 - eps));
-                Y[j] = y; far[j] = f;
-                girth[j] = Demihull.GirthBelow(render, Z[j]);
+                var (chord, moment, _) = Demihull.ChordAt(segments, Math.Clamp(Z[j], z0 + eps, z1 - eps));
+                chords[j] = chord; moments[j] = moment;
+                girth[j] = Demihull.GirthBelow(segments, Z[j]);
             }
-            return new DemihullStation(x, Z, Y, far) { Girth = girth };
+            return new DemihullStation(x, Z, chords, moments) { Girth = girth };
         }
 
         /// <summary>Height of the lowest point of the mesh on the plane y = y0.</summary>
@@ -402,12 +399,12 @@ namespace QuickWake.Rhino.Geometry
             double z = double.PositiveInfinity;
             foreach (var f in m.Faces)
             {
-                var tris = f.IsQuad
+                var corners = f.IsQuad
                     ? new[] { m.Vertices.Point3dAt(f.A), m.Vertices.Point3dAt(f.B), m.Vertices.Point3dAt(f.C), m.Vertices.Point3dAt(f.D) }
                     : new[] { m.Vertices.Point3dAt(f.A), m.Vertices.Point3dAt(f.B), m.Vertices.Point3dAt(f.C) };
-                for (int i = 0; i < tris.Length; i++)
+                for (int i = 0; i < corners.Length; i++)
                 {
-                    var a = tris[i]; var b = tris[(i + 1) % tris.Length];
+                    var a = corners[i]; var b = corners[(i + 1) % corners.Length];
                     double sa = a.Y - y0, sb = b.Y - y0;
                     if (Math.Abs(sa) <= tol) z = Math.Min(z, a.Z);
                     else if ((sa < 0) != (sb < 0) && Math.Abs(sb) > tol)
@@ -491,7 +488,7 @@ namespace QuickWake.Rhino.Geometry
         /// Split a triangle mesh at y = y0: the part with y &gt; y0 (clipped onto the plane), the area on the
         /// y &gt; y0 side, the area on the y &lt; y0 side, and the relative difference of those areas.
         /// </summary>
-        static (Mesh plus, double apInside, double amInside, double asym) SplitAt(Mesh m, double y0)
+        static (Mesh plus, double areaPlus, double areaMinus, double asym) SplitAt(Mesh m, double y0)
         {
             var plus = new Mesh();
             plus.Vertices.UseDoublePrecisionVertices = true;
